@@ -1,6 +1,4 @@
 using System.Data.Common;
-using System.Data.SqlClient;
-using MySql.Data.MySqlClient;
 
 namespace DBLib
 {

@@ -1,7 +1,4 @@
-using System.Collections;
 using System.Collections.Generic;
-using MySql.Data.MySqlClient;
-using System.Data.Common;
 
 namespace DBLib
 {
@@ -15,9 +12,9 @@ namespace DBLib
         private SortedList<string, IdContainer> CachedIds = new SortedList<string, IdContainer>();
 
         /// <summary>
-        /// The out parameter and myDB refer to the same object.
+        /// The ref parameter and myDB refer to the same object.
         /// </summary>
-        public VehiclesDBAccess(DbConnectionInfo connectionInfo, out DbBasis db)
+        public VehiclesDBAccess(DbConnectionInfo connectionInfo, ref DbBasis db)
         {
             db = DbBasis.getDbObject(connectionInfo);
             myDB = db;
@@ -35,7 +32,7 @@ namespace DBLib
         /// Always returns 0. Example: after setIDCachSize(5), the first call fetches five IDs and
         /// returns one; the next four calls take the rest from the cache.
         /// </summary>
-        public int getNewID(string TableName, string FieldName, out long newID, out string ErrMsg)
+        public int getNewID(string TableName, string FieldName, ref long newID, ref string ErrMsg)
         {
             ErrMsg = ErrMsg = "";
             IdContainer theIdContainer;
@@ -48,7 +45,7 @@ namespace DBLib
                 if (theTableNameIndex < 0)
                     CachedIds.Add(TableName, theIdContainer);
                 else
-                    CachedIds.Values[theTableNameIndex] = theIdContainer;
+                    CachedIds[TableName] = theIdContainer;
                 newID = theIdContainer.GetNextID();
                 // Reset so that only this call fetches a block; the following calls draw from the
                 // cached block until it runs out.
@@ -228,7 +225,76 @@ namespace DBLib
             EEV_DCMPA,
             EEV_CEDV,
             EEV_ACMP,
-            EEV_FUNTION_PARAS
+            EEV_FUNTION_PARAS,
+
+            BMS_VersionBuild,
+            BMS_VersionMajor,
+            BMS_SoftwareVersion,
+            BMS_Status,
+            BMS_HighTempAlarm,
+            BMS_OverCurrentAlarm,
+            BMS_LowTempAlarm,
+            BMS_ShortCircuitAlarm,
+            BMS_LowPowerAlarm,
+            BMS_BatteryBalalnceAlarm,
+            BMS_SN_Length,
+
+            CellV1andV15DifferenceThreshold,
+            CellVoltDifference,
+            MaxCellMaxVoltThreshold,
+            MaxCellVolt,
+            MaxCellVoltThreshold,
+            MaxTempThreshold,
+            MinCellMinVoltThreshold_Service,
+            MinCellVolt,
+            MinCellVoltThreshold,
+            MinTempThreshold,
+            RelativeSOC,
+            RelativeSOCCorrectValue,
+            RelativeSOCThreshold,
+            SOHThreshold,
+            Temp,
+            FCC,
+            FCCThreshold,
+
+            BattV,
+            EEV_DC_MP_A,
+            LastChgInter,
+            MCurrent,
+            MDC,
+            MDesignCap,
+            MFCC,
+            MStateofCharge,
+            MVolt,
+            MaxChgInter,
+            current,
+            cyclecount,
+            fcc,
+            ratingcap,
+            temperature,
+
+            BatteryError,
+            ControlError,
+            ControllerError,
+            ControllerSN,
+            DisplayError,
+
+            BatteryTips,
+
+            ActivationAccount,
+            EncryptionCode,
+            Message,
+            Messages,
+            MessagesReceivedFragmented,
+            Messages_Received_Error,
+            Messages_Sent,
+            ModuleID,
+            ReceiveOK,
+            SendOK,
+            ServerName,
+            TypeNumeric,
+            TypeOfActivationAccount,
+            VersionCode
         }
     }
 }
