@@ -4,6 +4,7 @@ using System.Data;
 using System.Data.Common;
 using System.Threading.Tasks;
 using DBLib;
+using static DBLib.DataSets.BaseTables;
 using Xunit;
 
 namespace TorvaVex.Tests
@@ -78,7 +79,7 @@ namespace TorvaVex.Tests
         }
 
         [Fact]
-        public void AdaptersInsertReadAndUpdateRows()
+        public void AdaptersInsertReadUpdateAndDeleteRows()
         {
             using (new TestDatabase())
             {
@@ -90,9 +91,13 @@ namespace TorvaVex.Tests
                     connection.Open();
                     DbTransaction transaction = connection.BeginTransaction();
                     DbDataAdapter adapter = db.GetDataAdapter("SELECT * FROM VEHICLES", connection, transaction);
-                    DataTable table = new DataTable();
+                    VEHICLESDataTable table = new VEHICLESDataTable();
                     adapter.Fill(table);
-                    table.Rows.Add(7, "SN-1", testDate);
+                    VEHICLESRow row = table.NewVEHICLESRow();
+                    row.VEHICLES_ID = 7;
+                    row.SERIALNR = "SN-1";
+                    row.TEST_DATE = testDate;
+                    table.AddVEHICLESRow(row);
                     adapter.Update(table);
                     transaction.Commit();
                 }
@@ -100,12 +105,12 @@ namespace TorvaVex.Tests
                 IDbConnection zrConnection = DbBasis.PrimaryDB.GetDbConnection();
                 zrConnection.Open();
                 ZRDataAdapter zrAdapter = DbBasis.PrimaryDB.ZRDataAdapter("SELECT * FROM VEHICLES", zrConnection);
-                DataTable read = new DataTable();
+                VEHICLESDataTable read = new VEHICLESDataTable();
                 zrAdapter.Fill(read);
-                Assert.Equal("SN-1", read.Rows[0]["SERIALNR"]);
-                Assert.Equal(testDate, read.Rows[0]["TEST_DATE"]);
+                Assert.Equal("SN-1", read[0].SERIALNR);
+                Assert.Equal(testDate, read[0].TEST_DATE);
                 IDbTransaction zrTransaction = zrConnection.BeginTransaction();
-                read.Rows[0]["SERIALNR"] = "SN-2";
+                read[0].SERIALNR = "SN-2";
                 Assert.Equal(1, zrAdapter.Update(read, zrTransaction));
                 zrTransaction.Commit();
                 zrConnection.Close();
@@ -114,10 +119,10 @@ namespace TorvaVex.Tests
                 {
                     DbCommandBuilder builder;
                     DbDataAdapter adapter = db.GetDataAdapter("SELECT * FROM VEHICLES", connection, out builder);
-                    DataTable table = new DataTable();
+                    VEHICLESDataTable table = new VEHICLESDataTable();
                     adapter.Fill(table);
-                    Assert.Equal("SN-2", table.Rows[0]["SERIALNR"]);
-                    table.Rows[0].Delete();
+                    Assert.Equal("SN-2", table[0].SERIALNR);
+                    table[0].Delete();
                     adapter.Update(table);
                     table.Clear();
                     Assert.Equal(0, db.GetDataAdapter("SELECT * FROM VEHICLES", connection).Fill(table));
