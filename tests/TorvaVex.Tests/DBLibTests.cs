@@ -61,6 +61,7 @@ namespace TorvaVex.Tests
             using (new TestDatabase())
             {
                 BaseDbConnection db = DbBasis.PrimaryDB.BaseDbConnection;
+                // The table's row exists first, so the callers meet on the locking UPDATE.
                 db.GetNewId("VEHICLES_TEST");
                 var ids = new List<int>();
                 Parallel.For(0, 8, i =>
