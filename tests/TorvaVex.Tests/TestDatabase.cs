@@ -27,8 +27,16 @@ namespace TorvaVex.Tests
             info.DatabaseName = "";
             Run(info, "CREATE DATABASE " + Name);
             info.DatabaseName = Name;
-            string schema = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Schema.sql"));
-            Run(info, Regex.Split(schema, @";[ \t]*(?:--.*)?\r?$", RegexOptions.Multiline));
+            try
+            {
+                string schema = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Schema.sql"));
+                Run(info, Regex.Split(schema, @";[ \t]*(?:--.*)?\r?$", RegexOptions.Multiline));
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
             DbBasis.PrimaryDB = null;
             DatabaseConnection.MainDBAccess = new VehiclesDBAccess(info, ref DbBasis.PrimaryDB);
         }
