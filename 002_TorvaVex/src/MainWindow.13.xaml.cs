@@ -18,6 +18,7 @@ using TorvaVex.Functions.TestCourse;
 using DBLib.VehiclesDBAccess;
 using Newtonsoft.Json;
 using DBLib.MiscellaneousOPsDBAccess;
+using ServerPlatform;
 
 namespace TorvaVex
 {
