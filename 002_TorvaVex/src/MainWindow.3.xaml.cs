@@ -6,7 +6,7 @@ using NLog;
 using System.Threading.Tasks;
 using TorvaVex.Controls;
 using TorvaVex.Functions;
-using TorvaVex.Functions.CommunicationPortFunctions;
+using static TorvaVex.Functions.CommunicationPortFunctions;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using System.Windows.Input;

@@ -20,7 +20,7 @@ using Color = System.Windows.Media.Color;
 using ColorConverter = System.Windows.Media.ColorConverter;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using TorvaVex.Functions.CommunicationPortFunctions;
+using static TorvaVex.Functions.CommunicationPortFunctions;
 using DBLib;
 using TorvaVex.Functions.DeviceFilesManager;
 using TorvaVex.Functions.ErrorMessages;
