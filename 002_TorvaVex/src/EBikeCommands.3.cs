@@ -11,8 +11,6 @@ namespace TorvaVex
     using System.Printing;
     using System.Windows.Documents;
     using System.Windows.Xps;
-    using PdfSharp.Xps;
-    using PdfSharp.Xps.XpsModel;
     using System.Drawing.Text;
     using System.Threading;
     using System.Windows;
@@ -259,19 +257,12 @@ namespace TorvaVex
                 byte[] response = null;
                 if (progress != null)
                     progress.Report("");
-                // Only a non-null reply ends this loop. Each pass is a full ReadDataCAN exchange
-                // of up to three rounds. The token is passed on but not checked here.
-                while (true)
-                {
-                    response = ReadDataCAN(sendList, CANid, progress, token);
-                    if (response != null)
-                    {
-                        break;
-                    }
-                }
+                // One full ReadDataCAN exchange of up to three rounds; no reply gives null. The
+                // token is passed on but not checked here.
+                response = ReadDataCAN(sendList, CANid, progress, token);
                 if (response == null)
                 {
-                    return new byte[1] { 0x0 };
+                    return null;
                 }
                 else if (response.Length < 13)
                 {
@@ -533,8 +524,8 @@ namespace TorvaVex
         }
 
         /// <summary>
-        /// Goes through the same exchange as the queries, so the task completes only once the
-        /// display sends an accepted reply.
+        /// Goes through the same exchange as the queries, so the task gives null when the
+        /// display sends no accepted reply.
         /// </summary>
         public Task<byte[]> DisplayInPSPModeAsync(ProgressHandler progress, CancellationToken token)
         {
@@ -544,8 +535,8 @@ namespace TorvaVex
         }
 
         /// <summary>
-        /// Goes through the same exchange as the queries, so the task completes only once the
-        /// controller sends an accepted reply.
+        /// Goes through the same exchange as the queries, so the task gives null when the
+        /// controller sends no accepted reply.
         /// </summary>
         public Task<byte[]> ControlInPSPModeAsync(ProgressHandler progress, CancellationToken token)
         {

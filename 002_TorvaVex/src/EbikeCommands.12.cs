@@ -120,21 +120,21 @@ namespace TorvaVex
             List<Byte[]> reCANId = new List<Byte[]>();
             // The (byte) cast keeps only the low eight bits of each PGN value. The two motors'
             // entries differ only in the first byte.
-            reCANId.Add(new byte[] { 0x00, (byte)Manufacturer_PF.PGN4369, 0xFF, 0x02 });  // L Motor
-            reCANId.Add(new byte[] { 0x01, (byte)Manufacturer_PF.PGN4369, 0xFF, 0x02 });  // R Motor
+            reCANId.Add(new byte[] { 0x00, unchecked((byte)Manufacturer_PF.PGN4369), 0xFF, 0x02 });  // L Motor
+            reCANId.Add(new byte[] { 0x01, unchecked((byte)Manufacturer_PF.PGN4369), 0xFF, 0x02 });  // R Motor
 
-            reCANId.Add(new byte[] { 0x00, (byte)Manufacturer_PF.PGN4370, 0xFF, 0x02 }); // L Motor
-            reCANId.Add(new byte[] { 0x01, (byte)Manufacturer_PF.PGN4370, 0xFF, 0x02 }); // R Motor
+            reCANId.Add(new byte[] { 0x00, unchecked((byte)Manufacturer_PF.PGN4370), 0xFF, 0x02 }); // L Motor
+            reCANId.Add(new byte[] { 0x01, unchecked((byte)Manufacturer_PF.PGN4370), 0xFF, 0x02 }); // R Motor
 
-            reCANId.Add(new byte[] { 0x00, (byte)Manufacturer_PF.PGN4371, 0xFF, 0x03 }); // L Motor
-            reCANId.Add(new byte[] { 0x01, (byte)Manufacturer_PF.PGN4371, 0xFF, 0x03 }); // R Motor
-            reCANId.Add(new byte[] { 0x01, (byte)Manufacturer_PF.PGN4372, 0xFF, 0x03 }); // R Motor
+            reCANId.Add(new byte[] { 0x00, unchecked((byte)Manufacturer_PF.PGN4371), 0xFF, 0x03 }); // L Motor
+            reCANId.Add(new byte[] { 0x01, unchecked((byte)Manufacturer_PF.PGN4371), 0xFF, 0x03 }); // R Motor
+            reCANId.Add(new byte[] { 0x01, unchecked((byte)Manufacturer_PF.PGN4372), 0xFF, 0x03 }); // R Motor
 
-            reCANId.Add(new byte[] { 0x00, (byte)Manufacturer_PF.PGN4374, 0xFF, 0x02 });
-            reCANId.Add(new byte[] { 0x01, (byte)Manufacturer_PF.PGN4374, 0xFF, 0x02 });
+            reCANId.Add(new byte[] { 0x00, unchecked((byte)Manufacturer_PF.PGN4374), 0xFF, 0x02 });
+            reCANId.Add(new byte[] { 0x01, unchecked((byte)Manufacturer_PF.PGN4374), 0xFF, 0x02 });
 
-            reCANId.Add(new byte[] { 0x00, (byte)Manufacturer_PF.PGN4375, 0xFF, 0x02 });
-            reCANId.Add(new byte[] { 0x01, (byte)Manufacturer_PF.PGN4375, 0xFF, 0x02 });
+            reCANId.Add(new byte[] { 0x00, unchecked((byte)Manufacturer_PF.PGN4375), 0xFF, 0x02 });
+            reCANId.Add(new byte[] { 0x01, unchecked((byte)Manufacturer_PF.PGN4375), 0xFF, 0x02 });
 
             EbikeCommands_Logger.Trace("Error Code");
 
@@ -149,17 +149,17 @@ namespace TorvaVex
         {
             // These fixed arguments give parm_id 0x05FF3005. OutPSPMode_Task passes the same ones,
             // so the two calls differ only in the last payload byte.
-            var ret = await InPSPModeAsync((Manufacturer_ID)5, (Manufacturer_ID)31, (Manufacturer_CMD)7, (Manufacturer_Index)48, (Manufacturer_SubIndex)5, progress, token);
+            var ret = await InPSPModeCanAsync((Manufacturer_ID)5, (Manufacturer_ID)31, (Manufacturer_CMD)7, (Manufacturer_Index)48, (Manufacturer_SubIndex)5, progress, token);
             return ret;
         }
         public async Task<Boolean> OutPSPMode_Task(ProgressHandler progress, CancellationToken token)
         {
-            var ret = await OutPSPModeAsync((Manufacturer_ID)5, (Manufacturer_ID)31, (Manufacturer_CMD)7, (Manufacturer_Index)48, (Manufacturer_SubIndex)5, progress, token);
+            var ret = await OutPSPModeCanAsync((Manufacturer_ID)5, (Manufacturer_ID)31, (Manufacturer_CMD)7, (Manufacturer_Index)48, (Manufacturer_SubIndex)5, progress, token);
             return ret;
         }
 
         // 功能項  進 : 離開 PSP 模式    
-        public async Task<Boolean> InPSPModeAsync(Manufacturer_ID sourceID, Manufacturer_ID destiID, Manufacturer_CMD cmd, Manufacturer_Index index, Manufacturer_SubIndex subindex, ProgressHandler progress, CancellationToken token)
+        public async Task<Boolean> InPSPModeCanAsync(Manufacturer_ID sourceID, Manufacturer_ID destiID, Manufacturer_CMD cmd, Manufacturer_Index index, Manufacturer_SubIndex subindex, ProgressHandler progress, CancellationToken token)
         {
 
 
@@ -192,9 +192,9 @@ namespace TorvaVex
 
             EbikeCommands_Logger.Trace(Convert.ToString(parm_id, 16)); // Check parm_id
 
-            // Convert.ToString writes the most significant digit first, and reversing puts the id
+            // "X8" writes all eight digits, most significant first, and reversing puts the id
             // lowest byte first, the order the hand-built frames use for identifier bytes.
-            Byte[] idByte = Util.HexStringToByteArray(Convert.ToString(parm_id, 16));
+            Byte[] idByte = Util.HexStringToByteArray(parm_id.ToString("X8"));
             Array.Reverse(idByte);
 
             List<byte> TempList = new List<byte>();
@@ -213,7 +213,7 @@ namespace TorvaVex
 
         }
         // 功能項 離 : 進入 PSP 模式 
-        public async Task<Boolean> OutPSPModeAsync(Manufacturer_ID sourceID, Manufacturer_ID destiID, Manufacturer_CMD cmd, Manufacturer_Index index, Manufacturer_SubIndex subindex, ProgressHandler progress, CancellationToken token)
+        public async Task<Boolean> OutPSPModeCanAsync(Manufacturer_ID sourceID, Manufacturer_ID destiID, Manufacturer_CMD cmd, Manufacturer_Index index, Manufacturer_SubIndex subindex, ProgressHandler progress, CancellationToken token)
         {
             int parm_id = ((((Byte)sourceID >> 4) & 0x01) << 28)
                    + ((((Byte)sourceID >> 3) & 0x01) << 27)
@@ -240,7 +240,7 @@ namespace TorvaVex
 
             EbikeCommands_Logger.Trace(Convert.ToString(parm_id, 16)); // Check parm_id
 
-            Byte[] idByte = Util.HexStringToByteArray(Convert.ToString(parm_id, 16));
+            Byte[] idByte = Util.HexStringToByteArray(parm_id.ToString("X8"));
             Array.Reverse(idByte);
 
             List<byte> TempList = new List<byte>();
@@ -288,7 +288,7 @@ namespace TorvaVex
 
             EbikeCommands_Logger.Trace(Convert.ToString(parm_id, 16)); // Check parm_id
 
-            Byte[] idByte = Util.HexStringToByteArray(Convert.ToString(parm_id, 16));
+            Byte[] idByte = Util.HexStringToByteArray(parm_id.ToString("X8"));
             Array.Reverse(idByte);
 
             List<byte> TempList = new List<byte>();
@@ -333,7 +333,7 @@ namespace TorvaVex
             // and subindex are shared with the request, and the reply is matched on this id.
             EbikeCommands_Logger.Trace(Convert.ToString(parm_id_Rx, 16)); // Check parm_id
 
-            Byte[] idByte_Rx = Util.HexStringToByteArray(Convert.ToString(parm_id_Rx, 16));
+            Byte[] idByte_Rx = Util.HexStringToByteArray(parm_id_Rx.ToString("X8"));
             Array.Reverse(idByte_Rx);
 
             return await PenetrateAsync(TempList.ToArray(), idByte_Rx, progress, token);

@@ -127,12 +127,7 @@ namespace TorvaVex
         public async Task<byte[]> BafangControlBT(byte[] data, ProgressHandler progress, CancellationToken token)
         {
 
-            return await Task.Run(() =>
-            {
-                byte[] all = new byte[1];
-                all[0] = 0x00;
-                return all;
-            });
+            return await TransmitAndCheckAckAsync(Manufacturer_EbikeFC.PSP_BAFANGCONTROLBT_0x63, Manufacturer_EbikeFCC.Type_0x20, 0, data, progress, token);
         }
 
         /// <summary>
@@ -144,42 +139,22 @@ namespace TorvaVex
         /// <returns></returns>
         public async Task<byte[]> ToBafangControlBT(byte[] data, ProgressHandler progress, CancellationToken token)
         {
-            return await Task.Run(() =>
-            {
-                byte[] all = new byte[1];
-                all[0] = 0x00;
-                return all;
-            });
+            return await TransmitAndCheckAckAsync(Manufacturer_EbikeFC.PSP_BAFANGCONTROLBT_0x63, Manufacturer_EbikeFCC.Type_0x30, 0, data, progress, token);
         }
 
         public async Task<byte[]> ExitBafangControlBT( ProgressHandler progress, CancellationToken token)
         {
-            return await Task.Run(() =>
-            {
-                byte[] all = new byte[1];
-                all[0] = 0x00;
-                return all;
-            });
+            return await TransmitAndGetDataAsync(Manufacturer_EbikeFC.PSP_BAFANGCONTROLBT_0x63, Manufacturer_EbikeFCC.Type_0x80, progress, token);
         }
 
         public async Task<byte[]> BafangControlBTData(byte id, byte[] data, ProgressHandler progress, CancellationToken token)
         {
-            return await Task.Run(() =>
-            {
-                byte[] all = new byte[1];
-                all[0] = 0x00;
-                return all;
-            });
+            return await TransmitAndCheckAckAsync(Manufacturer_EbikeFC.PSP_BAFANGCONTROLBT_0x63, Manufacturer_EbikeFCC.Type_0x81, id, data, progress, token);
         }
 
         public async Task<byte[]> BafangDisplayBT(byte[] data, ProgressHandler progress, CancellationToken token)
         {
-            return await Task.Run(() =>
-            {
-                byte[] all = new byte[1];
-                all[0] = 0x00;
-                return all;
-            });
+            return await TransmitAndCheckAckAsync(Manufacturer_EbikeFC.PSP_BAFANGDISPLAYBT_0x64, Manufacturer_EbikeFCC.Type_0x20, 0, data, progress, token);
         }
 
         /// <summary>
@@ -191,32 +166,17 @@ namespace TorvaVex
         /// <returns></returns>
         public async Task<byte[]> ToBafangDisplayBT(byte[] data, ProgressHandler progress, CancellationToken token)
         {
-            return await Task.Run(() =>
-            {
-                byte[] all = new byte[1];
-                all[0] = 0x00;
-                return all;
-            });
+            return await TransmitAndCheckAckAsync(Manufacturer_EbikeFC.PSP_BAFANGDISPLAYBT_0x64, Manufacturer_EbikeFCC.Type_0x30, 0, data, progress, token);
         }
 
         public async Task<byte[]> ExitBafangDisplayBT( ProgressHandler progress, CancellationToken token)
         {
-            return await Task.Run(() =>
-            {
-                byte[] all = new byte[1];
-                all[0] = 0x00;
-                return all;
-            });
+            return await TransmitAndGetDataAsync(Manufacturer_EbikeFC.PSP_BAFANGDISPLAYBT_0x64, Manufacturer_EbikeFCC.Type_0x80, progress, token);
         }
 
         public async Task<byte[]> BafangDisplayBTData(byte[] data, ProgressHandler progress, CancellationToken token)
         {
-            return await Task.Run(() =>
-            {
-                byte[] all = new byte[1];
-                all[0] = 0x00;
-                return all;
-            });
+            return await TransmitAndCheckAckAsync(Manufacturer_EbikeFC.PSP_BAFANGDISPLAYBT_0x64, Manufacturer_EbikeFCC.Type_0x81, 0, data, progress, token);
         }
 
         /// <summary>
@@ -227,12 +187,7 @@ namespace TorvaVex
         /// <returns></returns>
         public async Task<byte[]> ControlBT( ProgressHandler progress, CancellationToken token)
         {
-            return await Task.Run(() =>
-            {
-                byte[] all = new byte[1];
-                all[0] = 0x00;
-                return all;
-            });
+            return await TransmitAndGetDataAsync(Manufacturer_EbikeFC.PSP_CONTROLBT_0x61, Manufacturer_EbikeFCC.Type_0x20, progress, token);
         }
 
         /// <summary>
@@ -244,32 +199,17 @@ namespace TorvaVex
         /// <returns></returns>
         public async Task<byte[]> ToControlBT(byte[] data, ProgressHandler progress, CancellationToken token)
         {
-            return await Task.Run(() =>
-            {
-                byte[] all = new byte[1];
-                all[0] = 0x00;
-                return all;
-            });
+            return await TransmitAndCheckAckAsync(Manufacturer_EbikeFC.PSP_CONTROLBT_0x61, Manufacturer_EbikeFCC.Type_0x30, 0, data, progress, token);
         }
 
         public async Task<byte[]> ExitControlBT( ProgressHandler progress, CancellationToken token)
         {
-            return await Task.Run(() =>
-            {
-                byte[] all = new byte[1];
-                all[0] = 0x00;
-                return all;
-            });
+            return await TransmitAndGetDataAsync(Manufacturer_EbikeFC.PSP_CONTROLBT_0x61, Manufacturer_EbikeFCC.Type_0x80, progress, token);
         }
 
         public async Task<byte[]> ControlBTData(byte[] data, ProgressHandler progress, CancellationToken token)
         {
-            return await Task.Run(() =>
-            {
-                byte[] all = new byte[1];
-                all[0] = 0x00;
-                return all;
-            });
+            return await TransmitAndCheckAckAsync(Manufacturer_EbikeFC.PSP_CONTROLBT_0x61, Manufacturer_EbikeFCC.Type_0x81, 0, data, progress, token);
         }
 
         /// <summary>
@@ -280,12 +220,7 @@ namespace TorvaVex
         /// <returns></returns>
         public async Task<byte[]> DisplayBT( ProgressHandler progress, CancellationToken token)
         {
-            return await Task.Run(() =>
-            {
-                byte[] all = new byte[1];
-                all[0] = 0x00;
-                return all;
-            });
+            return await TransmitAndGetDataAsync(Manufacturer_EbikeFC.PSP_DISPLAYBT_0x62, Manufacturer_EbikeFCC.Type_0x20, progress, token);
         }
 
         /// <summary>
@@ -297,32 +232,17 @@ namespace TorvaVex
         /// <returns></returns>
         public async Task<byte[]> ToDisplayBT(byte[] data, ProgressHandler progress, CancellationToken token)
         {
-            return await Task.Run(() =>
-            {
-                byte[] all = new byte[1];
-                all[0] = 0x00;
-                return all;
-            });
+            return await TransmitAndCheckAckAsync(Manufacturer_EbikeFC.PSP_DISPLAYBT_0x62, Manufacturer_EbikeFCC.Type_0x30, 0, data, progress, token);
         }
 
         public async Task<byte[]> ExitDisplayBT( ProgressHandler progress, CancellationToken token)
         {
-            return await Task.Run(() =>
-            {
-                byte[] all = new byte[1];
-                all[0] = 0x00;
-                return all;
-            });
+            return await TransmitAndGetDataAsync(Manufacturer_EbikeFC.PSP_DISPLAYBT_0x62, Manufacturer_EbikeFCC.Type_0x80, progress, token);
         }
 
         public async Task<byte[]> DisplayBTData(byte[] data, ProgressHandler progress, CancellationToken token)
         {
-            return await Task.Run(() =>
-            {
-                byte[] all = new byte[1];
-                all[0] = 0x00;
-                return all;
-            });
+            return await TransmitAndCheckAckAsync(Manufacturer_EbikeFC.PSP_DISPLAYBT_0x62, Manufacturer_EbikeFCC.Type_0x81, 0, data, progress, token);
         }
         #endregion
 

@@ -602,6 +602,7 @@ namespace TorvaVex
         /// </summary>
         private byte[] ReadDataMitevik(List<byte> sendHexData, byte[] reCANid, ProgressHandler progress, CancellationToken token)
         {
+            reCANid = reCANid.ToArray(); // a copy: the steps below must not change HardwareAndVersion's table
             var preReCANid = reCANid;
             byte[] receiveData = null;
             int retryCount = 1;

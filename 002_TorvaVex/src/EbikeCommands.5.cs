@@ -41,9 +41,9 @@ namespace TorvaVex
             Manufacturer_EbikeFC FC = Manufacturer_EbikeFC.PSP_MANAGE_COMPONENT_0x50;
             Manufacturer_EbikeFCC FCC = Manufacturer_EbikeFCC.Type_0x0B;
             byte id = 0;
-            // A null payload is what separates this version query from the mode setting below,
+            // An empty payload is what separates this version query from the mode setting below,
             // which uses the same FC and FCC with caller data.
-            byte[] data = null;
+            byte[] data = new byte[0];
 
             return await Task.Run(() => TransmitAndCheckAck(FC, FCC, id, data, progress, token));
         }

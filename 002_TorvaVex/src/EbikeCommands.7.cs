@@ -1,5 +1,4 @@
 using DBLib;
-using GMap.NET.WindowsPresentation;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NLog;
@@ -50,12 +49,6 @@ namespace TorvaVex
             return await TransmitAndCheckAckAsync(Manufacturer_EbikeFC.PSP_BOOTLOADER_0x60, Manufacturer_EbikeFCC.Type_0x32, 0, dataReq, progress, token);
         }
 
-        private async Task<List<byte[]>> TransmitAndCheckAckCAN1Async(Manufacturer_EbikeFC FC, Manufacturer_EbikeFCC FCC, byte[] data, byte[] CANid, ProgressHandler progress, CancellationToken cancelToken)
-        {
-            // Runs the blocking exchange on the thread pool so the awaiting caller, such as the
-            // WPF UI thread, is not held while it waits for replies.
-            return await Task.Run(() => TransmitAndCheckAckCAN1(FC, FCC, data, CANid, progress, cancelToken));
-        }
         public async Task<List<byte[]>> PenetrateCANBroadcast(byte[] data, byte[] CANid, ProgressHandler progress, CancellationToken token)
         {
             return await TransmitAndCheckAckCAN1Async(Manufacturer_EbikeFC.PSP_PENETRATE_0x70, Manufacturer_EbikeFCC.Type_0x1D, data, CANid, progress, token);
@@ -128,13 +121,6 @@ namespace TorvaVex
             var canID = new byte[4] { Convert.ToByte(Manufacturer_SA.BMS_0xF4), Convert.ToByte(Manufacturer_SA.PSP_0x20), 0xE8, 0x18 };
             EbikeCommands_Logger.Trace(Manufacturer_PF.PGN5121.ToString());
             return await PenetrateAsync(infoData.ToArray(), canID, progress, token);
-        }
-
-        private async Task<byte[]> TransmitAndCheckAckCANAsync(Manufacturer_EbikeFC FC, Manufacturer_EbikeFCC FCC, byte[] data, byte[] CANid, ProgressHandler progress, CancellationToken cancelToken)
-        {
-            // Uses the same thread-pool offload as the CAN1 variant, but returns a single reply
-            // instead of a list.
-            return await Task.Run(() => TransmitAndCheckAckCAN(FC, FCC, data, CANid, progress, cancelToken));
         }
     }
 }

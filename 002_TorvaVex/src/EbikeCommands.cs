@@ -21,13 +21,6 @@ namespace TorvaVex
             mySerialPort = serialport;
         }
 
-        async Task<byte[]> TransmitAndCheckAckAsync(Manufacturer_EbikeFC FC, Manufacturer_EbikeFCC FCC, byte id, byte[] data, ProgressHandler progress, CancellationToken cancelToken)
-        {
-            // Runs the blocking exchange, with its sleeps and polling, on a pool thread so the
-            // caller is not blocked.
-            return await Task.Run(() => TransmitAndCheckAck(FC, FCC, id, data, progress, cancelToken));
-        }
-
         /// <summary>
         /// Builds one frame, writes it, and returns the reply payload. An empty reply yields a
         /// one-byte 0x00 array, and null is returned when no valid reply arrives even after one
@@ -98,11 +91,6 @@ namespace TorvaVex
             Thread.Sleep(100);
 
             return ReadData(id, sendHexData, progress, cancelToken);
-        }
-
-       async Task<byte[]> TransmitAndGetDataAsync(Manufacturer_EbikeFC FC, Manufacturer_EbikeFCC FCC, ProgressHandler progress, CancellationToken cancelToken)
-        {
-            return await Task.Run(() => TransmitAndGetData(FC, FCC,progress,cancelToken));
         }
 
         /// <summary>

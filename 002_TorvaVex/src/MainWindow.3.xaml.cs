@@ -309,7 +309,7 @@ namespace TorvaVex
         {
             // "N/A" means no CAN warning was read. Only that case marks the result as passed. The
             // step returns true either way, so the outcome lives in theResult.
-            if (m_batteryDetail.CANWarning != "N/A")
+            if (m_batteryDetail.CANBatteryWarning != "N/A")
             {
                 theResult.ExceptionMessage = Flow.Common.ValueError;
             }

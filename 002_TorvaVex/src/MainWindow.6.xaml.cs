@@ -68,7 +68,7 @@ namespace TorvaVex
                         OtherValues.ControlSN = null;
                         // Bafang is probed first; only when it gives no reply is the display tried
                         // in the other mode, which classifies the bike as Ananda.
-                        byte[] RXdata = await myEbikeCommands2.ReadBafangSNAsync(Manufacturer_ID.BESST_0x05, Manufacturer_ID.MC_0x02, Manufacturer_CMD.ReadCMD_0x01, Manufacturer_ID.MC_0x02, Manufacturer_ID.BESST_0x05, Manufacturer_CMD.StartCMD_0x04, Manufacturer_Index.Index_0x60, Manufacturer_SubIndex.SN_0x03, progress, cancelTokenSource.Token);
+                        byte[] RXdata = await myEbikeCommands2.ReadMitevikSNAsync(Manufacturer_ID.BESST_0x05, Manufacturer_ID.MC_0x02, Manufacturer_CMD.ReadCMD_0x01, Manufacturer_ID.MC_0x02, Manufacturer_ID.BESST_0x05, Manufacturer_CMD.StartCMD_0x04, Manufacturer_Index.Index_0x60, Manufacturer_SubIndex.SN_0x03, progress, cancelTokenSource.Token);
 
                         if (RXdata != null)
                         {
@@ -100,7 +100,7 @@ namespace TorvaVex
                                 MessageBoxResult dr = MessageBox.Show(tips, "Fail to connect", MessageBoxButton.OKCancel, MessageBoxImage.Warning);
                                 if (dr == MessageBoxResult.OK)
                                 {
-                                    RXdata = await myEbikeCommands2.ReadBafangSNAsync(Manufacturer_ID.BESST_0x05, Manufacturer_ID.MC_0x02, Manufacturer_CMD.ReadCMD_0x01, Manufacturer_ID.MC_0x02, Manufacturer_ID.BESST_0x05, Manufacturer_CMD.StartCMD_0x04, Manufacturer_Index.Index_0x60, Manufacturer_SubIndex.SN_0x03, progress, cancelTokenSource.Token);
+                                    RXdata = await myEbikeCommands2.ReadMitevikSNAsync(Manufacturer_ID.BESST_0x05, Manufacturer_ID.MC_0x02, Manufacturer_CMD.ReadCMD_0x01, Manufacturer_ID.MC_0x02, Manufacturer_ID.BESST_0x05, Manufacturer_CMD.StartCMD_0x04, Manufacturer_Index.Index_0x60, Manufacturer_SubIndex.SN_0x03, progress, cancelTokenSource.Token);
 
                                     if (RXdata != null)
                                     {

@@ -75,7 +75,7 @@ namespace TorvaVex
                     // A null reply or any first byte other than OK counts as a failed change and
                     // shows the error box.
                     if (bytes != null)
-                        if (bytes[0] == (int)MyEbikeCommands.CommCommand.OK)
+                        if (bytes[0] == (int)EbikeCommands.CommCommand.OK)
                             IsUcsTypeChange = true;
 
                     if (!IsUcsTypeChange)
@@ -158,7 +158,7 @@ namespace TorvaVex
                     // 1.Quit if there is some back ground reading!!!!data from the COM port !!!
                     data = await thePortFunction.SendUntilAnswerAsync(PollingCommand.QuitPolling, DataDrivenCommands.MaxRespSizeRedCapable, cancelToken, true);
                     // Throwing here sends control to the catch so the next attempt starts over.
-                    if (data == null || data[0] != (int)MyEbikeCommands.CommCommand.OK)                                           //Quit PollingCommand 
+                    if (data == null || data[0] != (int)EbikeCommands.CommCommand.OK)                                           //Quit PollingCommand 
                     {
                         progress.Report("ERROR", new ProgressArg("Communication Error with Ebike"));
                         throw new Exception("Error Communication Programm Start");
@@ -242,7 +242,7 @@ namespace TorvaVex
 
                     // 1.Quit if there is some back ground reading!!!!data from the COM port !!!
                     data = await thePortFunction.SendUntilAnswerAsync(PollingCommand.QuitPolling, DataDrivenCommands.MaxRespSizeRedCapable, cancelToken, true);
-                    if (data == null || data[0] != (int)MyEbikeCommands.CommCommand.OK)
+                    if (data == null || data[0] != (int)EbikeCommands.CommCommand.OK)
                     {                                          //Quit PollingCommand 
                         progress.Report("ERROR", new ProgressArg("Communication Error with Ebike"));
                         throw new Exception("Error Communication Quit Polling");
@@ -259,7 +259,7 @@ namespace TorvaVex
                     data = await thePortFunction.ReceiveAsync(DataDrivenCommands.MaxRespSizeRedCapable, cancelToken);
                     // The acknowledge must be exactly one byte equal to OK; a longer reply fails
                     // the attempt.
-                    if (data == null || data.Length != 1 || data[0] != (int)MyEbikeCommands.CommCommand.OK)
+                    if (data == null || data.Length != 1 || data[0] != (int)EbikeCommands.CommCommand.OK)
                     {
                         progress.Report("ERROR", new ProgressArg("Communication Error with Ebike"));
                         throw new Exception("Error Communication Programm Start");
@@ -329,7 +329,7 @@ namespace TorvaVex
                     thePortFunction.SendData(sendProg);
                     data = await thePortFunction.ReceiveAsync(DataDrivenCommands.MaxRespSizeRedCapable, cancelToken);                            //Wait for a respons ACK
                     // As in control mode, only a single OK byte lets the transfer start.
-                    if (data == null || data.Length != 1 || data[0] != (int)MyEbikeCommands.CommCommand.OK)
+                    if (data == null || data.Length != 1 || data[0] != (int)EbikeCommands.CommCommand.OK)
                     {
                         progress.Report("ERROR", new ProgressArg("Communication Error with Ebike"));
                         throw new Exception("Error Communication Programm Start");
