@@ -6,7 +6,7 @@ using NLog;
 using System.Threading.Tasks;
 using TorvaVex.Controls;
 using TorvaVex.Functions;
-using TorvaVex.Functions.CommunicationPortFunctions;
+using static TorvaVex.Functions.CommunicationPortFunctions;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using System.Windows.Input;
@@ -309,7 +309,7 @@ namespace TorvaVex
         {
             // "N/A" means no CAN warning was read. Only that case marks the result as passed. The
             // step returns true either way, so the outcome lives in theResult.
-            if (m_batteryDetail.CANWarning != "N/A")
+            if (m_batteryDetail.CANBatteryWarning != "N/A")
             {
                 theResult.ExceptionMessage = Flow.Common.ValueError;
             }
