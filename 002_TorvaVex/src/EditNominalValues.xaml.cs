@@ -1,6 +1,6 @@
 using DBLib;
 using DBLib.DataSets;
-using DBLib.DataSets.BaseTables;
+using static DBLib.DataSets.BaseTables;
 using DBLib.DataSets.VehiclesTables;
 using TorvaVex.Functions;
 using System;

@@ -1,6 +1,6 @@
 using DBLib;
 using DBLib.DbBasis;
-using DBLib.DataSets.BaseTables;
+using static DBLib.DataSets.BaseTables;
 using DBLib.Variable;
 using NLog;
 using System;
