@@ -5,7 +5,7 @@ using System.Windows.Input;
 using System.Globalization;
 
 using TorvaVex.Functions;
-using TorvaVex.Entities.FixedFormates;
+using static TorvaVex.Entities.FullFormates;
 
 namespace TorvaVex
 {
@@ -21,6 +21,7 @@ namespace TorvaVex
         internal bool DataAccepted;
 
         NominalValue MyNominalValue;
+        SuggestionValue MySuggestionValue;
         internal NominalValue.NominalValueStruct NominalValueData;
 
         /// <summary>
@@ -41,6 +42,7 @@ namespace TorvaVex
             NominalValueData.TestPointName = TestPointName;
             OldNominalValueID = 0;
             MyNominalValue = TheNominalValue;
+            MySuggestionValue = TheSuggestionValue;
 
             txtTestPointName.Text = TestPointName;
             string[] TheType = Enum.GetNames(typeof(DBLib.VehiclesDBAccess.ValueTypes));
@@ -64,6 +66,7 @@ namespace TorvaVex
             txtTestPointName.Text = NominalValueData.TestPointName;
             OldNominalValueID = NominalValueData.NominalValueID;
             MyNominalValue = TheNominalValue;
+            MySuggestionValue = TheSuggestionValue;
 
             string[] TheType = Enum.GetNames(typeof(DBLib.VehiclesDBAccess.ValueTypes));
             for (int i = 0; i < TheType.Length; i++)
@@ -84,9 +87,9 @@ namespace TorvaVex
 
             txtValueDescription.Text = NominalValueData.ValueDescription;
             txtValueResult.Text = NominalValueData.Result;
-            // The suggestion ID is used as a position in cbxSuggestion, which lists the
-            // TabSuggestion rows in row order.
-            cbxSuggestion.SelectedIndex = NominalValueData.SuggestionID;
+            // cbxSuggestion lists the TabSuggestion rows in row order, so the row holding the
+            // suggestion ID gives the position; an ID not in the table selects nothing.
+            cbxSuggestion.SelectedIndex = TheSuggestionValue.TabSuggestion.Rows.IndexOf(Array.Find(TheSuggestionValue.TabSuggestion.Select(), r => (int)r["SuggestionID"] == NominalValueData.SuggestionID));
 
             DataAccepted = false;
             ChangeData = true;
@@ -166,7 +169,8 @@ namespace TorvaVex
                 NominalValueData.NominalValue = NominalValue;
                 NominalValueData.ValueDescription = ValueDescription;
                 NominalValueData.Result = Result;
-                NominalValueData.SuggestionID = cbxSuggestion.SelectedIndex;
+                // The ID of the selected suggestion row; -1 when none is selected.
+                NominalValueData.SuggestionID = cbxSuggestion.SelectedIndex < 0 ? -1 : (int)MySuggestionValue.TabSuggestion.Rows[cbxSuggestion.SelectedIndex]["SuggestionID"];
             }
             catch (Exception ex)
             {

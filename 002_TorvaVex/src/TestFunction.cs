@@ -1,7 +1,5 @@
 using DBLib;
-using DBLib.DbBasis;
 using DBLib.DataSets.BaseTables;
-using DBLib.Variable;
 using NLog;
 using System;
 using System.Collections.Generic;
@@ -18,14 +16,9 @@ using System.Printing;
 using System.Windows.Documents.Serialization;
 using System.Windows.Media;
 using System.Drawing;
-using DBLib.DataSets.BaseTables.Part;
-using DBLib.DataSets.BaseTables.Part.ServiceWindowTableAdapters;
 using Firmware;
 using TorvaVex;
 using Newtonsoft.Json;
-using DBLib.DataSets.BaseTables.Part.ServiceWindow;
-using WcfService;
-using WcfService.Methods;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Data.Common;
@@ -65,9 +58,9 @@ namespace TorvaVex
                 LoadFileValue = System.IO.File.ReadAllBytes(path);
             }else  {
                 // The online path always asks for the Battery firmware type; path is ignored.
-                FirmwareData data = Firmware.Firmware.GetFirmwareData(FirmwareType.Battery,hardwareType);
-                if (data != null) {
-                    LoadFileValue = data.ProgrammerFileAsbyteArray;
+                FirmwareData firmwareData = Firmware.Firmware.GetFirmwareData(FirmwareType.Battery,hardwareType);
+                if (firmwareData != null) {
+                    LoadFileValue = firmwareData.ProgrammerFileAsbyteArray;
                 }
             }
             if (LoadFileValue == null) {
@@ -289,7 +282,7 @@ namespace TorvaVex
         {
             MemoryStream stream = new MemoryStream();
             bp.Save(stream, System.Drawing.Imaging.ImageFormat.Bmp);
-            byte[] datas = stream.GetBuffer();
+            byte[] datas = stream.ToArray();
             return datas;
         }
 

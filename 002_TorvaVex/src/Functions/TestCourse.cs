@@ -122,12 +122,10 @@ namespace TorvaVex.Functions
                             var NominalValue = VEHICLES_NOMINALVALUESTable[j].NOMINAL_VALUE;
                             var NominalDescription = VEHICLES_NOMINALVALUESTable[j].VALUE_DESCRIPTION;
                             var Resultstring = VEHICLES_NOMINALVALUESTable[j].RESULT;
-                            // The suggestion ID is used as a row position, not looked up as a key.
-                            // It lands on the matching row only when the IDs, read in
-                            // SUGGESTION_ID order, run 0, 1, 2 and so on without gaps. An ID below
-                            // zero or at or beyond the row count throws, and the catch turns that
-                            // into a false return.
-                            var SuggestionEnglishRE = VEHICLES_SUGGESTIONTable[VEHICLES_NOMINALVALUESTable[j].SUGGESTION_ID].SUGGESTION_ENGLISH;
+                            // The suggestion is looked up by its SUGGESTION_ID. A value saved with
+                            // no suggestion (-1) gets an empty text.
+                            var SuggestionRows = VEHICLES_SUGGESTIONTable.Select("SUGGESTION_ID = " + VEHICLES_NOMINALVALUESTable[j].SUGGESTION_ID);
+                            var SuggestionEnglishRE = SuggestionRows.Length > 0 ? SuggestionRows[0]["SUGGESTION_ENGLISH"].ToString() : string.Empty;
                             var SuggestionID = VEHICLES_NOMINALVALUESTable[j].SUGGESTION_ID;
 
                             if (
@@ -234,10 +232,8 @@ namespace TorvaVex.Functions
                             var NominalValue = VEHICLES_NOMINALVALUESTable[j].NOMINAL_VALUE;
                             var NominalDescription = VEHICLES_NOMINALVALUESTable[j].VALUE_DESCRIPTION;
                             var Resultstring = VEHICLES_NOMINALVALUESTable[j].RESULT;
-                            // The suggestion ID is a row position here too. It must fall between
-                            // zero and the suggestion row count minus one, or the read ends in the
-                            // catch with false.
-                            var SuggestionEnglishRE = VEHICLES_SUGGESTIONTable[VEHICLES_NOMINALVALUESTable[j].SUGGESTION_ID].SUGGESTION_ENGLISH;
+                            var SuggestionRows = VEHICLES_SUGGESTIONTable.Select("SUGGESTION_ID = " + VEHICLES_NOMINALVALUESTable[j].SUGGESTION_ID);
+                            var SuggestionEnglishRE = SuggestionRows.Length > 0 ? SuggestionRows[0]["SUGGESTION_ENGLISH"].ToString() : string.Empty;
                             var SuggestionID = VEHICLES_NOMINALVALUESTable[j].SUGGESTION_ID;
 
                             if (

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Windows;
-using DBLib.DatabaseConnection;
+using static DBLib.DatabaseConnection;
 using DBLib.DataSets;
 using DBLib.DataSets.BaseTables;
 using System.Data;
@@ -752,7 +752,7 @@ namespace TorvaVex.Functions
                                 TheVehiclesResult.TestState = (TestStates)TheADVANCEDTESTRESULTDataTable[i].TESTSTATE;
 
                                 // read extended result
-                                sql = "SELECT * FROM VEHICLES_TESTRESULTEXTENDED where TESTRESULT_ID = " + TheVehiclesResult.TestResultID.ToString();
+                                sql = "SELECT * FROM VEHICLES_TESTRESULTEXTENTED where TESTRESULT_ID = " + TheVehiclesResult.TestResultID.ToString();
                                 VEHICLES_TESTRESULTEXTENTEDDataTable TheVEHICLES_TESTRESULTEXTENTEDDataTable = new VEHICLES_TESTRESULTEXTENTEDDataTable();
 
                                 MyDbCommand.CommandText = sql;

@@ -4,7 +4,7 @@ using System.Data;
 using System.Data.Common;
 using System.Linq;
 using DBLib;
-using TorvaVex.Entities.FixedFormates;
+using static TorvaVex.Entities.FullFormates;
 
 namespace TorvaVex.Functions
 {
@@ -374,8 +374,8 @@ namespace TorvaVex.Functions
         /// </summary>
         public bool WriteSuggestionDataIntoDatabase(out string Fehlerstring)
         {
-            // Updates suggestion texts in place and appends rows when TheSuggestions is longer
-            // than the table.
+            // Updates suggestion texts in place and appends the suggestions whose ID the table
+            // does not hold yet.
             Fehlerstring = string.Empty;
             try
             {
@@ -394,31 +394,25 @@ namespace TorvaVex.Functions
                     DataAdapter.Fill(ExistingSuggestions);
                 }
                 
-                // Existing rows are overwritten by position in the order the unsorted select
-                // returns them. TheSuggestions needs at least that many entries, otherwise the
-                // index throws before anything is written.
+                // Existing rows get the text of the suggestion with the same ID.
                 for(var i=0; i< ExistingSuggestions.Rows.Count; i++)
                 {
-                     ExistingSuggestions[i].SUGGESTION_ENGLISH = TheSuggestions[i].SuggestionEnglish;
+                    var Index = TheSuggestions.FindIndex(x => x.SuggestionID == ExistingSuggestions[i].SUGGESTION_ID);
+                    if (Index >= 0)
+                        ExistingSuggestions[i].SUGGESTION_ENGLISH = TheSuggestions[Index].SuggestionEnglish;
                 }
 
-                // New rows are added only for the surplus count, e.g. 12 entries against 10 rows
-                // gives 2 new IDs.
-                if (ExistingSuggestions.Rows.Count < TheSuggestions.Count)
+                // A suggestion whose ID is not in the table yet is added under that ID, the one
+                // the editor showed and the nominal values refer to.
+                foreach (var TheSuggestion in TheSuggestions)
                 {
-                    var suggestionIds = primaryDB.GetNewIds("VEHICLES_SUGGESTION",
-                        TheSuggestions.Count - ExistingSuggestions.Rows.Count);
+                    if (ExistingSuggestions.Select("SUGGESTION_ID = " + TheSuggestion.SuggestionID).Length > 0) continue;
+                    var TO = ExistingSuggestions.NewVEHICLES_SUGGESTIONRow();
 
-                    for (var i = 0; i < TheSuggestions.Count - ExistingSuggestions.Rows.Count; i++)
-                    {
-                        var TO = ExistingSuggestions.NewVEHICLES_SUGGESTIONRow();
+                    TO.SUGGESTION_ID = TheSuggestion.SuggestionID;
+                    TO.SUGGESTION_ENGLISH = TheSuggestion.SuggestionEnglish;
 
-                        var suggestionId = suggestionIds.GetNextID();
-                        TO.SUGGESTION_ID = suggestionId;
-                        TO.SUGGESTION_ENGLISH = TheSuggestions[suggestionId].SuggestionEnglish;
-
-                        ExistingSuggestions.AddVEHICLES_SUGGESTIONRow(TO);
-                    }
+                    ExistingSuggestions.AddVEHICLES_SUGGESTIONRow(TO);
                 }
 
 
