@@ -51,6 +51,3 @@ INSERT IGNORE INTO USER_ROLE (UID, ROLE_UID, USER_UID) VALUES (1, 1, 1);
 
 -- Seed: the test classes the program loads its test courses by (MainWindow, BatteryInputWindow); the editor lists them.
 INSERT IGNORE INTO VEHICLES_TESTCLASS (TESTCLASS) VALUES ('Vehicles'), ('BatteryInput'), ('BatteryNoLoad');
-
--- Seed: suggestion ids start at 0, since TestCourse and UniversalTestCourse use SUGGESTION_ID as a row position.
-INSERT IGNORE INTO IDGENERATOR (TABLE_NAME, LAST_ID) VALUES ('VEHICLES_SUGGESTION', -1);

@@ -1,7 +1,6 @@
 using DBLib;
 using DBLib.DataSets;
-using DBLib.DataSets.BaseTables;
-using DBLib.DataSets.VehiclesTables;
+using static DBLib.DataSets.BaseTables;
 using TorvaVex.Functions;
 using System;
 using System.Collections.Generic;

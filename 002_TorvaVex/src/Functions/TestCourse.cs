@@ -4,7 +4,7 @@ using System.Data;
 using System.Data.Common;
 using System.Linq;
 using DBLib;
-using DBLib.DataSets.BaseTables;
+using static DBLib.DataSets.BaseTables;
 
 namespace TorvaVex.Functions
 {

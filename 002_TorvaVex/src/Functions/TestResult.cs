@@ -5,7 +5,7 @@ using System.Text;
 using System.Windows;
 using static DBLib.DatabaseConnection;
 using DBLib.DataSets;
-using DBLib.DataSets.BaseTables;
+using static DBLib.DataSets.BaseTables;
 using System.Data;
 using System.Data.SqlClient;
 using System.Data.SqlTypes;
