@@ -1,7 +1,6 @@
 using DBLib;
 using DBLib.DataSets;
 using static DBLib.DataSets.BaseTables;
-using DBLib.DataSets.VehiclesTables;
 using TorvaVex.Functions;
 using System;
 using System.Collections.Generic;
