@@ -1,5 +1,5 @@
 using DBLib;
-using DBLib.DataSets.BaseTables;
+using static DBLib.DataSets.BaseTables;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using TorvaVex.Functions;

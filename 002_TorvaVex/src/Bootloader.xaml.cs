@@ -61,7 +61,7 @@ namespace TorvaVex
 
                         // Items are added in the same order as data, so cbxInfo.SelectedIndex can
                         // index data directly in cbxInfo_SelectionChanged.
-                        data = Firmware.GetFirmwareData(FirmwareType.Battery);
+                        data = Firmware.Firmware.GetFirmwareData(FirmwareType.Battery);
                         for (int i = 0; i < data.Count; i++)
                         {
                             ul.Add(data[i].ProgFileName);

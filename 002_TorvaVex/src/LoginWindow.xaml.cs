@@ -685,7 +685,7 @@ namespace TorvaVex
             // rate afterwards.
             PortFunction.mySerialPort.BaudRate = 57600;
             myCommonCommands2 = new BatteryCommands(PortFunction.mySerialPort);
-            Firmware.FirmwareData SelectedFirmwareData = Firmware.GetFirmwareData(FirmwareType.EN, "");
+            Firmware.FirmwareData SelectedFirmwareData = Firmware.Firmware.GetFirmwareData(FirmwareType.EN, "");
             if (SelectedFirmwareData == null)
             {
                 MessageBox.Show(

@@ -250,7 +250,7 @@ namespace TorvaVex
             if (SuggestionID > m_batteryDetail.SuggestionID)
             {
                 m_batteryDetail.SuggestionID = SuggestionID;
-                m_batteryDetail.Suggestion = Translator.GetText(TextGroups.Common, Description, Description);
+                m_batteryDetail.Suggestion = Ot.Gtm(Tg.Common, Description, Description);
             }
             // Each message is appended to the tips only once, separated by ";". Messages with
             // SuggestionID 1 are never appended.

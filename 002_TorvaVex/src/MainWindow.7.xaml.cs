@@ -32,7 +32,6 @@ namespace TorvaVex {
     using static TorvaVex.Manufactures.Vector;
     using TorvaVex.Manufactures.Suzuki;
     using TorvaVex.Functions.Models;
-    using static TorvaVex.Functions.Tg.Column;
     using static TorvaVex.Proc.SetData;
 
     /// <summary>

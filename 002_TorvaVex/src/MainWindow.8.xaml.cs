@@ -105,7 +105,7 @@ namespace TorvaVex
                     // Only the text before the first "." picks the firmware, so "ABC.v2" looks up
                     // "ABC"; a name made only of dots yields no part and the index throws into the
                     // catch below.
-                    var firm = Firmware.GetFirmwareData(firmType, ControlFullName.Split(new string[] { "." }, StringSplitOptions.RemoveEmptyEntries)[0]); // Get the Bootloader code and the array of Bootloader tho use
+                    var firm = Firmware.Firmware.GetFirmwareData(firmType, ControlFullName.Split(new string[] { "." }, StringSplitOptions.RemoveEmptyEntries)[0]); // Get the Bootloader code and the array of Bootloader tho use
                     BootLoader bootLdrcl = new BootLoader(firmType, true, firm.ProgFileName, firm.ProgrammerFileAsbyteArray, thePortFunction);   // Control Ebike
 
                     // The delegate must match the firmType given to the constructor, or the dialog

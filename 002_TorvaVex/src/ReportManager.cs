@@ -1,5 +1,5 @@
 using DBLib;
-using DBLib.DataSets.BaseTables;
+using static DBLib.DataSets.BaseTables;
 using System;
 using System.Collections.Generic;
 using System.Data;

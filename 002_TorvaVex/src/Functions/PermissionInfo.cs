@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Data.OleDb;
 
 namespace TorvaVex.Functions {
     /// <summary>
