@@ -24,14 +24,14 @@ namespace Firmware
                 BaseDbConnection baseDbConnection = DbBasis.PrimaryDB.BaseDbConnection;
                 using (DbConnection connection = baseDbConnection.GetNewConnection())
                 {
-                    DbDataAdapter adapter = baseDbConnection.GetDataAdapter("SELECT * FROM PROGFILES WHERE FIRMWARETYPE = @FIRMWARETYPE ORDER BY UID", connection);
+                    DbDataAdapter adapter = baseDbConnection.GetDataAdapter("SELECT * FROM PROGFILES WHERE FIRMWARETYPE = @FIRMWARETYPE ORDER BY MAPID", connection);
                     DbParameter parameter = adapter.SelectCommand.CreateParameter();
                     parameter.ParameterName = "FIRMWARETYPE";
                     parameter.Value = Enum.GetName(typeof(FirmwareType), type);
                     adapter.SelectCommand.Parameters.Add(parameter);
                     PROGFILESDataTable table = new PROGFILESDataTable();
                     adapter.Fill(table);
-                    foreach (PROGFILESRow row in table)
+                    foreach (PROGFILESRow row in table.Rows)
                     {
                         list.Add(new FirmwareData
                         {
