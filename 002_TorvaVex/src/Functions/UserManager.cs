@@ -147,7 +147,7 @@ namespace TorvaVex.Functions
                     ROLEDataTable roleTable = new ROLEDataTable();
                     adapter.Fill(roleTable);
                     Int64 RoleId = roleTable[0].UID;
-                    sql = "SELECT ROLE_PERMISSION.PERMISSION_UID, ROLE_PERMISSION.ROLE_UID FROM ROLE_PERMISSION WHERE ROLE_PERMISSION.PERMISSION_UID = "
+                    sql = "SELECT ROLE_PERMISSION.PERMISSION_UID, ROLE_PERMISSION.ROLE_UID FROM ROLE_PERMISSION, ROLE WHERE ROLE_PERMISSION.PERMISSION_UID = "
                         + PermissionID + " and ROLE_PERMISSION.ROLE_UID = " + RoleId;
                     adapter = baseDbConnection.GetDataAdapter(sql, connection, out builder);
                     ROLE_PERMISSIONDataTable rolePermissionTable = new ROLE_PERMISSIONDataTable();

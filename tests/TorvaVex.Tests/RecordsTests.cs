@@ -1,0 +1,136 @@
+using System;
+using System.Data;
+using System.Data.Common;
+using System.Globalization;
+using System.Threading;
+using DBLib;
+using TorvaVex.Functions;
+using Xunit;
+using static DBLib.DataSets.BaseTables;
+
+namespace TorvaVex.Tests
+{
+    public class RecordsTests
+    {
+        [Fact]
+        public void WritesAndReadsBindingsAndTheOperationLog()
+        {
+            using (new TestDatabase())
+            {
+                string error;
+                var binding = new UniversalBinding();
+                Assert.True(binding.WriteBindingBatteryIntoDatabase("F1", "C1", "D1", "B1", true, out error), error);
+                Assert.True(binding.ReadBindingBatteryFromDatabase("B1", "C1", out error), error);
+                Assert.True(binding.WriteBindingBatteryIntoDatabase("F1", "C1", "D1", "B1", false, out error), error);
+                Assert.False(binding.ReadBindingBatteryFromDatabase("B1", "C1", out error));
+                Assert.Equal("", error);
+                Assert.True(binding.ReadBindingTimeFromDatabase("F1", "C1", "D1", "B1", out error), error);
+                Assert.True(Assert.Single(binding.TheBindings).BindStatus);
+
+                Assert.True(binding.WriteBindingOperationIntoDatabase("admin", UniversalBinding.Type.UnBind, UniversalBinding.Operation.BindBattery, out error), error);
+                DataTable log = Select("SELECT ACCOUNT, MODEL, OPERATION, TYPE FROM OPERATION_LOG");
+                Assert.Equal(new object[] { "admin", "BindingModel", "BindBattery", "UnBind" }, ((DataRow)Assert.Single(log.Rows)).ItemArray);
+            }
+        }
+
+        [Fact]
+        public void SavesAReportAndFindsItByTheSearchFilters()
+        {
+            using (new TestDatabase())
+            {
+                string error;
+                UserManager.GetUserPermission("admin", out error);
+                byte[] xps = { 1, 2, 3, 4, 5 };
+                Assert.True(ReportManager.SaveReport(ZipUnzip.GetZipedBytes(xps), "R1", DateTime.Now, "FR100", "BAT1;CTL1;", "", "admin", 1, out error), error);
+                Assert.True(ReportManager.SaveReport(ZipUnzip.GetZipedBytes(xps), "R2", DateTime.Now, "XX100", "BAT2;CTL2;", "T48", "admin", 0, out error), error);
+
+                Assert.True(ReportManager.LoadReport("FR1", "BAT1", "", DateTime.Now.AddHours(-1), DateTime.Now.AddHours(1), out error), error);
+                ReportInfo report = Assert.Single(ReportManager.ReportInfoList);
+                Assert.Equal(new object[] { "R1", "FR100", (byte)1 }, new object[] { report.ReportName, report.FrameNr, report.IsPassed });
+                Assert.Equal(xps, report.TheData);
+                Assert.True(ReportManager.LoadReport("", "", "T4", DateTime.MinValue, DateTime.MaxValue, out error), error);
+                Assert.Equal("R2", Assert.Single(ReportManager.ReportInfoList).ReportName);
+                Assert.True(ReportManager.LoadReport("", "", "", DateTime.Now.AddHours(1), DateTime.Now.AddHours(2), out error), error);
+                Assert.Empty(ReportManager.ReportInfoList);
+            }
+        }
+
+        [Fact]
+        public void GetsStoredFirmwareBackByTypeAndHardwareKey()
+        {
+            using (new TestDatabase())
+            {
+                byte[] tb48 = { 0x10, 0x20, 0x30 };
+                StoreFirmware("Battery", "TB48_V12_V3", "V12", "V3", tb48);
+                StoreFirmware("Battery", "TB36_V13_V4", "V13", "V4", new byte[] { 0x40 });
+                StoreFirmware("EN", "Tool_V2_V1", "V2", "V1", new byte[] { 0x50 });
+
+                Firmware.FirmwareData data = Firmware.Firmware.GetFirmwareData(FirmwareType.Battery, "TB48");
+                Assert.Equal(tb48, data.ProgrammerFileAsbyteArray);
+                Assert.Equal(new[] { "TB48_V12_V3", "V12", "V3" }, new[] { data.ProgFileName, data.FirmwareVersion, data.HardwareVersion });
+                Assert.Equal("TB36_V13_V4", Firmware.Firmware.GetFirmwareData(FirmwareType.Battery, "").ProgFileName);
+                Assert.Null(Firmware.Firmware.GetFirmwareData(FirmwareType.Battery, "TB52"));
+                Assert.Null(Firmware.Firmware.GetFirmwareData(FirmwareType.Display, ""));
+                Assert.Equal(2, Firmware.Firmware.GetFirmwareData(FirmwareType.Battery).Count);
+            }
+        }
+
+        [Fact]
+        public void TranslatesAKeyAndFallsBackToTheDefault()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentUICulture;
+            try
+            {
+                using (new TestDatabase())
+                {
+                    Thread.CurrentThread.CurrentUICulture = new CultureInfo("de-DE");
+                    Assert.True(Ot.AddOrChangeOnlineTranslation("de", Tg.Login_UI, "btnLogin", "Anmelden", false));
+                    Assert.Equal("Anmelden", Ot.Gtm(Tg.Login_UI, "btnLogin", "Login"));
+                    Assert.True(Ot.AddOrChangeOnlineTranslation("de", Tg.Login_UI, "btnLogin", "Einloggen", false));
+                    Assert.Equal("Einloggen", Ot.Gtm(Tg.Login_UI, "btnLogin", "Login"));
+                    Assert.Equal("Password", Ot.Gtm(Tg.Login_UI, "lblPassword", "Password"));
+                    Assert.Equal("Login", Ot.Gtm(Tg.CE_Errors, "btnLogin", "Login"));
+                }
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentUICulture = culture;
+            }
+        }
+
+        /// <summary>
+        /// Adds a PROGFILES row the way AddBootloaderToDB's import does.
+        /// </summary>
+        private static void StoreFirmware(string type, string name, string fw, string hw, byte[] file)
+        {
+            BaseDbConnection db = DbBasis.PrimaryDB.BaseDbConnection;
+            using (DbConnection connection = db.GetNewConnection())
+            {
+                DbCommandBuilder cmb;
+                DbDataAdapter da = db.GetDataAdapter("SELECT * FROM PROGFILES WHERE FIRMWARETYPE = '" + type + "' AND PROGFILENAME = '" + name + "'", connection, out cmb);
+                PROGFILESDataTable ldt = new PROGFILESDataTable();
+                da.Fill(ldt);
+                PROGFILESRow lr = ldt.NewPROGFILESRow();
+                ldt.AddPROGFILESRow(lr);
+                lr.BINTEXT = ZipUnzip.GetZipedBytes(file);
+                lr.ACCOUNT = "admin";
+                lr.FIRMWARETYPE = type;
+                lr.PROGFILENAME = name;
+                lr.FIRMWAREVERSION = fw;
+                lr.HARDWAREVERSION = hw;
+                da.Update(ldt);
+            }
+        }
+
+        private static DataTable Select(string sql)
+        {
+            BaseDbConnection db = DbBasis.PrimaryDB.BaseDbConnection;
+            using (DbConnection connection = db.GetNewConnection())
+            {
+                DataTable table = new DataTable();
+                db.GetDataAdapter(sql, connection).Fill(table);
+                return table;
+            }
+        }
+    }
+}
