@@ -16,7 +16,6 @@ using TorvaVex.Functions.TestCourse;
 using System.Threading;
 using System.Text;
 using System.Text.RegularExpressions;
-using TorvaVex.Firmware.BootloaderProtocal;
 using TorvaVex.Functions.CppDllFunctions;
 
 namespace TorvaVex
