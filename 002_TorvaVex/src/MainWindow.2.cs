@@ -4,11 +4,9 @@ using System.Data;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
-using BarcodeDevice;
 using System.Windows.Threading;
 using System.Threading;
 using System.Threading.Tasks;
-using ToolMsgBase;
 using System.Text.RegularExpressions;
 using System.IO.Ports;
 
@@ -19,6 +17,14 @@ namespace TorvaVex
     /// </summary>
     public partial class MainWindow : Window
     {
+        /// <summary>
+        /// Battery-info tab: clears the labels and reads them again from the battery.
+        /// </summary>
+        private async void LoadBattery_MFG_Information()
+        {
+            SetStopState();
+            await ReadPowerDataTask(progress5, cancelTokenSource.Token);
+        }
 
         /// <summary>
         /// Reads each value in a fixed order and fills its label. A null reply shows "N/A". Returns

@@ -690,20 +690,8 @@ namespace TorvaVex
             }
         }
         /// <summary>
-        /// With no await inside, this runs synchronously and reports a single zero progress.
-        /// </summary>
-        private async Task<bool> startTestFunction(ProgressHandler progress, System.Threading.CancellationToken cancelToken)
-        {
-            var currentProgress = new ProgressArg(cancelToken, TimeSpan.FromSeconds(0), 0, 0);
-
-            progress.Update(currentProgress);
-            return true;
-        }
-        /// <summary>
-        /// startTestFunction contains no await, so it runs to completion inside this call and its
-        /// single progress.Update reaches OnProgress5 before the handler is detached on the next
-        /// line. If an await is added there, later updates would arrive after unsubscribing and be
-        /// lost.
+        /// startTestFunction (MainWindow.9) awaits its test steps, so only the updates it reports
+        /// before its first await reach OnProgress5; the handler is detached on the next line.
         /// </summary>
         private async void btnStartConnect_Click(object sender, RoutedEventArgs e)
         {

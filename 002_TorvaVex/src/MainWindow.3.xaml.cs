@@ -4,20 +4,17 @@ using System.Windows;
 using Microsoft.Win32;
 using NLog;
 using System.Threading.Tasks;
-using TorvaVex.Controls;
 using TorvaVex.Functions;
 using static TorvaVex.Functions.CommunicationPortFunctions;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using System.Windows.Input;
 using System.Linq;
-using DBLib.VehiclesDBAccess;
-using TorvaVex.Functions.TestCourse;
+using static DBLib.VehiclesDBAccess;
+using static TorvaVex.Functions.TestCourse;
 using System.Threading;
 using System.Text;
 using System.Text.RegularExpressions;
-using TorvaVex.Firmware.BootloaderProtocal;
-using TorvaVex.Functions.CppDllFunctions;
 
 namespace TorvaVex
 {
@@ -53,26 +50,6 @@ namespace TorvaVex
             lblBatteryInfoFCC.Content = "N/A";
         }
 
-        /// <summary>
-        /// Progress may be reported from a worker thread. WPF controls may only be touched on their
-        /// dispatcher thread, so off-thread calls are marshalled. Invoke blocks the caller until
-        /// the bar is set.
-        /// </summary>
-        private void OnProgress4(ProgressArg obj)
-        {
-            if (!this.CheckAccess())
-            {
-                this.Dispatcher.Invoke(() =>
-                {
-                    ProgressBar4.Value = obj.ProgressPercentage;
-                });
-            }
-            else
-            {
-                ProgressBar4.Value = obj.ProgressPercentage;
-            }
-        }
-
         private bool LoadTestCoursesList()
         {
             try
@@ -97,10 +74,6 @@ namespace TorvaVex
             // SelectionChanged is a bubbling routed event. Marking it handled keeps it from
             // reaching selectors further up the tree.
             e.Handled = true;
-        }
-
-        private async void btnBatteryDiagnosis_Click(object sender, RoutedEventArgs e)
-        {
         }
 
         private void btnBatteryBasic_Click(object sender, RoutedEventArgs e)
@@ -156,7 +129,8 @@ namespace TorvaVex
         private async Task<bool> ExecuteTeststep(TestPointClass TestPointDefinition,
             ProgressHandler progress, CancellationToken cancelToken)
         {
-            return false;
+            // TestPoint_handle (MainWindow.10) runs the step named by the test point.
+            return await TestPoint_handle(TestPointDefinition, progress, cancelToken);
         }
 
         private void ImgBatteryStatus_MouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
@@ -212,19 +186,7 @@ namespace TorvaVex
             }
         }
 
-        public async Task<bool> TS_CheckVersion(TestPointClass TestPointDefinition,
-            ProgressHandler progress, CancellationToken cancelToken)
-        {
-            return true;
-        }
-
         public async Task<bool> TS_WarrantyPeriod(TestPointClass TestPointDefinition,
-            ProgressHandler progress, CancellationToken cancelToken)
-        {
-            return true;
-        }
-
-        public async Task<bool> TS_BMSStatus(TestPointClass TestPointDefinition,
             ProgressHandler progress, CancellationToken cancelToken)
         {
             return true;
@@ -250,7 +212,7 @@ namespace TorvaVex
             if (SuggestionID > m_batteryDetail.SuggestionID)
             {
                 m_batteryDetail.SuggestionID = SuggestionID;
-                m_batteryDetail.Suggestion = Translator.GetText(TextGroups.Common, Description, Description);
+                m_batteryDetail.Suggestion = Ot.Gtm(Tg.Common, Description, Description);
             }
             // Each message is appended to the tips only once, separated by ";". Messages with
             // SuggestionID 1 are never appended.
@@ -542,11 +504,6 @@ namespace TorvaVex
             return true;
         }
 
-        private async Task<bool> InIAP(byte[] ArrayToFlash, ProgressHandler progress, CancellationToken cancelToken)
-        {
-            return true;
-        }
-
         private async Task<bool> ReadBatteryVersion(ProgressHandler progress, CancellationToken token)
         {
             return true;
@@ -582,18 +539,6 @@ namespace TorvaVex
         }
 
         public async Task<bool> DisplayBootloader(byte[] buffer)
-        {
-            return true;
-        }
-
-        private async Task<bool> RunUpdateAnandaDisplay(byte[] buffer,
-            ProgressHandler progress, CancellationToken cancelToken)
-        {
-            return true;
-        }
-
-        public async Task<bool> RunUpdateBAFANGDisplay(byte[] buffer, byte[] ArrayToFlash,
-            ProgressHandler progress, CancellationToken cancelToken)
         {
             return true;
         }

@@ -20,11 +20,9 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using TorvaVex.Service;
 using TorvaVex.Model;
-using TorvaVex.Device;
 using TorvaVex.DataCenter;
 using Config;
-using XmlHelper;
-using StringNumerical;
+using static TorvaVex.StringNumerical;
 using DBLib;
 
 namespace TorvaVex
@@ -98,8 +96,8 @@ namespace TorvaVex
             {
                 // 报告进度，65%
                 double percent = response.Length * 100 / 20000.0;
-                progress(DateTime.Now.ToString() + " 获取绑定信息,传输数据大小:" + FormatDataSizeToString(response.Length)+" 已完成:"
-                                 + percent.ToString("f2") + "%", (int)percent);
+                progress.OnProgress(new ProgressArg((int)percent, DateTime.Now.ToString() + " 获取绑定信息,传输数据大小:" + FormatDataSizeToString(response.Length)+" 已完成:"
+                                 + percent.ToString("f2") + "%"));
             }
 
             try
@@ -119,14 +117,14 @@ namespace TorvaVex
                 // 报告进度，100%
                 if (progress != null)
                 {
-                    progress("获取绑定信息完成", 100);
+                    progress.OnProgress(new ProgressArg(100, "获取绑定信息完成"));
                 }
             }
             catch (Exception ex)
             {
                 if (progress != null)
                 {
-                    progress("获取绑定信息失败," + ex.Message);
+                    progress.Report("获取绑定信息失败," + ex.Message);
                 }
             }
 
@@ -569,15 +567,15 @@ namespace TorvaVex
             // station data.
             if (strGPSLngLat.Count == 2 && Double.TryParse(strGPSLngLat[0], out gpsLng) && Double.TryParse(strGPSLngLat[1], out gpsLat) && gpsLat > 0 && gpsLng > 0)
             {
-                // GPSPosition takes longitude first, then latitude, matching the "Lng-Lat" order
-                // of the response fields.
-                mapControl.CenterPosition = new GPSPosition(gpsLng, gpsLat);
+                // PointLatLng takes latitude first, the reverse of the "Lng-Lat" order of the
+                // response fields.
+                mapControl.Position = new PointLatLng(gpsLat, gpsLng);
             }
             else if (strStationLngLat.Count == 2 && Double.TryParse(strStationLngLat[0], out station_Lng) && Double.TryParse(strStationLngLat[1], out station_Lat) && station_Lat > 0 && station_Lng > 0)
             {
                 // The map is centred on the station before the cell details are checked, so it has
                 // already moved when the failure message below is shown.
-                mapControl.CenterPosition = new GPSPosition(station_Lng, station_Lat);
+                mapControl.Position = new PointLatLng(station_Lat, station_Lng);
                 // CellId is expected as two comma-separated numbers. Mcc is passed ahead of Mnc in
                 // the call below, which differs from the parse order here.
                 if (double.TryParse(positions["Mnc"].ToString().Trim(), out station_mn)
@@ -687,11 +685,11 @@ namespace TorvaVex
             // positive coordinates accepted.
             if (strGPSLngLat.Count == 2 && Double.TryParse(strGPSLngLat[0], out gpsLng) && Double.TryParse(strGPSLngLat[1], out gpsLat) && gpsLat > 0 && gpsLng > 0)
             {
-                mapControl.CenterPosition = new GPSPosition(gpsLng, gpsLat);
+                mapControl.Position = new PointLatLng(gpsLat, gpsLng);
             }
             else if (strStationLngLat.Count == 2 && Double.TryParse(strStationLngLat[0], out station_Lng) && Double.TryParse(strStationLngLat[1], out station_Lat) && station_Lat > 0 && station_Lng > 0)
             {
-                mapControl.CenterPosition = new GPSPosition(station_Lng, station_Lat);
+                mapControl.Position = new PointLatLng(station_Lat, station_Lng);
                 if (double.TryParse(positions["Mnc"].ToString().Trim(), out station_mn)
                               && double.TryParse(positions["Mcc"].ToString().Trim(), out station_mcc)
                               &&

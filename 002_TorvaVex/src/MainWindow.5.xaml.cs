@@ -8,21 +8,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using TorvaVex.Classes;
 using TorvaVex.Functions;
-using TorvaVex.Functions.ModeControl;
-using TorvaVex.Properties;
-using TorvaVex.UserControls.AccountManagement;
-using TorvaVex.UserControls.BasicOperations;
-using TorvaVex.UserControls.DebugDiagnosis;
-using TorvaVex.UserControls.Help;
-using TorvaVex.UserControls.LogData;
-using TorvaVex.UserControls.ManageReceipts;
-using TorvaVex.UserControls.ParameterSettings;
-using TorvaVex.UserControls.RemoteControl;
-using TorvaVex.UserControls.SelfCheck;
-using TorvaVex.UserControls.System;
-using TorvaVex.UserControls.TripData;
 
 namespace TorvaVex
 {
@@ -42,7 +28,7 @@ namespace TorvaVex
         {
             if (Dispatcher.CheckAccess())
             {
-                UcProcessBar.WorkName = obj.CmdType.ToString() + "...";
+                UcProcessBar.WorkName = (obj.CmdType?.ToString() ?? obj.PercentDescription) + "...";
                 UcProcessBar.ProgressPercent = obj.Percent;
                 UcProcessBar.ProgressValue = obj.Percent; // 加上動畫效果，感覺會跳動
 
@@ -62,7 +48,7 @@ namespace TorvaVex
             {
                 Dispatcher.Invoke(() =>
                 {
-                    UcProcessBar.WorkName = obj.CmdType.ToString() + "...";
+                    UcProcessBar.WorkName = (obj.CmdType?.ToString() ?? obj.PercentDescription) + "...";
                     UcProcessBar.ProgressPercent = obj.Percent;
                     UcProcessBar.ProgressValue = obj.Percent; // 加上動畫效果，感覺會跳動
 
@@ -200,51 +186,7 @@ namespace TorvaVex
             return bBringBatteryVersion;
         }
 
-        private async void COM_timer_Tick(object sender, EventArgs e)
-        {
-            try
-            {
-                // The timer stays off while the awaited read runs, so ticks cannot overlap on the
-                // port. It is re-enabled only while IsTimer is set, including after any exception.
-                COM_timer.IsEnabled = false;
-
-                if (IsOnlyBattery)
-                {
-                    var xxx = await ReadVersion();
-                    bool Connect = xxx;
-                    if (Connect)
-                    {
-                        imgConnect.Source = new BitmapImage(new Uri("Images/connected.PNG", UriKind.Relative));
-                    }
-                    else
-                    {
-                        imgConnect.Source = new BitmapImage(new Uri("Images/disconnect.PNG", UriKind.Relative));
-                    }
-                }
-                if (IsTimer)
-                    COM_timer.IsEnabled = true;
-            }
-            catch (InvalidOperationException)
-            {
-                imgConnect.Source = new BitmapImage(new Uri("Images/disconnect.PNG", UriKind.Relative));
-                if (IsTimer)
-                    COM_timer.IsEnabled = true;
-            }
-            catch (UnauthorizedAccessException)
-            {
-                imgConnect.Source = new BitmapImage(new Uri("Images/disconnect.PNG", UriKind.Relative));
-                if (IsTimer)
-                    COM_timer.IsEnabled = true;
-            }
-            catch (Exception)
-            {
-                imgConnect.Source = new BitmapImage(new Uri("Images/disconnect.PNG", UriKind.Relative));
-                if (IsTimer)
-                    COM_timer.IsEnabled = true;
-            }
-        }
-
-        private async void TabControl1_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        private async void TabControl1_LoadPageData(object sender, SelectionChangedEventArgs e)
         {
             // 所有封包共用 serial port，在跳頁時先關閉不必要的 serial port
             try
@@ -391,16 +333,16 @@ namespace TorvaVex
                 if (this.thePortFunction.PortType == (CommunicationPortFunctions.PortTypes)(Enum.Parse(typeof(CommunicationPortFunctions.PortTypes), "Ananda")))
                 {
                     // The exit command is sent only when the preceding call returns true.
-                    if (await InAnandaPSPMode(progress, cancelTokenSource.Token))
+                    if (await InPSPModeAsync(progress, cancelTokenSource.Token))
                     {
-                        await OutAnandaPSPMode(progress, cancelTokenSource.Token);
+                        await OutPSPModeAsync(progress, cancelTokenSource.Token);
                     }
                 }
                 else
                 {
-                    if (await SetBafangPSPMode(progress, cancelTokenSource.Token))
+                    if (await InBafangPSPModeAsync(progress, cancelTokenSource.Token))
                     {
-                        await OutBafangPSPMode(progress, cancelTokenSource.Token);
+                        await OutBafangPSPModeAsync(progress, cancelTokenSource.Token);
                     }
                 }
             }

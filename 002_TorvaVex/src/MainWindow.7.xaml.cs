@@ -20,20 +20,9 @@ namespace TorvaVex {
     using NLog.Layouts;
     using DBLib;
     using TorvaVex.Functions;
-    using TorvaVex.Manufactures;
-    using PSD_TorlerioClass.Commands;
-    using Led;
-    using static TorvaVex.Functions.Vector;
     using MessageBox = System.Windows.MessageBox;
-    using PdfSharp.Pdf.IO;
-    using PdfSharp.Pdf;
     using PdfSharp.Xps;
     using Newtonsoft.Json;
-    using static TorvaVex.Manufactures.Vector;
-    using TorvaVex.Manufactures.Suzuki;
-    using TorvaVex.Functions.Models;
-    using static TorvaVex.Functions.Tg.Column;
-    using static TorvaVex.Proc.SetData;
 
     /// <summary>
     /// MainWindow.xaml 的互動邏輯

@@ -9,7 +9,6 @@ using System.IO.Ports;
 using System.Linq;
 using System.Net.NetworkInformation;
 using System.Runtime.CompilerServices;
-using System.Runtime.Remoting.Contexts;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
@@ -22,8 +21,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using static TorvaVex.Functions.CommunicationPortFunctions;
 using DBLib;
-using TorvaVex.Functions.DeviceFilesManager;
-using TorvaVex.Functions.ErrorMessages;
 using System.Timers;
 using System.Drawing.Printing;
 using System.Windows.Media.Effects;
@@ -105,8 +102,8 @@ namespace TorvaVex
                     // Only the text before the first "." picks the firmware, so "ABC.v2" looks up
                     // "ABC"; a name made only of dots yields no part and the index throws into the
                     // catch below.
-                    var firm = Firmware.GetFirmwareData(firmType, ControlFullName.Split(new string[] { "." }, StringSplitOptions.RemoveEmptyEntries)[0]); // Get the Bootloader code and the array of Bootloader tho use
-                    BootLoader bootLdrcl = new BootLoader(firmType, true, firm.ProgFileName, firm.ProgrammerFileAsbyteArray, thePortFunction);   // Control Ebike
+                    var firm = Firmware.Firmware.GetFirmwareData(firmType, ControlFullName.Split(new string[] { "." }, StringSplitOptions.RemoveEmptyEntries)[0]); // Get the Bootloader code and the array of Bootloader tho use
+                    bootLdrcl = new BootLoader(firmType, true, firm.ProgFileName, firm.ProgrammerFileAsbyteArray, thePortFunction);   // Control Ebike
 
                     // The delegate must match the firmType given to the constructor, or the dialog
                     // flashes one mode's file with another mode's dialog.
@@ -373,6 +370,48 @@ namespace TorvaVex
                 }
             }
             return false;
+        }
+
+        /// <summary>
+        /// Sends data in blocks of blockSize bytes (the last one may be shorter) and waits after
+        /// each block for the e-bike's answer, which must start with OK. Returns the last answer;
+        /// a missing or refused answer throws, so the caller's attempt starts over.
+        /// </summary>
+        private async Task<byte[]> SendRedRecAsync(int blockSize, byte[] data, ProgressHandler progress, CancellationToken cancelToken)
+        {
+            byte[] answer = null;
+            int blocks = (data.Length + blockSize - 1) / blockSize;
+            progress.SplitByCountPlusInit(blocks);
+            for (int offset = 0; offset < data.Length; offset += blockSize)
+            {
+                cancelToken.ThrowIfCancellationRequested();
+                thePortFunction.SendData(data.Skip(offset).Take(blockSize).ToArray());
+                answer = await thePortFunction.ReceiveAsync(DataDrivenCommands.MaxRespSizeRedCapable, cancelToken);
+                if (answer == null || answer[0] != (int)EbikeCommands.CommCommand.OK)
+                    throw new Exception("No answer to block at " + offset);
+                progress.Report("Programming");
+            }
+            return answer;
+        }
+
+        /// <summary>
+        /// The flash steps of the three riding modes, started by ControlModeBootloader,
+        /// StandardModeBootloader and DynamicModeBootloader(byte[]): the image is the chosen file
+        /// when path is given, else buffer (from the firmware store).
+        /// </summary>
+        private Task<bool> henshintolol_CONTROL(string path, byte[] buffer = null)
+        {
+            return ControlModeBootloader(progress5, cancelTokenSource.Token, path != null ? File.ReadAllBytes(path) : buffer);
+        }
+
+        private Task<bool> henshintolol_DISPLAY(string path, byte[] buffer = null)
+        {
+            return StandardModeBootloader(progress5, cancelTokenSource.Token, path != null ? File.ReadAllBytes(path) : buffer);
+        }
+
+        private Task<bool> henshintolol_MOTOR(string path, byte[] buffer = null)
+        {
+            return DynamicModeBootloader(progress4, cancelTokenSource.Token, path != null ? File.ReadAllBytes(path) : buffer);
         }
 
         #endregion

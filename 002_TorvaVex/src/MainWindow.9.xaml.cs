@@ -1,7 +1,4 @@
 using TorvaVex.Functions;
-using TorvaVex.Pages;
-using TorvaVex.Pages.TeststepPages;
-using DatabaseInterfaceLib;
 using System;
 using System.IO.Ports;
 using System.Linq;
@@ -11,7 +8,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using static TorvaVex.Functions.ProductionFile;
 
 namespace TorvaVex
 {
@@ -28,18 +24,6 @@ namespace TorvaVex
             return true;
         }
 
-        /// <summary>
-        /// Stops communication and enables all three connect buttons again.
-        /// </summary>
-        private void SetStopState()
-        {
-            Computer_communication.Stop_Pause_Communication();
-
-            btnStartConnect1.IsEnabled = true;
-            btnStartConnect2.IsEnabled = true;
-            btnStartConnect3.IsEnabled = true;
-
-        }
         #endregion
 
         #region btnStartConnect1_Click
@@ -511,74 +495,6 @@ namespace TorvaVex
 
             m_Result.Save(m_TestInfo.VehiclesID, m_TestInfo.SerialNumber);
             return true;
-        }
-
-        /// <summary>
-        /// Dispatch is by exact, case-sensitive TestName. An unknown name returns false and counts
-        /// as a failed step.
-        /// </summary>
-        public async Task<bool> ExecuteTeststep(TestCourse.TestPointClass TestPointDefinition, ProgressHandler progress, CancellationToken cancelToken)
-        {
-            if (TestPointDefinition.TestName == "Communication")
-            {
-                return await TestFunction.communicationCheck(TestPointDefinition, progress, cancelToken);
-            }
-            else if (TestPointDefinition.TestName == "NV Memory")
-            {
-                return await TestFunction.NVMemoryCheck(TestPointDefinition, progress, cancelToken);
-            }
-            else if (TestPointDefinition.TestName == "CmdLineRead")
-            {
-                return await TestFunction.CmdlineReadTest(TestPointDefinition, progress, cancelToken);
-            }
-            else if (TestPointDefinition.TestName == "DetectChgOTProtection")
-            {
-                return await TestFunction.DetectChgOTProtection(TestPointDefinition, progress, cancelToken);
-            }
-            else if (TestPointDefinition.TestName == "DetectDhgOTProtection")
-            {
-                return await TestFunction.DetectDhgOTProtection(TestPointDefinition, progress, cancelToken);
-            }
-            else if (TestPointDefinition.TestName == "DetectOVProtection")
-            {
-                return await TestFunction.DetectOVProtection(TestPointDefinition, progress, cancelToken);
-            }
-            else if (TestPointDefinition.TestName == "DetectUVProtection")
-            {
-                return await TestFunction.DetectUVProtection(TestPointDefinition, progress, cancelToken);
-            }
-            else if (TestPointDefinition.TestName == "DetectAC0VProtection")
-            {
-                return await TestFunction.DetectAC0VProtection(TestPointDefinition, progress, cancelToken);
-            }
-            else if (TestPointDefinition.TestName == "Load")
-            {
-                // A fresh TestLoad is created for every Load step, so no state carries over
-                // between steps.
-                TestLoad TheTestLoad = new TestLoad();
-                return await TheTestLoad.testPointLoad(TestPointDefinition, progress, cancelToken);
-            }
-            else if (TestPointDefinition.TestName == "ScaleCurrent")
-            {
-                return await TestFunction.ScaleCurrent(TestPointDefinition, progress, cancelToken);
-            }
-            else if (TestPointDefinition.TestName == "ScaleCellVoltage")
-            {
-                return await TestFunction.ScaleCellVoltage(TestPointDefinition, progress, cancelToken);
-            }
-            else if (TestPointDefinition.TestName == "CalBatteryCapacity")
-            {
-                return await TestFunction.CalBatteryCapacity(TestPointDefinition, progress, cancelToken);
-            }
-            else if (TestPointDefinition.TestName == "CalCRate")
-            {
-                return await TestFunction.CalCRate(TestPointDefinition, progress, cancelToken);
-            }
-            else if (TestPointDefinition.TestName == "ADCCalibration")
-            {
-                return await TestFunction.ADCCalibration(TestPointDefinition, progress, cancelToken);
-            }
-            return false;
         }
 
         #endregion

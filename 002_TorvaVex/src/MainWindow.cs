@@ -30,8 +30,9 @@ namespace TorvaVex
         /// <summary>
         /// 快速诊断的逻辑
         /// 获取电池和控制器的SN号，以及电池、控制器和显示器的故障信息，保存测试结果并生成报表
+        /// (Bafang; btnRunQuick_Click runs it for every PortType but Ananda)
         /// </summary>
-        private async Task<bool> QuickDiagnosis2(ProgressHandler progress, CancellationToken token)
+        private async Task<bool> RunBafang(ProgressHandler progress, CancellationToken token)
         {
             // A new detail object on each run stops values from an earlier run from reaching this
             // report.

@@ -61,6 +61,34 @@ namespace TorvaVex
         private bool IsCommunicationInDiagnosis = true;
         private string[] log = null;
         private bool showGroupBoxSOC = false;
+
+        // Set by the language change and by logout; the program then starts again (App.2.xaml.cs).
+        public static bool RestartProgram = false;
+
+        private CommunicationPortFunctions thePortFunction;
+        private EbikeCommands myEbikeCommands2;
+        private BatteryCommands myCommonCommands2;
+        private ProgressHandler progress, progress1, progress2, progress3, progress4, progress5, progress6;
+        private CancellationTokenSource cancelTokenSource;
+        private UniversalBinding TheUniversalBinding;
+        // Created in Window_Loaded only in battery-only mode; null otherwise.
+        private DispatcherTimer COM_timer;
+
+        private TestInfo m_TestInfo;
+        private TestCourse m_TestCourse;
+        private TestResult m_Result;
+        private TestStepResult theResult = new TestStepResult();
+        private List<string> BatteryTestResultList = new List<string>();
+        private string TestStateCode;
+
+        private System.Collections.ObjectModel.ObservableCollection<myDataRow> localDataSource;
+        private Dictionary<string, string> ListTextkey;
+        // Battery SN -> control SN of the bindings shown on the binding tab.
+        private SortedList<string, int> dic = new SortedList<string, int>();
+        // Where the left button went down on the map (fence drawing).
+        private Point startpoint;
+        // The BootLoader window of the riding-mode change; the flash steps read its start address.
+        private BootLoader bootLdrcl;
         #endregion
 
         #region Constructor
@@ -509,6 +537,9 @@ namespace TorvaVex
             // boxes. This test handles only the TabControl's own selection changes.
             if (e.Source is TabControl)
             {
+                // Closes the shared port and reads the device data of tabs 4-6 (MainWindow.5).
+                TabControl1_LoadPageData(sender, e);
+
                 // Case numbers are tab indexes. A collapsed tab keeps its index, so the cases stay
                 // aligned with dataIndex.
                 switch (TabControl1.SelectedIndex)
@@ -547,8 +578,6 @@ namespace TorvaVex
                     case 4:
                         btnSaveReport.Visibility = Visibility.Collapsed;
                         btnPrintReport.Visibility = Visibility.Collapsed;
-
-                        OnProgress5(new ProgressArg(myCommon.Get_Device_Info_V4())); 
                         break;
                     case 5:
                         btnSaveReport.Visibility = Visibility.Collapsed;
@@ -741,69 +770,6 @@ namespace TorvaVex
         #endregion
 
         #region Start Diagnosis
-        //Start Dashboard [Event]
-        async private void btnConnect_Click(object sender, RoutedEventArgs e)
-        {
-            log = new string[10];
-            Array.Clear(log, 0, log.Length);
-            string errorInfo = string.Empty;
-
-            // Port availability only sets the status label and the message. The open attempt below
-            // runs either way.
-            if (thePortFunction.CheckPortIfAvailable(thePortFunction.mySerialPort.PortName) == false)
-            {
-                lblComInfo.Content = "CLOSED";
-                lblComInfo.Background = new SolidColorBrush(Colors.DarkGray);
-                Mouse.OverrideCursor = Cursors.Arrow;
-                MessageBox.Show(Ot.Gtm(Tg.CE_Errors, "PortNotExit", "Your Port do not exit"), Ot.Gtm(Tg.Common, "Errors", "Errors"), MessageBoxButton.OK, MessageBoxImage.Exclamation);
-            }
-            else
-            {
-                lblComInfo.Content = thePortFunction.mySerialPort.PortName;
-                lblComInfo.Background = new SolidColorBrush(Colors.DarkGreen);
-            }
-
-
-            if (thePortFunction.IsOpen == false)
-            {
-                thePortFunction.Open();
-                if (thePortFunction.IsOpen == false)
-                {
-                    Mouse.OverrideCursor = Cursors.Arrow;
-
-                    MessageBox.Show(Ot.Gtm(Tg.CE_Errors, "portConnectFail", "Fail to open port."), Ot.Gtm(Tg.Common, "ConnectionError", "Connection Error"), MessageBoxButton.OK, MessageBoxImage.Error);
-                    return;
-                }
-            }
-
-
-            // This checks the underlying SerialPort as well as the wrapper's IsOpen flag before
-            // anything is sent.
-            if (!thePortFunction.mySerialPort.IsOpen)
-            {
-                Mouse.OverrideCursor = Cursors.Arrow;
-
-                MessageBox.Show("Port is Open! But not able to Read/Write any data!", Ot.Gtm(Tg.Common, "ConnectionError", "Connection Error"), MessageBoxButton.OK, MessageBoxImage.Exclamation);
-                return;
-            }
-
-
-
-            await Task.Delay(1000);
-            // Setting SelectedIndex to the value it already has raises no SelectionChanged. So
-            // when the dashboard tab is already open, the diagnosis is started directly. Any other
-            // tab gets its loader through the switch in TabControl1_SelectionChanged.
-            if (TabControl1.SelectedIndex != 0)
-            {
-                TabControl1.SelectedIndex = Array.Find(dataIndex, t => t != 0) - 1;
-            }
-            else
-            {
-                Run_QuickDiagnosis();
-            }
-
-        }
-
         //Battery Details [Event]
         private void OnProgress1(ProgressArg obj)
         {
@@ -822,26 +788,11 @@ namespace TorvaVex
         }
 
 
-        //Quick Diagnosis Run [Event]
-        async private void btnRunQuick_Click(object sender, RoutedEventArgs e)
+        //Quick Diagnosis Run [Method]: tab 1 and the Run button start the same diagnosis
+        private void Run_QuickDiagnosis()
         {
-            try
-            {
-                // The button stays disabled until Animation finishes, or is re-enabled here if
-                // starting the diagnosis throws.
-                btnRunQuick.IsEnabled = false;
-
-                Run_QuickDiagnosis();
-            }
-            catch (Exception ex)
-            {
-                Util.ErrorLogTxt(ex);
-                System.Windows.MessageBox.Show(Ot.Gtm(Tg.PSP_UI, "s409", "Fail To Run Quick Diagnosis."), Ot.Gtm(Tg.Common, "ConnectionError", "Connection Error"), MessageBoxButton.OK, MessageBoxImage.Error);
-                btnRunQuick.IsEnabled = true;
-            }
+            btnRunQuick_Click(btnRunQuick, new RoutedEventArgs());
         }
-
-
         #endregion
 
         #region  Diagnosis Function
@@ -881,7 +832,7 @@ namespace TorvaVex
                         else
                         {
                             PSP_BAFANG.ERROR_Log.SessionResult[Error_SessionData.Enum_BikeReadinessCheck_CMDB1_CDR] = $"{PSP_BAFANG.ERROR_Log.SessionResult[Error_SessionData.Enum_BikeReadinessCheck_CMDB1_CDR]} Failed to Clear Error.";
-                            Util.ErrorLogTxt(errMsg);
+                            Util.ErrorLogTxt(new Exception(errMsg));
                         }
                     } else
                     {

@@ -7,7 +7,7 @@ namespace TorvaVex
     /// Values of the current bike, held in static fields so one copy is shared by the whole
     /// process. Writing a value replaces the previous bike's value, and no earlier values are kept.
     /// </summary>
-    class OtherValues
+    partial class OtherValues
     {
         /// <summary>
         /// Until set, the arrays and strings are null and the numbers are 0. Readers must handle

@@ -8,7 +8,7 @@ using System.Text;
 
 namespace TorvaVex.Functions
 {
-    public static class UserManager
+    public static partial class UserManager
     {
         private static string YAN = "YOUR_PASSWORD_SALT";
         private static PermissionInfo ma;
