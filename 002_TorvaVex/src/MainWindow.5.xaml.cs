@@ -347,7 +347,9 @@ namespace TorvaVex
                 }
             }
             // ---------------------------  END  -------------------------------
-            Environment.Exit(0);
+            // After a logout or a language change the program goes back to the login.
+            if (!RestartProgram)
+                Environment.Exit(0);
         }
     }
 }

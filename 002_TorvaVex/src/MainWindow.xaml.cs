@@ -111,6 +111,7 @@ namespace TorvaVex
 
 
             //reset vairable
+            RestartProgram = false;
             OtherValues.DisplayVersion = "";
             OtherValues.ControlVersion = "";
             OtherValues.BatteryVersion = "";
@@ -690,8 +691,9 @@ namespace TorvaVex
             }
             finally
             {
-                this.Close();
+                // Set before Close, so Window_Closing leaves the process running for the login.
                 RestartProgram = true;
+                this.Close();
             }
         }
 
