@@ -9,12 +9,8 @@ using HexStr = System.Byte[];
 using DBLib;
 using System.Text.RegularExpressions;
 using System.Security;
-using TorvaVex.Controls;
-using TorvaVex.MyUIMethod;
-using TorvaVex.Info;
 using TorvaVex.Functions;
-using TorvaVex.Functions.TestCourse;
-using TorvaVex.Functions.CommonCommands;
+using static TorvaVex.Functions.TestCourse;
 using System.Xml.Serialization;
 namespace TorvaVex
 {
@@ -236,7 +232,7 @@ namespace TorvaVex
             // The recorded versions are the label texts, so they match what the screen shows.
             m_Result.AddExtendedResult(TestPointDefinition, 1, DBLib.VehiclesDBAccess.ValueTypes.BMS_VersionBuild, lblBatteryFW.Content);
             m_Result.AddExtendedResult(TestPointDefinition, 1, DBLib.VehiclesDBAccess.ValueTypes.BMS_VersionMajor, lblBatteryHW.Content);
-            m_Result.AddExtendedResult(TestPointDefinition, 1, DBLib.VehiclesDBAccess.ValueTypes.BMS_SoftwareVersion, Info.Util.SoftwareVersion);
+            m_Result.AddExtendedResult(TestPointDefinition, 1, DBLib.VehiclesDBAccess.ValueTypes.BMS_SoftwareVersion, Util.SoftwareVersion);
             if (!bRet)
             {
                 if (hexversion == null)

@@ -16,11 +16,7 @@ namespace TorvaVex
     using DBLib;
     using Newtonsoft.Json;
     using NLog;
-    using TorvaVex.Functions.Charge;
-    using TorvaVex.Functions.CRCCheck;
-    using TorvaVex.Functions.TestCourse;
-    using TorvaVex.WorkClasses;
-    using TorvaVex.Functions.SOCCalibration;
+    using static TorvaVex.Functions.TestCourse;
     using System.Windows.Markup;
     using System.Data.SqlClient;
 

@@ -17,7 +17,6 @@ using System.Windows.Media.Animation;
 using System.Printing;
 using PdfSharp.Xps;
 using System.Windows.Xps.Packaging;
-using PdfSharp.Pdf;
 using MediaPlayer = System.Windows.Media.MediaPlayer;
 using System.Threading;
 using System.Windows;

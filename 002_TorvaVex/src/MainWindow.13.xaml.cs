@@ -14,10 +14,9 @@ using System.IO.Ports;
 using GMap.NET;
 
 using TorvaVex.Functions;
-using TorvaVex.Functions.TestCourse;
-using DBLib.VehiclesDBAccess;
+using static TorvaVex.Functions.TestCourse;
+using static DBLib.VehiclesDBAccess;
 using Newtonsoft.Json;
-using DBLib.MiscellaneousOPsDBAccess;
 using ServerPlatform;
 
 namespace TorvaVex
@@ -254,12 +253,12 @@ namespace TorvaVex
             // write.
             var TestPointDefinition = new TorvaVex.Functions.TestCourse.TestPointClass
             {
-                ID = 999,
+                TestPointDataID = 999,
                 TestItemID = 2,
                 Code = "MainWindow",
-                Name = "ReadSOC",
+                TestPointName = "ReadSOC",
                 Description = "WriteSOC",
-                Sort = 999,
+                TestRunOrderNumber = 999,
                 Attribute = 4,
             };
             var sw = new ContextSwitcher { Owner = this };

@@ -4,10 +4,6 @@ using GMap.NET.WindowsPresentation;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using TorvaVex.Functions;
-using TorvaVex.Functions.BAFANGFunctions;
-using TorvaVex.Functions.CE_DatabaseFiles;
-using TorvaVex.Functions.SOCReviseAndPrint;
-using TorvaVexLibrary.DataTransport;
 using System;
 using System.IO;
 using System.Linq;
@@ -23,7 +19,7 @@ using System.Windows.Threading;
 
 namespace TorvaVex
 {
-	public partial class MainWindow : Window, IComponentConnector, IStyleConnector
+	public partial class MainWindow : Window, IComponentConnector
 	{
 		private async Task<bool> UpdateBatteryFirmware(byte[] ArrayToFlash, ProgressHandler progress, CancellationToken cancelToken)
 		{

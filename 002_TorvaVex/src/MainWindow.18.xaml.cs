@@ -13,7 +13,6 @@ using System.Collections.Generic;
 using GMap.NET.WindowsPresentation;
 using GMap.NET;
 using GMap.NET.MapProviders;
-using GMap.NET.WindowsShapes;
 using System.Diagnostics;
 using PdfSharp.Xps;
 using System.Text;
@@ -135,28 +134,6 @@ namespace TorvaVex
         }
         #endregion FlashBootloader
 
-
-        /// <summary>
-        /// Only the two connection statuses change the text; any other status is written to debug
-        /// output.
-        /// </summary>
-        private void OnProgress3(ProgressArg obj)
-        {
-            var progress = (Progress2Updatable)P2Updatable;
-
-            switch (obj.Value)
-            {
-                case ProgressArg.ProgressStatus.ConnectionSuccessfully:
-                    progress.ResetText("連線成功");
-                    break;
-                case ProgressArg.ProgressStatus.ConnectionFailure:
-                    progress.ResetText("連線失敗");
-                    break;
-                default:
-                    Debug.WriteLine("OnProgress3 default");
-                    break;
-            }
-        }
 
         /// <summary>
         /// This returns each shown serial mapped to its raw byte length, 8 for ASCII serials and 4

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
 using DBLib;
-using MapRoutines;
 using Microsoft.Win32;
 using NLog;
 using System.Collections.Generic;

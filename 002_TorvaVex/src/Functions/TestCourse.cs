@@ -361,6 +361,10 @@ namespace TorvaVex.Functions
             public string TestPointName;
             public string Description;
             public List<NominalValueClass> TheNominalValues;
+            // Set only for the point MainWindow's SOC write tags its results with; not stored.
+            public int TestItemID;
+            public string Code;
+            public int Attribute;
 
             public TestPointClass()
             {
