@@ -724,8 +724,9 @@ namespace TorvaVex
             #endregion
 
             // The first character of FirmwareVersion is dropped and the rest must parse as a byte,
-            // e.g. "V7" gives 7. An update happens only when this is above the tool's byte 1.
-            if ((Rsp2 != null) && byte.Parse(SelectedFirmwareData.FirmwareVersion.Remove(0, 1)) <= Rsp2[1])
+            // e.g. "V7" gives 7. An update happens only when this is above the tool's byte 1, or
+            // when the reply has no byte 1.
+            if ((Rsp2 != null) && Rsp2.Length > 1 && byte.Parse(SelectedFirmwareData.FirmwareVersion.Remove(0, 1)) <= Rsp2[1])
             {
                 btnLogin.IsEnabled = true;
                 return true;
@@ -866,6 +867,8 @@ namespace TorvaVex
                         #endregion
                         #endregion
                     }
+                    // Still not in IAP mode after IAP_START: nothing was flashed.
+                    else return false;
                 }
 
                 retVal = true;
