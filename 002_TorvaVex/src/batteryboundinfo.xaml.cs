@@ -81,6 +81,7 @@ namespace TorvaVex {
 					dic = new SortedList<string, int>();
 				}
 			}
+			if (unbindOK)
 			for (int i = 0; i < 8; i++) {
 				var LABEL = dckControl.FindName("ControlSNBinding" + (i + 1)) as Label;
 				if (LABEL != null) {
@@ -127,13 +128,12 @@ namespace TorvaVex {
 								// entry.
 								if (barr[i].Length == 8) {
 									SNLabel.Content = Encoding.ASCII.GetString(barr[i].Skip(barr[i].Length - 8).Take(8).ToArray());
-									// A repeated serial makes Add throw; the empty catch below
-									// then silently stops filling the remaining slots.
-									dic.Add(SNLabel.Content.ToString(), 8);
+									// A repeated serial shares one entry.
+									dic[SNLabel.Content.ToString()] = 8;
 								}
 								else if (barr[i].Length == 4) {
 									SNLabel.Content = Util.ByteArrayToHexString(barr[i].Skip(barr[i].Length - 4).Take(4).ToArray());
-									dic.Add(SNLabel.Content.ToString(), 4);
+									dic[SNLabel.Content.ToString()] = 4;
 								}
 							}
 							var LINE = dckControl.FindName("LineControl" + (i + 1)) as TextBlock;
@@ -168,13 +168,17 @@ namespace TorvaVex {
 
 			bool exist = false;
 			byte[] SNbyte = null;
-			// SNbyte stays null when the shown serial has no dic entry.
+			// SNbyte stays null when the shown serial has no dic entry; nothing is sent then.
 			foreach (var item in dic) {
-				if (item.Key.Equals(SNLabel.Content.ToString())) {
+				if (item.Key.Equals(SNLabel.Content)) {
 					if (item.Value == 4) SNbyte = Util.HexStringToByteArray(SNLabel.Content.ToString()); //解析
 					else if (item.Value == 8) SNbyte = Encoding.ASCII.GetBytes(SNLabel.Content.ToString()); //解析
 					else log = "Unbind Error!";
 				}
+			}
+			if (SNbyte == null) {
+				MessageBox.Show("Unbind Error!", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+				return;
 			}
 			stackProgressBar.Visibility = Visibility.Visible;
 			if (progress != null) {
