@@ -210,7 +210,7 @@ namespace TorvaVex
                         if (strBatterySN != lblBatterySN2.Content.ToString() && j == 2)
                         {
                             //将蓝牙模块新的电池SN读到dic字典
-                            dic = await GetBindInfo(progress, cancelTokenSource.Token);
+                            dic = await GetSystemIDlist(progress, cancelTokenSource.Token);
 
                             //将查询到的新蓝牙模块内电池SN显示在界面
                             OtherValues.BatterySN = byte8;
@@ -387,7 +387,7 @@ namespace TorvaVex
                             {
                                 Thread.Sleep(500);
                                 //将绑定控制器后获取的蓝牙模块绑定情况刷新显示到界面
-                                dic = await GetBindInfo(progress3, cancelTokenSource.Token);
+                                dic = await GetSystemIDlist(progress3, cancelTokenSource.Token);
                             }
                         }
                         catch (Exception ex)
@@ -472,7 +472,7 @@ namespace TorvaVex
             {
                 // Reloads the bound controller SNs from the module into dic without changing the
                 // battery SN shown.
-                dic = await GetBindInfo(progress, cancelTokenSource.Token); //返回2AA7指令中获得的绑定电池SN
+                dic = await GetSystemIDlist(progress, cancelTokenSource.Token); //返回2AA7指令中获得的绑定电池SN
             }
             catch (Exception ex)
             {

@@ -291,7 +291,7 @@ namespace TorvaVex
                         ControlSNBinding.Text = Encoding.ASCII.GetString(OtherValues.ControlSN);
                     }
 
-                    dic = await GetBindInfo(progress, cancelTokenSource.Token);
+                    dic = await GetSystemIDlist(progress, cancelTokenSource.Token);
                     // A short delay follows the bind-info read before the handler returns.
                     await Task.Delay(10);
                 }

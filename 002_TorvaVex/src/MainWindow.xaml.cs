@@ -83,7 +83,7 @@ namespace TorvaVex
 
         private System.Collections.ObjectModel.ObservableCollection<myDataRow> localDataSource;
         private Dictionary<string, string> ListTextkey;
-        // Battery SN -> control SN of the bindings shown on the binding tab.
+        // Controller SN -> its length in bytes (4 hex, 8 ASCII) of the bindings the battery holds (GetSystemIDlist).
         private SortedList<string, int> dic = new SortedList<string, int>();
         // Where the left button went down on the map (fence drawing).
         private Point startpoint;
