@@ -215,6 +215,7 @@ namespace TorvaVex
                             //将查询到的新蓝牙模块内电池SN显示在界面
                             OtherValues.BatterySN = byte8;
                             lblBatterySN2.Content = strBatterySN;
+                            BatterySNBinding1.Content = Util.ByteArrayToHexString(byte8);
 
                             //等10ms
                             await Task.Delay(TimeSpan.FromMilliseconds(10));

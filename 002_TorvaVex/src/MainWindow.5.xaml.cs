@@ -277,7 +277,11 @@ namespace TorvaVex
                 else if (TabControl1.SelectedIndex == 5)
                 {
                     if (OtherValues.BatterySN != null)
+                    {
                         lblBatterySN2.Content = Regex.Replace(Encoding.ASCII.GetString(OtherValues.BatterySN), "[^a-zA-Z0-9]", "");
+                        // The battery's slot shows its SN as hex, the form UnBindBatteryEvent sends.
+                        BatterySNBinding1.Content = Util.ByteArrayToHexString(OtherValues.BatterySN);
+                    }
                     frameNr.Content = OtherValues.FrameNr;
 
                     if (this.thePortFunction.PortType == (CommunicationPortFunctions.PortTypes)(Enum.Parse(typeof(CommunicationPortFunctions.PortTypes), "Ananda")))
