@@ -231,8 +231,9 @@ namespace TorvaVex
 
                 }
             }
-            // A failed database write turns a device success into an error.
-            if (!TheUniversalBinding.WriteBindingBatteryIntoDatabase(OtherValues.FrameNr, ControlSNBinding.Text, "", lblBatterySN2.Content.ToString(), false, out Msg))
+            // The row is written only after the device unbind; a failed database write turns a
+            // device success into an error.
+            if (MsgSuccessIndicator && !TheUniversalBinding.WriteBindingBatteryIntoDatabase(OtherValues.FrameNr, ControlSNBinding.Text, "", lblBatterySN2.Content.ToString(), false, out Msg))
             {
                 MsgSuccessIndicator = false;
             }
@@ -317,8 +318,7 @@ namespace TorvaVex
             }
             else
             {
-                // this.ControlSNBinding is the field, not the label local that shadows it.
-                if (!TheUniversalBinding.WriteBindingBatteryIntoDatabase(OtherValues.FrameNr, this.ControlSNBinding.Text, "", lblBatterySN2.Content.ToString(), false, out Msg))
+                if (!TheUniversalBinding.WriteBindingBatteryIntoDatabase(OtherValues.FrameNr, ControlSNBinding.Content.ToString(), "", lblBatterySN2.Content.ToString(), false, out Msg))
                 {
                     MessageBox.Show(Msg, "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
                 }

@@ -71,9 +71,9 @@ namespace TorvaVex
                 Label lbl = dckControl.FindName("ControlSNBinding" + (i + 1)) as Label;
                 if (lbl != null)
                 {
-                    if (lbl.Content != null)
+                    if (cmdResult != null && cmdResult[0] == 0x00 && lbl.Content != null)
                     {
-                        // Runs for every shown slot, even when the device unbind failed. The fifth
+                        // Runs for every shown slot once the device has unbound them all. The fifth
                         // argument is false here, while the bind path passes true.
                         if (!TheUniversalBinding.WriteBindingBatteryIntoDatabase(
                                 OtherValues.FrameNr,
