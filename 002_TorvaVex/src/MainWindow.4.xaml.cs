@@ -407,10 +407,12 @@ namespace TorvaVex
             resultInfo = await GetBindInfo(progress, new CancellationToken());
 
             // Entries are appended without clearing the list first, so reading twice lists each
-            // binding twice.
+            // binding twice. Both lists get each binding: one is unbound by battery, the other by
+            // controller.
             foreach (var item in resultInfo.ToList())
             {
                 lbBatteryBindingList.Items.Add(new KeyValuePair<string, int>(item.Key, Convert.ToInt32(item.Value)));
+                lbControlBindingList.Items.Add(new KeyValuePair<string, int>(item.Key, Convert.ToInt32(item.Value)));
             }
             MessageBox.Show($"获取到绑定信息{resultInfo.Count}条", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
 
