@@ -74,9 +74,9 @@ namespace TorvaVex
                     }
                 }
                 progress.Report("GetCellVCMD2");
-                bCellVMD = await myCommonCommands2.GetCellVCMD2Async(progress, cancelToken);
                 for (short i = 0; i < 3; i++)
                 {
+                    bCellVMD = await myCommonCommands2.GetCellVCMD2Async(progress, cancelToken);
                     if (bCellVMD != null)
                     {
                         i = 3;
