@@ -52,9 +52,8 @@ namespace TorvaVex
                     case "CheckSOH":
                         bRet = await TS_CheckSOH(TestPointDefinition, progress, cancelToken);
                         break;
-                    // This step passes without reading anything from the pack.
                     case "CheckFCC":
-                        bRet = true;
+                        bRet = await TS_CheckFCC(TestPointDefinition, progress, cancelToken);
                         break;
                     case "ReadOtherParas":
                         bRet = await TS_ReadOtherParas(TestPointDefinition, progress, cancelToken);
@@ -64,6 +63,9 @@ namespace TorvaVex
                         break;
                     case "CheckVersion":
                         bRet = await TS_CheckVersion(TestPointDefinition, progress, cancelToken);
+                        break;
+                    case "BatterySerial":
+                        bRet = await TS_BatterySerial(TestPointDefinition, progress, cancelToken);
                         break;
                     default:
                         break;

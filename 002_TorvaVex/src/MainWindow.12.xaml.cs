@@ -40,7 +40,7 @@ namespace TorvaVex
         /// failure shows its message and returns false. The remaining reads are then skipped, but
         /// values already added stay in m_Result.
         /// </summary>
-        async Task<bool> SaveCurrentTestResult(TestCourse.TestPointClass TestPointDefinition, ProgressReporter progress)
+        async Task<bool> SaveCurrentTestResult(TestCourse.TestPointClass TestPointDefinition, ProgressHandler progress)
         {
             // Both are out targets shared by every SaveCMD call below, so each call overwrites
             // what the previous one left.

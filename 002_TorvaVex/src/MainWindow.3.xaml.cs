@@ -115,9 +115,10 @@ namespace TorvaVex
         {
             try
             {
-                // Results from a previous run are cleared before a new test starts.
+                // Results from a previous run are cleared before a new test starts; the course
+                // itself runs in startTestFunction (MainWindow.9).
                 BatteryTestResultList.Clear();
-                return true;
+                return await startTestFunction(progress, cancelToken);
             }
             catch (Exception ex)
             {
@@ -226,7 +227,7 @@ namespace TorvaVex
         public async Task<bool> TS_CellVoltage(TestPointClass TestPointDefinition,
             ProgressHandler progress, CancellationToken cancelToken)
         {
-            return true;
+            return await GetBMSOperationalParametersAsync(TestPointDefinition, progress, cancelToken);
         }
         #endregion
 
@@ -234,7 +235,7 @@ namespace TorvaVex
         public async Task<bool> TS_CheckTemperature(TestPointClass TestPointDefinition,
             ProgressHandler progress, CancellationToken cancelToken)
         {
-            return true;
+            return await GetTempAsync(TestPointDefinition, progress, cancelToken);
         }
         #endregion
 
@@ -242,7 +243,7 @@ namespace TorvaVex
         public async Task<bool> TS_CheckSOC(TestPointClass TestPointDefinition,
             ProgressHandler progress, CancellationToken cancelToken)
         {
-            return true;
+            return await GetRelativeSOCAsync(TestPointDefinition, progress, cancelToken);
         }
         #endregion
 
@@ -250,7 +251,7 @@ namespace TorvaVex
         public async Task<bool> TS_CheckSOH(TestPointClass TestPointDefinition,
             ProgressHandler progress, CancellationToken cancelToken)
         {
-            return true;
+            return await GetSOHAsync(TestPointDefinition, progress, cancelToken);
         }
         #endregion
 
@@ -258,19 +259,21 @@ namespace TorvaVex
         public async Task<bool> TS_CheckFCC(TestPointClass TestPointDefinition,
             ProgressHandler progress, CancellationToken cancelToken)
         {
-            return true;
+            return await GetFCCAsync(TestPointDefinition, progress, cancelToken);
         }
         #endregion
 
         public async Task<bool> TS_ReadOtherParas(TestPointClass TestPointDefinition, ProgressHandler progress, CancellationToken cancelToken)
         {
-            return true;
+            return await SaveCurrentTestResult(TestPointDefinition, progress);
         }
 
         public async Task<bool> TS_ReadCANWarning(TestPointClass TestPointDefinition, ProgressHandler progress, CancellationToken cancelToken)
         {
-            // "N/A" means no CAN warning was read. Only that case marks the result as passed. The
-            // step returns true either way, so the outcome lives in theResult.
+            // GetCANWarningAsync (MainWindow.13) reads, shows and records the fault flags; the step
+            // fails when the faults found at the start of the diagnosis are still there.
+            bool success = await GetCANWarningAsync(progress, cancelToken, TestPointDefinition);
+            // "N/A" means no CAN warning was read. Only that case marks theResult as passed.
             if (m_batteryDetail.CANBatteryWarning != "N/A")
             {
                 theResult.ExceptionMessage = Flow.Common.ValueError;
@@ -280,7 +283,7 @@ namespace TorvaVex
                 theResult.Result = true;
                 theResult.ExceptionMessage = Flow.Common.ValueNormal;
             }
-            return true;
+            return success;
         }
 
         private void ButtonSelectSOCFile_Click(object sender, RoutedEventArgs e)

@@ -153,12 +153,6 @@ namespace TorvaVex
         }
     }
 
-    /// <summary>A ProgressHandler handed to steps that only report.</summary>
-    public class ProgressReporter : ProgressHandler
-    {
-        public ProgressReporter(Action<ProgressArg> handler) : base(handler) { }
-    }
-
     /// <summary>A ProgressHandler whose text can be set anew, completing the bar.</summary>
     public class Progress2Updatable : ProgressHandler
     {
