@@ -190,7 +190,29 @@ namespace TorvaVex
         public async Task<bool> TS_WarrantyPeriod(TestPointClass TestPointDefinition,
             ProgressHandler progress, CancellationToken cancelToken)
         {
-            return true;
+            // The battery is within its warranty while its cycle count stays at or below the
+            // nominal WarrantyPeriod. A missing nominal value throws, which fails the step.
+            int WarrantyCycles;
+            string err = string.Empty;
+            if (!TestPointDefinition.GetNominalValue(out WarrantyCycles, ValueTypes.WarrantyPeriod, out err))
+            {
+                throw new Exception(err);
+            }
+            progress.Report("GetCycleCount");
+            byte[] CycleArr = await myCommonCommands2.GetCycleCountAsync(progress, cancelToken);
+            if (CycleArr == null)
+            {
+                IsCommunicationInDiagnosis = false;
+                return false;
+            }
+            int Cycles = CycleArr.Length == 1 ? CycleArr[0] : BitConverter.ToUInt16(CycleArr, 0);
+            lblCycleCount.Content = Cycles.ToString();
+            m_Result.AddExtendedResult(TestPointDefinition, 1, ValueTypes.CycleTimes, Cycles);
+            if (Cycles <= WarrantyCycles)
+                return true;
+            // Out of warranty: the nominal value's result text goes to the tips and suggestion.
+            GetBMSNominalValue(TestPointDefinition, ValueTypes.WarrantyPeriod);
+            return false;
         }
 
         /// <summary>
