@@ -325,6 +325,8 @@ namespace TorvaVex
                     // A wrong file sets log to null. If the chosen path does not exist, log keeps
                     // its previous value.
                     log = ReadLog(path);
+                    // border_MouseDown writes only a file whose name stands here.
+                    LableYQName.Content = log == null ? "" : Path.GetFileName(path);
                     if (log == null)
                     {
                         MessageBox.Show("The SOC File is Wrong!", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
@@ -443,6 +445,11 @@ namespace TorvaVex
 
         private async void btnUpdateOnline_Click(object sender, RoutedEventArgs e)
         {
+            if (!File.Exists(System.AppDomain.CurrentDomain.BaseDirectory + @"SOC.zip"))
+            {
+                MessageBox.Show("The SOC Zip Not Exist!", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                return;
+            }
             if (COM_timer != null)
             {
                 this.IsTimer = false;
@@ -450,11 +457,6 @@ namespace TorvaVex
             }
             if (string.IsNullOrEmpty(TestStateCode))
                 TestStateCode = "INIT";
-            if (!File.Exists(System.AppDomain.CurrentDomain.BaseDirectory + @"SOC.zip"))
-            {
-                MessageBox.Show("The SOC Zip Not Exist!", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
-                return;
-            }
 
             await StartTestSOCOnline(ProgressUpdateSOC);
             if (COM_timer != null)
@@ -466,6 +468,11 @@ namespace TorvaVex
 
         private async void btnUpdateLocal_Click(object sender, RoutedEventArgs e)
         {
+            if (!File.Exists(System.AppDomain.CurrentDomain.BaseDirectory + @"SOC.zip"))
+            {
+                MessageBox.Show("The SOC Zip Not Exist!", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                return;
+            }
             if (COM_timer != null)
             {
                 this.IsTimer = false;
@@ -473,11 +480,6 @@ namespace TorvaVex
             }
             if (string.IsNullOrEmpty(TestStateCode))
                 TestStateCode = "INIT";
-            if (!File.Exists(System.AppDomain.CurrentDomain.BaseDirectory + @"SOC.zip"))
-            {
-                MessageBox.Show("The SOC Zip Not Exist!", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
-                return;
-            }
 
             await StartTestSOCLocal(ProgressUpdateSOC);
             if (COM_timer != null)
