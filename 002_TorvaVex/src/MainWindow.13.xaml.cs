@@ -336,7 +336,10 @@ namespace TorvaVex
             }
             HelperPro.Info.Show(ServerPlatform.Properties.Resources.WRITE_THEBATTERYINFOSUCC, true);
             // The fault flags are read after the reset, so they reflect the board's state after
-            // the new settings.
+            // the new settings. The read records into the battery diagnosis' report and results;
+            // with no diagnosis run before, it gets empty ones.
+            if (m_batteryDetail == null) m_batteryDetail = new BatteryDetail();
+            if (m_Result == null) m_Result = new TestResult();
             success = await GetCANWarningAsync(progress, cancelTokenSource.Token, TestPointDefinition);
             HelperPro.Info.Show(ServerPlatform.Properties.Resources.READING_BATTERYINFO, true);
             await ReadSOCAfterWriteAsync(progress, cancelTokenSource.Token, TestPointDefinition);
