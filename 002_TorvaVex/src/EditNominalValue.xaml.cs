@@ -211,8 +211,8 @@ namespace TorvaVex
                 try
                 {
                     // A single comma is handled before a single point, so "1.234,5" becomes
-                    // "1.234.5". double.Parse here uses the current thread culture, not MyCulture.
-                    TheCorrectedValue = double.Parse(TheValue.Replace(",", MyCulture.NumberFormat.NumberDecimalSeparator)).ToString(TheFormates.NumberFormat);
+                    // "1.234.5".
+                    TheCorrectedValue = double.Parse(TheValue.Replace(",", MyCulture.NumberFormat.NumberDecimalSeparator), MyCulture).ToString(TheFormates.NumberFormat);
                 }
                 catch { }
             }
@@ -220,7 +220,7 @@ namespace TorvaVex
             {
                 try
                 {
-                    TheCorrectedValue = double.Parse(TheValue.Replace(".", MyCulture.NumberFormat.NumberDecimalSeparator)).ToString(TheFormates.NumberFormat);
+                    TheCorrectedValue = double.Parse(TheValue.Replace(".", MyCulture.NumberFormat.NumberDecimalSeparator), MyCulture).ToString(TheFormates.NumberFormat);
                 }
                 catch { }
             }
