@@ -177,6 +177,24 @@ namespace TorvaVex.Tests
         }
 
         [Fact]
+        public async Task DiagnosisReadsSelfTestFlagsAndHistoryRecords()
+        {
+            using var b = new Bench();
+            var bat = b.Battery;
+            b.Device.SelfTest[6] = 0x05;
+            b.Device.SelfTest[15] = 11;
+            var selfTest = await bat.GetCMD16Async(b.Progress, b.Token);
+            Assert.Equal(new byte[] { 0x05, 11 }, new[] { selfTest[6], selfTest[15] });
+
+            // SaveCurrentTestResult keeps record n of a type when byte 0 (records stored) covers n
+            // and byte 1 echoes it.
+            b.Device.Records[8] = new System.Collections.Generic.List<byte[]> { new byte[] { 1, 2 }, new byte[] { 3, 4 } };
+            Assert.Equal(new byte[] { 2, 2, 3, 4 }, await bat.GetFirstUsedTimeAsync(new byte[] { 8, 2 }, b.Progress, b.Token));
+            var beyond = await bat.GetFirstUsedTimeAsync(new byte[] { 8, 3 }, b.Progress, b.Token);
+            Assert.False(3 <= beyond[0] && 3 == beyond[1]);
+        }
+
+        [Fact]
         public async Task ToolFirmwareIsFlashedPageByPage()
         {
             using var b = new Bench();

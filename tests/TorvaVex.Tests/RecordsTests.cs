@@ -56,6 +56,38 @@ namespace TorvaVex.Tests
         }
 
         [Fact]
+        public void RawBatteryRepliesAreStoredAsCommandRows()
+        {
+            using (new TestDatabase())
+            {
+                Assert.True(TestFunction.SaveCMD("0A0B", "BREEZE_DEBUG_CMD1", out int first, out string error), error);
+                Assert.True(TestFunction.SaveCMD("[]", "ProtectRecords", out int second, out error), error);
+                Assert.NotEqual(first, second);
+                DataTable rows = Select("SELECT NAME, DATA FROM BATTERY_CMD WHERE CMD_ID = " + second);
+                Assert.Equal(new object[] { "ProtectRecords", "[]" }, ((DataRow)Assert.Single(rows.Rows)).ItemArray);
+            }
+        }
+
+        [Fact]
+        public void IntakePhotosAndModelPicturesAreStored()
+        {
+            using (new TestDatabase())
+            {
+                // A model picture saved again under its name replaces the first one.
+                Assert.True(TestFunction.SaveBatteryImages(new byte[] { 1 }, "SR20", out string error), error);
+                Assert.True(TestFunction.SaveBatteryImages(new byte[] { 2 }, "SR20", out error), error);
+                Assert.True(TestFunction.SaveBatteryImages(new byte[] { 3 }, "DT12", out error), error);
+                var pictures = TestFunction.LoadImages();
+                Assert.Equal(new[] { "DT12", "SR20" }, pictures.Keys);
+                Assert.Equal(new byte[] { 2 }, pictures["SR20"]);
+                // Each intake photo gets an id of its own.
+                Assert.True(TestFunction.SaveOtherImages(new byte[] { 4 }, "QC Label", out int photo1, out error), error);
+                Assert.True(TestFunction.SaveOtherImages(new byte[] { 5 }, "QC Label", out int photo2, out error), error);
+                Assert.NotEqual(photo1, photo2);
+            }
+        }
+
+        [Fact]
         public void GetsStoredFirmwareBackByTypeAndHardwareKey()
         {
             using (new TestDatabase())
