@@ -152,15 +152,4 @@ namespace TorvaVex
             ProgressUpdated?.Invoke(arg);
         }
     }
-
-    /// <summary>A ProgressHandler whose text can be set anew, completing the bar.</summary>
-    public class Progress2Updatable : ProgressHandler
-    {
-        public Progress2Updatable(Action<ProgressArg> handler) : base(handler) { }
-
-        public void ResetText(string text)
-        {
-            FullReset(text);
-        }
-    }
 }
