@@ -115,7 +115,7 @@ namespace TorvaVex
 
                     // ShowDialog blocks, so the bootloader window owns the port until it closes.
                     BootLoader boo = new BootLoader(FirmwareType.Battery, true, Hex.ProgFileName, Data, thePortFunction);
-                    boo.bootloader = BatteryBootloader;
+                    boo.bootloader = btnUpdate_Click;
                     boo.ShowDialog();
 
                 }
@@ -135,7 +135,7 @@ namespace TorvaVex
                     TabControl1.IsEnabled = false;
                     // On failure, the shown version and HardwareType are cleared so the next
                     // attempt has to match the battery again.
-                    if (await RunUpdateInOneRush(FlashContent, progress2, cancelTokenSource.Token))
+                    if (await UpdateBatteryFirmware(FlashContent, progress2, cancelTokenSource.Token))
                         lblCurrentVersion.Content = OtherValues.BatteryVersion;
                     else
                     {
@@ -231,7 +231,7 @@ namespace TorvaVex
                     if ((f_code[2] & 0x0F) == 2)
                     {
                         BootLoader boo1 = new BootLoader((FirmwareType)Enum.Parse(typeof(FirmwareType), sfirmware_type), true, Hex.ProgFileName, f_code, thePortFunction);
-                        boo1.bootloader = ControlBootloader;
+                        boo1.bootloader = UpdateControlFirmware;
                         boo1.ShowDialog();
 
                         // The version is re-read after the bootloader window closes so the label
@@ -329,10 +329,10 @@ namespace TorvaVex
 
                 if (thePortFunction.PortType == (Functions.CommunicationPortFunctions.PortTypes)Enum.Parse(typeof(Functions.CommunicationPortFunctions.PortTypes), "Bafang"))
                 {
-                    if ((f_code[2] & 0x0F) == 2)
+                    if ((f_code[2] & 0x0F) == 3)
                     {
                         BootLoader boo1 = new BootLoader(FirmwareType.Display, false, Hex.ProgFileName, f_code, thePortFunction);
-                        boo1.bootloader = DisplayBootloader;
+                        boo1.bootloader = RunUpdateAnandaDisplay;
                         boo1.ShowDialog();
                     }
                     else

@@ -29,7 +29,7 @@ namespace TorvaVex
   {
     #region  Firmware Update
 
-    public async Task<Boolean> RunUpdateAnandaDisplay(byte[] buffer, ProgressHandler progress, System.Threading.CancellationToken cancelToken)
+    public async Task<Boolean> RunUpdateAnandaControl(byte[] buffer, ProgressHandler progress, System.Threading.CancellationToken cancelToken)
     {
 
       try
@@ -112,7 +112,7 @@ namespace TorvaVex
       return true;
     }
 
-    public async Task<Boolean> RunUpdateDisplay(byte[] buffer, ProgressHandler progress, System.Threading.CancellationToken cancelToken)
+    public async Task<Boolean> RunUpdateAnandaDisplay(byte[] buffer, ProgressHandler progress, System.Threading.CancellationToken cancelToken)
     {
 
       try
@@ -235,7 +235,7 @@ namespace TorvaVex
     }
 
 
-    public async Task<Boolean> RunUpdateBAFANGDisplay(byte[] buffer,byte[] ArrayToFlash, ProgressHandler progress, System.Threading.CancellationToken cancelToken)
+    public async Task<Boolean> RunUpdateBAFANGControl(byte[] buffer,byte[] ArrayToFlash, ProgressHandler progress, System.Threading.CancellationToken cancelToken)
     {
 
 
@@ -260,7 +260,7 @@ namespace TorvaVex
         byte[] tempResult = null;
         // Retries every 100 ms until any reply arrives. The only other way out is Bafang turning
         // false, and this method only sets it to true.
-        while (tempResult == null) // Bafang Disply Bootloader
+        while (tempResult == null) // Bafang Control Bootloader
         {
           tempResult = await myEbikeCommands2.BafangControlBT(new byte[] { buffer[0], buffer[1], (byte)(buffer[2] & 0x0f), 0 }, progress, cancelToken);
           System.Threading.Thread.Sleep(100);

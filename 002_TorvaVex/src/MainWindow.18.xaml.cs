@@ -27,7 +27,7 @@ namespace TorvaVex
     {
         #region FlashBootloader
 
-        private async Task<bool> FlashBootloaderToDisplayAsync(byte[] buffer, byte[] ArrayToFlash, ProgressHandler progress, CancellationToken cancelToken)
+        private async Task<bool> RunUpdateBAFANGDisplay(byte[] buffer, byte[] ArrayToFlash, ProgressHandler progress, CancellationToken cancelToken)
         {
             try
             {

@@ -494,21 +494,6 @@ namespace TorvaVex
             }
         }
 
-        public async Task<bool> BatteryBootloader(byte[] buffer)
-        {
-            return true;
-        }
-
-        public async Task<bool> RunUpdateInOneRush(byte[] ArrayToFlash, ProgressHandler progress, CancellationToken cancelToken)
-        {
-            return true;
-        }
-
-        private async Task<bool> ReadBatteryVersion(ProgressHandler progress, CancellationToken token)
-        {
-            return true;
-        }
-
         /// <summary>
         /// A first byte of zero counts as an acknowledgement. The array must hold at least one
         /// byte.
@@ -519,28 +504,6 @@ namespace TorvaVex
                 return true;
             }
             return false;
-        }
-
-        public async Task<bool> ControlBootloader(byte[] buffer)
-        {
-            return true;
-        }
-
-
-
-        private async Task<bool> RunUpdateAnandaControl(byte[] buffer, ProgressHandler progress, CancellationToken cancelToken)
-        {
-            return true;
-        }
-
-        private async Task<bool> RunUpdateBAFANGControl(byte[] buffer, byte[] ArrayToFlash, ProgressHandler progress, CancellationToken cancelToken)
-        {
-            return true;
-        }
-
-        public async Task<bool> DisplayBootloader(byte[] buffer)
-        {
-            return true;
         }
 
         private void lblLatestVersion_MouseDown(object sender, MouseButtonEventArgs e)

@@ -50,7 +50,7 @@ namespace TorvaVex
                         // and display files are passed on as raw file bytes.
                         byte[] arrData = TestFunction.LoadDataList(fileName, false, HardwareType);
                         BootLoader win = new BootLoader(FirmwareType.Battery, false, fileName, arrData, thePortFunction);
-                        win.bootloader = BatteryBootloader;
+                        win.bootloader = btnUpdate_Click;
                         win.ShowDialog();
                         // The label shows the stored battery version as it stands. It is not read
                         // again after flashing.
@@ -83,7 +83,7 @@ namespace TorvaVex
                             // Enum.Parse needs controlMode to match a FirmwareType member name
                             // exactly.
                             BootLoader win = new BootLoader((FirmwareType)Enum.Parse(typeof(FirmwareType), controlMode), false, fileName, arrData, thePortFunction);
-                            win.bootloader = ControlBootloader;
+                            win.bootloader = UpdateControlFirmware;
                             win.ShowDialog();
                             
                             // The controller is read after flashing so the label shows what the
@@ -112,7 +112,7 @@ namespace TorvaVex
                         else if(thePortFunction.PortType == (CommunicationPortFunctions.PortTypes)Enum.Parse(typeof(CommunicationPortFunctions.PortTypes),"Ananda"))
                         {
                             BootLoader win = new BootLoader(FirmwareType.AnandaControl, false, fileName, arrData, thePortFunction);
-                            win.bootloader = ControlBootloader;
+                            win.bootloader = UpdateControlFirmware;
                             win.ShowDialog();
 
                             string HW = "";
@@ -145,7 +145,7 @@ namespace TorvaVex
                     {
                         byte[] arrData = File.ReadAllBytes(fileName);
                         BootLoader win = new BootLoader(FirmwareType.Display, false, fileName, arrData, thePortFunction);
-                        win.bootloader = DisplayBootloader;
+                        win.bootloader = RunUpdateAnandaDisplay;
                         win.ShowDialog();
                     }
                 }
@@ -253,7 +253,7 @@ namespace TorvaVex
         async private Task<bool> btnUpdate_Click(byte[] buffer)
         {
             ProgressBar2.IsEnabled = true;
-            bool isComplete = await RunUpdateInOneRush(buffer, progress2, cancelTokenSource.Token);
+            bool isComplete = await UpdateBatteryFirmware(buffer, progress2, cancelTokenSource.Token);
             if (!isComplete)
             {
                 System.Windows.MessageBox.Show(
