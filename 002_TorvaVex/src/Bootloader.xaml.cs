@@ -152,6 +152,7 @@ namespace TorvaVex
                 int dref = (data[cbxInfo.SelectedIndex].ProgrammerFileAsbyteArray.Length % 128);
                 uint PacketCount = (dref != 0) ? sizeInblock + 1 : sizeInblock;
                 NewBuffer = new byte[PacketCount * 128];
+                MainWindow.PAGE_NUM = PacketCount;
                 Buffer.BlockCopy(data[cbxInfo.SelectedIndex].ProgrammerFileAsbyteArray, 0, NewBuffer, 0, data[cbxInfo.SelectedIndex].ProgrammerFileAsbyteArray.Length);
             }
         }

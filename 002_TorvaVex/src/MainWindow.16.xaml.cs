@@ -61,7 +61,7 @@ namespace TorvaVex
 					{
 						return false;
 					}
-					if (!await ReadVersion())
+					if (!await GetBatteryVersion(progress, cancelToken))
 					{
 						return false;
 					}
@@ -116,10 +116,15 @@ namespace TorvaVex
 						{
 							return false;
 						}
-						if (!await ReadVersion())
+						if (!await GetBatteryVersion(progress, cancelToken))
 						{
 							return false;
 						}
+					}
+					// Still not in IAP mode after IAP_START: nothing was flashed.
+					else
+					{
+						return false;
 					}
 				}
 				// SOC settings are written only after flashing, and only when a SOC name is

@@ -52,8 +52,7 @@ namespace TorvaVex
                         BootLoader win = new BootLoader(FirmwareType.Battery, false, fileName, arrData, thePortFunction);
                         win.bootloader = btnUpdate_Click;
                         win.ShowDialog();
-                        // The label shows the stored battery version as it stands. It is not read
-                        // again after flashing.
+                        // The label shows the battery version the flash read again.
                         lblCurrentVersion.Content = OtherValues.BatteryVersion;
                     }
                     else if (UpdateIndex == 2)  // Control Flashing Mode
