@@ -147,7 +147,7 @@ namespace TorvaVex
             {
                 if (showGroupBoxSOC)
                     GroupBoxSOC.Visibility = Visibility.Visible;
-                bool BatteryConnected = await ReadVersion();
+                bool BatteryConnected = await GetFirmwareVersionList();
                 lblCurrentVersion.Content = OtherValues.BatteryVersion;
             }
         }

@@ -304,7 +304,7 @@ namespace TorvaVex
                     {
                         if (showGroupBoxSOC)
                             GroupBoxSOC.Visibility = Visibility.Visible;
-                        bool succeed = await ReadVersion();
+                        bool succeed = await GetFirmwareVersionList();
                         bool BMSisverified = succeed;
                         lblCurrentVersion.Content = OtherValues.BatteryVersion;  // 讀電池的 BMS
                     }

@@ -230,7 +230,7 @@ namespace TorvaVex
 
                 else if (UpdateIndex == 3) //Battery Update
                 {
-                    bool bl = await ReadVersion();   //Read Battery version
+                    bool bl = await GetFirmwareVersionList();   //Read Battery version
                     lblCurrentVersion.Content = OtherValues.BatteryVersion;
                 }
             }
