@@ -78,7 +78,7 @@ namespace TorvaVex
             }
             
             
-            Height = Grid_Content.ActualHeight;
+            SizeToContent = SizeToContent.Height;
         }
 
         private void Window_MouseDown(object sender, MouseButtonEventArgs e)
