@@ -1098,12 +1098,12 @@ namespace TorvaVex
 
                 //3. Start Control Bootloading 
                 progress5.OnProgress(new ProgressArg(0, Ot.Gtm(Tg.CE_DisToBootload, "Switching to Bootloader Mode") + "... ", MyCommon.ModeType.UpdateControlUnit));
-                henshintolol_CONTROL(open.FileName);
+                await henshintolol_CONTROL(open.FileName);
             } else
             {
                 //3. Start Control Bootloading
                 progress5.OnProgress(new ProgressArg(0, Ot.Gtm(Tg.CE_DisToBootload, "Switching to Bootloader Mode") + "... ", MyCommon.ModeType.UpdateControlUnit));
-                henshintolol_CONTROL(null, buffer);
+                await henshintolol_CONTROL(null, buffer);
             }
 
             return true;
@@ -1176,11 +1176,11 @@ namespace TorvaVex
                 }
 
                 //3. Start Standard Bootloading 
-                henshintolol_DISPLAY(open.FileName);
+                await henshintolol_DISPLAY(open.FileName);
             } else
             {
                 //3. Start Standard Bootloading 
-                henshintolol_DISPLAY(null, buffer);
+                await henshintolol_DISPLAY(null, buffer);
             }
 
             return true;
@@ -1253,13 +1253,13 @@ namespace TorvaVex
 
                 //3. Start Dynamic Bootloading
                 progress4.OnProgress(new ProgressArg(0, Ot.Gtm(Tg.CE_DisToBootload, "Switching to Bootloader Mode") + "... "));
-                henshintolol_MOTOR(open.FileName);
+                await henshintolol_MOTOR(open.FileName);
             }
             else
             {
                 //3. Start Dynamic Bootloading
                 progress4.OnProgress(new ProgressArg(0, Ot.Gtm(Tg.CE_DisToBootload, "Switching to Bootloader Mode") + "... "));
-                henshintolol_MOTOR(null, buffer);
+                await henshintolol_MOTOR(null, buffer);
             }
 
             return true;
