@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows;
@@ -219,9 +220,6 @@ namespace TorvaVex
                 ChangeProgrammerFile();
 
             LoadDataFromDatabase();
-            // Setting DialogResult closes the dialog. It is set even when the file dialog was
-            // cancelled or the save failed, because both methods catch their own errors.
-            DialogResult = true;
         }
 
         void ImportProgrammerFile()
@@ -337,21 +335,22 @@ namespace TorvaVex
 
                         //Veriy
                         byte[] verfyBuffer = ZipUnzip.GetBytesFromZipedBytes(ldt[0].BINTEXT);
-                        // Arrays compare by reference here, so this test is true for any two
-                        // separate arrays and the byte loop always runs.
-                        if (verfyBuffer != filebuffer)
+                        // The loop names the first differing byte. A shorter unzipped copy ends in
+                        // an index error, which the catch below reports like a mismatch; a longer
+                        // one fails after the loop.
+                        if (!verfyBuffer.SequenceEqual(filebuffer))
                         {
-                            // Only the first filebuffer.Length bytes are compared. A shorter
-                            // unzipped copy ends in an index error, which the catch below reports
-                            // like a mismatch.
                             for (int i = 0; i < filebuffer.Length; i++)
                             {
                                 if (verfyBuffer[i] != filebuffer[i])
                                     throw new Exception("Zip-Unzip VERIFY creates an error" + i);
                             }
+                            throw new Exception("Zip-Unzip VERIFY creates an error" + filebuffer.Length);
                         }
                     }
                     MessageBox.Show("Programer file Imported");
+                    // Setting DialogResult closes the dialog, once the file is stored.
+                    DialogResult = true;
                 }
             }
             catch (Exception ex)
@@ -404,27 +403,6 @@ namespace TorvaVex
                         lr.ACCOUNT = User;
                         lr.PROGFILENAME = progfilename;     //1st version of file name like 'ProgrammerFO4HC_V1.0_V1.15'
 
-                        // For the firmware types named below, the next block overwrites these
-                        // values.
-                        if (progfilename.IndexOf("V") >= 0)
-                        {
-                            string[] strArray = progfilename.Split(new string[] { "_V" }, StringSplitOptions.RemoveEmptyEntries);
-                            if (strArray.Length >= 2)
-                            {
-                                lr.FIRMWAREVERSION = "V" + strArray[1];
-                                Match vmatch = Regex.Match(strArray[1], @"^[0-9]+$");
-                                if (!vmatch.Success)
-                                    throw new Exception(Ot.Gtm(Tg.CE_Errors, "WrongFileVersion", "Please add the version into file name!"));
-                            }
-                            if (strArray.Length >= 3)
-                            {
-                                lr.HARDWAREVERSION = "V" + strArray[2];
-                                Match vmatch = Regex.Match(strArray[2], @"^[0-9]+$");
-                                if (!vmatch.Success)
-                                    throw new Exception(Ot.Gtm(Tg.CE_Errors, "WrongFileVersion", "Please add the version into file name!"));
-                            }
-                        }
-
                         if (Firmware == "ControlMode" || Firmware == "StandardMode" || Firmware == "DynamicMode")
                         {
                             lr.FIRMWAREVERSION = progfilename.Split(new string[] { ".", "-", "_" }, StringSplitOptions.RemoveEmptyEntries)[1];
@@ -473,18 +451,19 @@ namespace TorvaVex
 
                         //Veriy
                         byte[] verfyBuffer = ZipUnzip.GetBytesFromZipedBytes(ldt[0].BINTEXT);
-                        // The same reference comparison as in ImportProgrammerFile, so the loop
-                        // always runs.
-                        if (verfyBuffer != filebuffer)
+                        // The same comparison as in ImportProgrammerFile.
+                        if (!verfyBuffer.SequenceEqual(filebuffer))
                         {
                             for (int i = 0; i < filebuffer.Length; i++)
                             {
                                 if (verfyBuffer[i] != filebuffer[i])
                                     throw new Exception("Zip-Unzip VERIFY creates an error" + i);
                             }
+                            throw new Exception("Zip-Unzip VERIFY creates an error" + filebuffer.Length);
                         }
                     }
                     MessageBox.Show("Programer file changed");
+                    DialogResult = true;
                 }
             }
             catch (Exception ex)
