@@ -7,7 +7,8 @@
 //   pass-through 3A 40 4D 4C 3A 50 53 <part> <item>   (Ananda parts, reply FC 4C FCC 3A)
 // LEN of a request is 1, 2 or 4 bytes (low first); the form whose CRC checks is taken. The CRC is
 // CRC-16/MODBUS, low byte first, over DATA.Length + 5 bytes after the 3A (the span the program
-// sends). Frames it does not know get no answer.
+// sends). Frames it does not know get no answer. The riding-mode bootload (MainWindow.8) goes as
+// raw bytes: QuitPolling 51, a command 6C/6E/71 with a 3-byte address, then 128-byte blocks.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -90,6 +91,9 @@ namespace DeviceStandIn
         public byte RidingMode = 2;
         public byte ControllerFault, DisplayFault;
         public Dictionary<byte, BtFlash> BtFlashes = new Dictionary<byte, BtFlash>();
+        /// <summary>The image of the last riding-mode bootload (raw bytes, no frames).</summary>
+        public List<byte> SerialImage;
+        private byte serialCommand;
 
         public Devices()
         {
@@ -115,6 +119,8 @@ namespace DeviceStandIn
                 lock (gate)
                 {
                     while (input.Count > 0 && Take()) { }
+                    // A riding-mode bootload's short last block, or its end, shows by the line going quiet.
+                    if (serialCommand != 0 && input.Count > 0 && (DateTime.Now - lastByte).TotalMilliseconds > 60) SerialQuiet();
                     // A head that never completes a frame is dropped once the line is quiet.
                     if (input.Count > 0 && (DateTime.Now - lastByte).TotalMilliseconds > 300) { input.RemoveAt(0); lastByte = DateTime.Now; }
                     // A faulted part keeps reporting its fault (ReadError listens for it).
@@ -133,6 +139,22 @@ namespace DeviceStandIn
         {
             var b = input;
             if (b[0] == 0x51 && b.Count == 1) { b.Clear(); Send(new byte[] { 0x00 }); return true; }   // QuitPolling
+            if (serialCommand != 0)
+            {
+                if (b.Count < 128) return false;
+                SerialBlock(128);
+                return true;
+            }
+            if (b.Count == 4 && (b[0] == 0x6C || b[0] == 0x6E || b[0] == 0x71))
+            {
+                // Riding-mode bootload (control 6C, standard 6E, dynamic 71) at the address in bytes 1-3:
+                // 71 is echoed, the others get OK; 128-byte blocks follow, each answered with OK.
+                serialCommand = b[0];
+                SerialImage = new List<byte>();
+                b.Clear();
+                Send(new[] { serialCommand == 0x71 ? serialCommand : (byte)0 });
+                return true;
+            }
             if (b[0] != 0x3A) { b.RemoveAt(0); return true; }
             if (b.Count < 5) return false;
             if (b[1] == 0x40 && b[2] == 0x4D && b[3] == 0x4C)
@@ -205,6 +227,29 @@ namespace DeviceStandIn
                 else status = 1;
                 Reply(fc, fcc, new byte[] { 0x06, 0x00, 0x00, 0x20, status, 0, 0, 0, 0, 0, 0, 0 });
             }
+        }
+
+        /// <summary>
+        /// A quiet line during a riding-mode bootload: the start-application command (6D, 6F) or the
+        /// next frame ends it and the controller runs the new mode; anything else is a short block.
+        /// </summary>
+        private void SerialQuiet()
+        {
+            bool frame = input.Count > 7 && input[0] == 0x3A && input[1] == 0x53 && input[2] == 0x50;
+            if (frame || serialCommand != 0x71 && input[0] == serialCommand + 1 && input.Count <= 2)
+            {
+                RidingMode = (byte)(serialCommand == 0x6C ? 1 : serialCommand == 0x6E ? 2 : 3);
+                serialCommand = 0;
+                if (!frame) { input.Clear(); Send(new byte[] { 0 }); }
+            }
+            else SerialBlock(input.Count);
+        }
+
+        private void SerialBlock(int count)
+        {
+            SerialImage.AddRange(input.Take(count));
+            input.RemoveRange(0, count);
+            Send(new byte[] { 0 });
         }
 
         private ushort PackMillivolts { get { return (ushort)CellMillivolts.Sum(v => v); } }
