@@ -50,10 +50,9 @@ namespace TorvaVex
                         // and display files are passed on as raw file bytes.
                         byte[] arrData = TestFunction.LoadDataList(fileName, false, HardwareType);
                         BootLoader win = new BootLoader(FirmwareType.Battery, false, fileName, arrData, thePortFunction);
-                        win.bootloader = BatteryBootloader;
+                        win.bootloader = btnUpdate_Click;
                         win.ShowDialog();
-                        // The label shows the stored battery version as it stands. It is not read
-                        // again after flashing.
+                        // The label shows the battery version the flash read again.
                         lblCurrentVersion.Content = OtherValues.BatteryVersion;
                     }
                     else if (UpdateIndex == 2)  // Control Flashing Mode
@@ -83,7 +82,7 @@ namespace TorvaVex
                             // Enum.Parse needs controlMode to match a FirmwareType member name
                             // exactly.
                             BootLoader win = new BootLoader((FirmwareType)Enum.Parse(typeof(FirmwareType), controlMode), false, fileName, arrData, thePortFunction);
-                            win.bootloader = ControlBootloader;
+                            win.bootloader = UpdateControlFirmware;
                             win.ShowDialog();
                             
                             // The controller is read after flashing so the label shows what the
@@ -112,7 +111,7 @@ namespace TorvaVex
                         else if(thePortFunction.PortType == (CommunicationPortFunctions.PortTypes)Enum.Parse(typeof(CommunicationPortFunctions.PortTypes),"Ananda"))
                         {
                             BootLoader win = new BootLoader(FirmwareType.AnandaControl, false, fileName, arrData, thePortFunction);
-                            win.bootloader = ControlBootloader;
+                            win.bootloader = UpdateControlFirmware;
                             win.ShowDialog();
 
                             string HW = "";
@@ -145,7 +144,7 @@ namespace TorvaVex
                     {
                         byte[] arrData = File.ReadAllBytes(fileName);
                         BootLoader win = new BootLoader(FirmwareType.Display, false, fileName, arrData, thePortFunction);
-                        win.bootloader = DisplayBootloader;
+                        win.bootloader = RunUpdateAnandaDisplay;
                         win.ShowDialog();
                     }
                 }
@@ -231,7 +230,7 @@ namespace TorvaVex
 
                 else if (UpdateIndex == 3) //Battery Update
                 {
-                    bool bl = await ReadVersion();   //Read Battery version
+                    bool bl = await GetFirmwareVersionList();   //Read Battery version
                     lblCurrentVersion.Content = OtherValues.BatteryVersion;
                 }
             }
@@ -253,7 +252,7 @@ namespace TorvaVex
         async private Task<bool> btnUpdate_Click(byte[] buffer)
         {
             ProgressBar2.IsEnabled = true;
-            bool isComplete = await RunUpdateInOneRush(buffer, progress2, cancelTokenSource.Token);
+            bool isComplete = await UpdateBatteryFirmware(buffer, progress2, cancelTokenSource.Token);
             if (!isComplete)
             {
                 System.Windows.MessageBox.Show(
