@@ -331,9 +331,10 @@ namespace TorvaVex
             TabControl1.SelectedIndex = Array.Find(dataIndex, t => t != 0) - 1;
         }
 
+        // The battery version read (MainWindow.16) on the window's progress and token.
         async private Task<bool> ReadVersion()
         {
-            return true;
+            return await GetBatteryVersion(progress, cancelTokenSource.Token);
         }
 
         async private void COM_timer_Tick(object sender, EventArgs e)
@@ -466,7 +467,7 @@ namespace TorvaVex
                         var temp = await Task.Run(() => myCommonCommands2.Clear_Bafang_Error(0xB4, out errorInfo));
                         if (string.IsNullOrEmpty(errorInfo) && temp)
                         {
-                            log[4] = errorDesc;
+                            log[4] = Ot.Gtm(Tg.Common, "Success", "Success");
                         }
                     }
                     else
@@ -485,7 +486,7 @@ namespace TorvaVex
                         var temp = await Task.Run(() => myCommonCommands2.Clear_Bafang_Error(0xB1, out errorInfo));
                         if (string.IsNullOrEmpty(errorInfo) && temp)
                         {
-                            log[5] = errorDesc;
+                            log[5] = Ot.Gtm(Tg.Common, "Success", "Success");
                         }
                     }
                     else

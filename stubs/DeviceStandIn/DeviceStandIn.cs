@@ -78,6 +78,8 @@ namespace DeviceStandIn
         public Dictionary<byte, bool> PreChargePorts = new Dictionary<byte, bool>();
         public int Resets;
         public byte ErrorB1, ErrorB4;
+        /// <summary>Torque and cadence sensors (now, maximum), in hundredths.</summary>
+        public ushort Torque = 1250, TorqueMax = 8000, Cadence = 7190, CadenceMax = 12000;
         /// <summary>Controller serials bound in the battery (4 bytes Ananda, 8 ASCII Bafang).</summary>
         public List<byte[]> BoundControllers = new List<byte[]>();
         public byte[] RTC = { 24, 5, 17, 5, 12, 30, 15 };
@@ -177,6 +179,8 @@ namespace DeviceStandIn
                 Reply(fc, fcc, new byte[] { RelativeSOC, ErrorB1 });
             else if (fc == 0x50 && fcc == 0x33)
                 Reply(fc, fcc, BitConverter.GetBytes((short)(CurrentMilliamps / 10)).Concat(BitConverter.GetBytes((ushort)(PackMillivolts / 10))).Concat(new byte[] { 1, ErrorB4 }).ToArray());
+            else if (fc == 0x50 && fcc == 0x34 && data.Length == 1 && (data[0] == 1 || data[0] == 2))
+                Reply(fc, fcc, BitConverter.GetBytes(data[0] == 1 ? Torque : Cadence).Concat(BitConverter.GetBytes(data[0] == 1 ? TorqueMax : CadenceMax)).ToArray());
             else if (fc == 0x80 && fcc == 0x31)
             {
                 // Unbind the controllers from the battery named by its serial.

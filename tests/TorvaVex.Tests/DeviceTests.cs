@@ -100,6 +100,30 @@ namespace TorvaVex.Tests
         }
     }
 
+    public class DashboardTests
+    {
+        [Fact]
+        public void ChargeLoadAndSensorsAreReadAndErrorCodesCleared()
+        {
+            using var b = new Bench();
+            b.Device.ErrorB1 = 0x11;
+            string cmd08, cmd33, load, error;
+            Assert.Equal(80, b.Ebike.CMD_08_READ_SOC(out cmd08, out error));
+            Assert.Equal("", error);
+            Assert.NotEqual("", b.Ebike.Check_CMD08_ErrorCode_B1(cmd08));
+            Assert.True(b.Battery.Clear_Bafang_Error(0xB1, out error), error);
+            b.Ebike.CMD_08_READ_SOC(out cmd08, out error);
+            Assert.Equal("", b.Ebike.Check_CMD08_ErrorCode_B1(cmd08));
+
+            Assert.Equal(-1m, b.Ebike.CMD_33_READ_LOAD(out load, out cmd33, out decimal volts, out error));
+            Assert.Equal(36.1m, volts);
+            Assert.Equal("", b.Ebike.Check_CMD33_ErrorCode_B4(cmd33));
+            Assert.Equal(12.5, b.Ebike.Read_Sensor("TORQUE", out double max, out error, 5000));
+            Assert.Equal(80.0, max);
+            Assert.Equal(71, (int)b.Ebike.Read_Sensor("CADENCE", out max, out error, 5000));
+        }
+    }
+
     public class BindingTests
     {
         [Fact]
