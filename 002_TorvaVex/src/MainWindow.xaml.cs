@@ -552,8 +552,9 @@ namespace TorvaVex
                         lblMsgDashboard.Visibility = Visibility.Hidden;
                         break;
                     case 1:
-                        btnSaveReport.Visibility = Visibility.Collapsed;
-                        btnPrintReport.Visibility = Visibility.Collapsed;
+                        // The quick diagnosis report is saved and printed from this tab only.
+                        btnSaveReport.Visibility = Visibility.Visible;
+                        btnPrintReport.Visibility = Visibility.Visible;
 
                         // Every status image is reset to the spinner before the run, so
                         // Animation's green or red dots show only this run's results.
@@ -912,7 +913,7 @@ namespace TorvaVex
         //Quick Diagnosis for Sales [Method]
         async private Task<bool> RunAnanda(ProgressHandler progress, CancellationToken token)
         {
-            return true;
+            return await API_TestPointQuickDiagnosis2_IMM(progress, token);
         }
 
 

@@ -124,6 +124,19 @@ namespace TorvaVex.Tests
         }
     }
 
+    public class QuickDiagnosisTests
+    {
+        [Fact]
+        public async Task AnandaControllerDataCarriesTheFaultCode()
+        {
+            // RunAnanda reads byte 5: 0 all well, 0x60 the display, else the controller's code.
+            // (RunBafang's ReadError: AnandaControllerTests; DP_controller/DP_display are Control/Display.)
+            using var b = new Bench(Bike.Ananda);
+            b.Device.DisplayFault = 0x07;
+            Assert.Equal(0x60, (await b.Ebike.GetControlData2Async(b.Progress, b.Token))[5]);
+        }
+    }
+
     public class BindingTests
     {
         [Fact]
