@@ -40,7 +40,7 @@ namespace TorvaVex
                     startDate = DatePickerStartDate.SelectedDate.Value;
                     endDate = DatePickerEndDate.SelectedDate.Value;
                 }
-                if (ReportManager.LoadReport(txtframeNr.Text.Trim(), txtBarcode.Text.Trim(), txtbatteryType.Text.Trim(), startDate, endDate, out strMsg))
+                if (ReportManager.LoadReport(txtframe.Text.Trim(), txtBarcode.Text.Trim(), txtbatteryType.Text.Trim(), startDate, endDate, out strMsg))
                 {
                     foreach (ReportInfo info in ReportManager.ReportInfoList)
                     {
@@ -121,7 +121,7 @@ namespace TorvaVex
             // The branch is entered only when no field is usable on its own: frame number empty,
             // and barcode and battery type each empty or shorter than 4 characters. Any single
             // usable field enables Search without a date limit.
-            if ((txtframeNr.Text.Trim() == string.Empty) &&
+            if ((txtframe.Text.Trim() == string.Empty) &&
                 ((txtBarcode.Text.Trim() == string.Empty) || (txtBarcode.Text.Trim().Length < 4))
                 && ((txtbatteryType.Text.Trim() == string.Empty) || (txtbatteryType.Text.Trim().Length < 4)))
             {
