@@ -158,7 +158,7 @@ namespace TorvaVex {
         }
 
         private void btnClose_Click(object sender, RoutedEventArgs e) {
-            OtherValues.BatteryVoltage = cbxCellNr.SelectedItem.ToString().Replace("V", "");
+            OtherValues.BatteryVoltage = Util.GetDescription((CELLNR)PortFunction.CellNr).Replace("V", "");
             // Saves the values held by PortFunction rather than the combo box texts. After
             // initialisation every SelectionChanged handler has already copied its choice there.
             SavePort(PortFunction.CellNr, PortFunction.Port, PortFunction.Baudrate, PortFunction.Parity.ToString(), PortFunction.DataBits, PortFunction.StopBits.ToString());
