@@ -620,11 +620,10 @@ namespace TorvaVex
         {
             // Display languages
             string ErrorString = string.Empty;
-            // If this fails, the language list is never built and the window is not translated.
+            // If this fails, the window is not translated; the language list is built anyway.
             if (!InitDatabase(0, out ErrorString))
             {
                 MessageBox.Show(ErrorString, "Login in", MessageBoxButton.OK, MessageBoxImage.Error);
-                return;
             }
             // Only these two-letter names are offered in the language box.
             string[] SupportedCultureName = { "en", "zh" };
