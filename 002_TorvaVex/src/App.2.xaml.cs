@@ -27,6 +27,10 @@ namespace TorvaVex
                     string ErrorString;
                     UserManager.GetUserPermission(login.User, out ErrorString);
                     new TorvaVex.MainWindow(login.PortFunction).ShowDialog();
+                    // Without a restart, Window_Closing ends the program once it has taken the bike
+                    // out of PSP mode; a Shutdown here would cut that short.
+                    if (!TorvaVex.MainWindow.RestartProgram)
+                        return;
                 }
                 restart = TorvaVex.MainWindow.RestartProgram;
             }

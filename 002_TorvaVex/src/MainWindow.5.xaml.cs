@@ -347,9 +347,12 @@ namespace TorvaVex
                 }
             }
             // ---------------------------  END  -------------------------------
-            // After a logout or a language change the program goes back to the login.
+            // After a logout or a language change the program goes back to the login, with the
+            // port the PSP commands above opened again closed for the login's own port.
             if (!RestartProgram)
                 Environment.Exit(0);
+            else
+                thePortFunction.Close();
         }
     }
 }
