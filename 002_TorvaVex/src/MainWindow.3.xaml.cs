@@ -115,9 +115,10 @@ namespace TorvaVex
         {
             try
             {
-                // Results from a previous run are cleared before a new test starts.
+                // Results from a previous run are cleared before a new test starts; the course
+                // itself runs in startTestFunction (MainWindow.9).
                 BatteryTestResultList.Clear();
-                return true;
+                return await startTestFunction(progress, cancelToken);
             }
             catch (Exception ex)
             {
@@ -189,7 +190,29 @@ namespace TorvaVex
         public async Task<bool> TS_WarrantyPeriod(TestPointClass TestPointDefinition,
             ProgressHandler progress, CancellationToken cancelToken)
         {
-            return true;
+            // The battery is within its warranty while its cycle count stays at or below the
+            // nominal WarrantyPeriod. A missing nominal value throws, which fails the step.
+            int WarrantyCycles;
+            string err = string.Empty;
+            if (!TestPointDefinition.GetNominalValue(out WarrantyCycles, ValueTypes.WarrantyPeriod, out err))
+            {
+                throw new Exception(err);
+            }
+            progress.Report("GetCycleCount");
+            byte[] CycleArr = await myCommonCommands2.GetCycleCountAsync(progress, cancelToken);
+            if (CycleArr == null)
+            {
+                IsCommunicationInDiagnosis = false;
+                return false;
+            }
+            int Cycles = CycleArr.Length == 1 ? CycleArr[0] : BitConverter.ToUInt16(CycleArr, 0);
+            lblCycleCount.Content = Cycles.ToString();
+            m_Result.AddExtendedResult(TestPointDefinition, 1, ValueTypes.CycleTimes, Cycles);
+            if (Cycles <= WarrantyCycles)
+                return true;
+            // Out of warranty: the nominal value's result text goes to the tips and suggestion.
+            GetBMSNominalValue(TestPointDefinition, ValueTypes.WarrantyPeriod);
+            return false;
         }
 
         /// <summary>
@@ -226,7 +249,7 @@ namespace TorvaVex
         public async Task<bool> TS_CellVoltage(TestPointClass TestPointDefinition,
             ProgressHandler progress, CancellationToken cancelToken)
         {
-            return true;
+            return await GetBMSOperationalParametersAsync(TestPointDefinition, progress, cancelToken);
         }
         #endregion
 
@@ -234,7 +257,7 @@ namespace TorvaVex
         public async Task<bool> TS_CheckTemperature(TestPointClass TestPointDefinition,
             ProgressHandler progress, CancellationToken cancelToken)
         {
-            return true;
+            return await GetTempAsync(TestPointDefinition, progress, cancelToken);
         }
         #endregion
 
@@ -242,7 +265,7 @@ namespace TorvaVex
         public async Task<bool> TS_CheckSOC(TestPointClass TestPointDefinition,
             ProgressHandler progress, CancellationToken cancelToken)
         {
-            return true;
+            return await GetRelativeSOCAsync(TestPointDefinition, progress, cancelToken);
         }
         #endregion
 
@@ -250,7 +273,7 @@ namespace TorvaVex
         public async Task<bool> TS_CheckSOH(TestPointClass TestPointDefinition,
             ProgressHandler progress, CancellationToken cancelToken)
         {
-            return true;
+            return await GetSOHAsync(TestPointDefinition, progress, cancelToken);
         }
         #endregion
 
@@ -258,19 +281,21 @@ namespace TorvaVex
         public async Task<bool> TS_CheckFCC(TestPointClass TestPointDefinition,
             ProgressHandler progress, CancellationToken cancelToken)
         {
-            return true;
+            return await GetFCCAsync(TestPointDefinition, progress, cancelToken);
         }
         #endregion
 
         public async Task<bool> TS_ReadOtherParas(TestPointClass TestPointDefinition, ProgressHandler progress, CancellationToken cancelToken)
         {
-            return true;
+            return await SaveCurrentTestResult(TestPointDefinition, progress);
         }
 
         public async Task<bool> TS_ReadCANWarning(TestPointClass TestPointDefinition, ProgressHandler progress, CancellationToken cancelToken)
         {
-            // "N/A" means no CAN warning was read. Only that case marks the result as passed. The
-            // step returns true either way, so the outcome lives in theResult.
+            // GetCANWarningAsync (MainWindow.13) reads, shows and records the fault flags; the step
+            // fails when the faults found at the start of the diagnosis are still there.
+            bool success = await GetCANWarningAsync(progress, cancelToken, TestPointDefinition);
+            // "N/A" means no CAN warning was read. Only that case marks theResult as passed.
             if (m_batteryDetail.CANBatteryWarning != "N/A")
             {
                 theResult.ExceptionMessage = Flow.Common.ValueError;
@@ -280,7 +305,7 @@ namespace TorvaVex
                 theResult.Result = true;
                 theResult.ExceptionMessage = Flow.Common.ValueNormal;
             }
-            return true;
+            return success;
         }
 
         private void ButtonSelectSOCFile_Click(object sender, RoutedEventArgs e)
@@ -300,6 +325,8 @@ namespace TorvaVex
                     // A wrong file sets log to null. If the chosen path does not exist, log keeps
                     // its previous value.
                     log = ReadLog(path);
+                    // border_MouseDown writes only a file whose name stands here.
+                    LableYQName.Content = log == null ? "" : Path.GetFileName(path);
                     if (log == null)
                     {
                         MessageBox.Show("The SOC File is Wrong!", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
@@ -418,6 +445,11 @@ namespace TorvaVex
 
         private async void btnUpdateOnline_Click(object sender, RoutedEventArgs e)
         {
+            if (!File.Exists(System.AppDomain.CurrentDomain.BaseDirectory + @"SOC.zip"))
+            {
+                MessageBox.Show("The SOC Zip Not Exist!", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                return;
+            }
             if (COM_timer != null)
             {
                 this.IsTimer = false;
@@ -425,11 +457,6 @@ namespace TorvaVex
             }
             if (string.IsNullOrEmpty(TestStateCode))
                 TestStateCode = "INIT";
-            if (!File.Exists(System.AppDomain.CurrentDomain.BaseDirectory + @"SOC.zip"))
-            {
-                MessageBox.Show("The SOC Zip Not Exist!", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
-                return;
-            }
 
             await StartTestSOCOnline(ProgressUpdateSOC);
             if (COM_timer != null)
@@ -441,6 +468,11 @@ namespace TorvaVex
 
         private async void btnUpdateLocal_Click(object sender, RoutedEventArgs e)
         {
+            if (!File.Exists(System.AppDomain.CurrentDomain.BaseDirectory + @"SOC.zip"))
+            {
+                MessageBox.Show("The SOC Zip Not Exist!", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                return;
+            }
             if (COM_timer != null)
             {
                 this.IsTimer = false;
@@ -448,11 +480,6 @@ namespace TorvaVex
             }
             if (string.IsNullOrEmpty(TestStateCode))
                 TestStateCode = "INIT";
-            if (!File.Exists(System.AppDomain.CurrentDomain.BaseDirectory + @"SOC.zip"))
-            {
-                MessageBox.Show("The SOC Zip Not Exist!", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
-                return;
-            }
 
             await StartTestSOCLocal(ProgressUpdateSOC);
             if (COM_timer != null)
@@ -494,21 +521,6 @@ namespace TorvaVex
             }
         }
 
-        public async Task<bool> BatteryBootloader(byte[] buffer)
-        {
-            return true;
-        }
-
-        public async Task<bool> RunUpdateInOneRush(byte[] ArrayToFlash, ProgressHandler progress, CancellationToken cancelToken)
-        {
-            return true;
-        }
-
-        private async Task<bool> ReadBatteryVersion(ProgressHandler progress, CancellationToken token)
-        {
-            return true;
-        }
-
         /// <summary>
         /// A first byte of zero counts as an acknowledgement. The array must hold at least one
         /// byte.
@@ -519,28 +531,6 @@ namespace TorvaVex
                 return true;
             }
             return false;
-        }
-
-        public async Task<bool> ControlBootloader(byte[] buffer)
-        {
-            return true;
-        }
-
-
-
-        private async Task<bool> RunUpdateAnandaControl(byte[] buffer, ProgressHandler progress, CancellationToken cancelToken)
-        {
-            return true;
-        }
-
-        private async Task<bool> RunUpdateBAFANGControl(byte[] buffer, byte[] ArrayToFlash, ProgressHandler progress, CancellationToken cancelToken)
-        {
-            return true;
-        }
-
-        public async Task<bool> DisplayBootloader(byte[] buffer)
-        {
-            return true;
         }
 
         private void lblLatestVersion_MouseDown(object sender, MouseButtonEventArgs e)
