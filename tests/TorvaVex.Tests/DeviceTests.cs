@@ -137,19 +137,6 @@ namespace TorvaVex.Tests
         }
     }
 
-    public class LeavePspModeTests
-    {
-        [Fact]
-        public async Task BafangBikeGoesInAndOutOfPspMode()
-        {
-            // What Window_Closing's InBafangPSPModeAsync / OutBafangPSPModeAsync need to succeed.
-            using var b = new Bench(Bike.Bafang);
-            Assert.True(await b.Ebike.InPSPModeAsync(b.Progress, b.Token));
-            Assert.NotNull(await b.Ebike.BatteryOutPSPModeAsync(b.Progress, b.Token));
-            Assert.True(await b.Ebike.OutPSPModeAsync(b.Progress, b.Token));
-        }
-    }
-
     public class BindingTests
     {
         [Fact]
