@@ -331,9 +331,10 @@ namespace TorvaVex
             TabControl1.SelectedIndex = Array.Find(dataIndex, t => t != 0) - 1;
         }
 
+        // The battery version read (MainWindow.16) on the window's progress and token.
         async private Task<bool> ReadVersion()
         {
-            return true;
+            return await GetBatteryVersion(progress, cancelTokenSource.Token);
         }
 
         async private void COM_timer_Tick(object sender, EventArgs e)
@@ -466,7 +467,7 @@ namespace TorvaVex
                         var temp = await Task.Run(() => myCommonCommands2.Clear_Bafang_Error(0xB4, out errorInfo));
                         if (string.IsNullOrEmpty(errorInfo) && temp)
                         {
-                            log[4] = errorDesc;
+                            log[4] = Ot.Gtm(Tg.Common, "Success", "Success");
                         }
                     }
                     else
@@ -485,7 +486,7 @@ namespace TorvaVex
                         var temp = await Task.Run(() => myCommonCommands2.Clear_Bafang_Error(0xB1, out errorInfo));
                         if (string.IsNullOrEmpty(errorInfo) && temp)
                         {
-                            log[5] = errorDesc;
+                            log[5] = Ot.Gtm(Tg.Common, "Success", "Success");
                         }
                     }
                     else
@@ -551,8 +552,9 @@ namespace TorvaVex
                         lblMsgDashboard.Visibility = Visibility.Hidden;
                         break;
                     case 1:
-                        btnSaveReport.Visibility = Visibility.Collapsed;
-                        btnPrintReport.Visibility = Visibility.Collapsed;
+                        // The quick diagnosis report is saved and printed from this tab only.
+                        btnSaveReport.Visibility = Visibility.Visible;
+                        btnPrintReport.Visibility = Visibility.Visible;
 
                         // Every status image is reset to the spinner before the run, so
                         // Animation's green or red dots show only this run's results.
@@ -911,7 +913,7 @@ namespace TorvaVex
         //Quick Diagnosis for Sales [Method]
         async private Task<bool> RunAnanda(ProgressHandler progress, CancellationToken token)
         {
-            return true;
+            return await API_TestPointQuickDiagnosis2_IMM(progress, token);
         }
 
 
