@@ -63,6 +63,7 @@ namespace TorvaVex
             GroupBoxSOC.Visibility = Visibility.Collapsed;
             if (UpdateIndex == 1)
             {
+                OtherValues.DisplayVersion = PassThroughVersion(await myEbikeCommands2.GetDisplayVersionAsync(progress, cancelTokenSource.Token));
                 lblCurrentVersion.Content = OtherValues.DisplayVersion;
             }
             else if (UpdateIndex == 2)
@@ -150,6 +151,14 @@ namespace TorvaVex
                 bool BatteryConnected = await GetFirmwareVersionList();
                 lblCurrentVersion.Content = OtherValues.BatteryVersion;
             }
+        }
+
+        // A version read through the pass-through, taken as the controller's FW1/HW1 reads take
+        // theirs: the ASCII letters and digits. No hardware string comes with it, so HW is "-";
+        // no reply gives "".
+        private string PassThroughVersion(byte[] reply)
+        {
+            return reply == null ? "" : "FW:" + Regex.Replace(Encoding.ASCII.GetString(reply), "[^a-zA-Z0-9]", "") + " HW:-";
         }
     }
 }

@@ -88,7 +88,7 @@ namespace DeviceStandIn
         // Controller and display
         public string BafangControllerSN = "CT123456", BafangFirmware = "CR10S250.V21";
         public byte[] AnandaControllerSN = { 0x12, 0x34, 0x56, 0x78 };
-        public string AnandaControllerHW = "HW-AN01", AnandaControllerFW = "FWAN0203";
+        public string AnandaControllerHW = "HW-AN01", AnandaControllerFW = "FWAN0203", AnandaDisplayFW = "DPAN0105";
         /// <summary>1 control, 2 standard, 3 dynamic.</summary>
         public byte RidingMode = 2;
         public byte ControllerFault, DisplayFault;
@@ -394,12 +394,13 @@ namespace DeviceStandIn
             byte[] d = null;
             if (part == 0x41 && item == 0x16) d = RTC.Concat(new byte[] { 0 }).ToArray();
             else if (Bike == Bike.Ananda && part == 0x54 && item == 0xAA) d = new byte[] { 1, 0, 0, 0, 0, 0, 0, 0 };
+            else if (Bike == Bike.Ananda && part == 0x54 && item == 0x10) d = Encoding.ASCII.GetBytes(AnandaDisplayFW.PadRight(8, '\0'));
             else if (Bike == Bike.Ananda && part == 0x55)
             {
                 if (item == 0xAA) d = new byte[] { 1, 0, 0, 0, 0, 0, 0, 0 };
                 else if (item == 0x05) d = new byte[4].Concat(AnandaControllerSN).ToArray();
                 else if (item == 0x13) d = Encoding.ASCII.GetBytes(AnandaControllerHW.PadRight(8, '\0'));
-                else if (item == 0x15) d = Encoding.ASCII.GetBytes(AnandaControllerFW.PadRight(8, '\0'));
+                else if (item == 0x15 || item == 0x10) d = Encoding.ASCII.GetBytes(AnandaControllerFW.PadRight(8, '\0'));
                 else if (item == 0x01) d = new byte[] { 0, 0, 0, 0, 0, (byte)(ControllerFault != 0 ? ControllerFault : DisplayFault != 0 ? 0x60 : 0), 0, 0 };
             }
             if (d != null) Reply(0x4C, 0x3A, new byte[] { part, 0x00, 0x00, 0x06 }.Concat(d.Take(8)).ToArray());

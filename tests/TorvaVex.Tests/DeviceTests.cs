@@ -76,13 +76,16 @@ namespace TorvaVex.Tests
     public class AnandaControllerTests
     {
         [Fact]
-        public async Task ControllerVersionsAndRidingModeReadAndWrite()
+        public async Task VersionsAndRidingModeReadAndWrite()
         {
             using var b = new Bench(Bike.Ananda);
             var hw = await b.Ebike.GetControlHW1Async(b.Progress, b.Token);
             var fw = await b.Ebike.GetControlFW1Async(b.Progress, b.Token);
             Assert.Equal("HWAN01", Regex.Replace(Encoding.ASCII.GetString(hw), "[^a-zA-Z0-9]", ""));
             Assert.Equal("FWAN0203", Regex.Replace(Encoding.ASCII.GetString(fw), "[^a-zA-Z0-9]", ""));
+            // The versions ReadVersion and the display tile read through the pass-through.
+            Assert.Equal("DPAN0105", Regex.Replace(Encoding.ASCII.GetString(await b.Ebike.GetDisplayVersionAsync(b.Progress, b.Token)), "[^a-zA-Z0-9]", ""));
+            Assert.Equal("FWAN0203", Regex.Replace(Encoding.ASCII.GetString(await b.Ebike.GetControlVersionAsync(b.Progress, b.Token)), "[^a-zA-Z0-9]", ""));
 
             var set = await b.Ebike.SetDebugInfoAsync(new byte[] { 0, 0, 0, 0, 3, 0 }, b.Progress, b.Token);
             Assert.Equal((int)EbikeCommands.CommCommand.OK, set[0]);
