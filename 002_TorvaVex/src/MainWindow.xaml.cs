@@ -331,12 +331,15 @@ namespace TorvaVex
             TabControl1.SelectedIndex = Array.Find(dataIndex, t => t != 0) - 1;
         }
 
-        // The display and controller versions through the pass-through, then the battery version
-        // read (MainWindow.16), on the window's progress and token.
+        // The display version and, when not yet known, the controller version through the
+        // pass-through, then the battery version read (MainWindow.16), on the window's progress and
+        // token.
         async private Task<bool> ReadVersion()
         {
             OtherValues.DisplayVersion = PassThroughVersion(await myEbikeCommands2.GetDisplayVersionAsync(progress, cancelTokenSource.Token));
-            OtherValues.ControlVersion = PassThroughVersion(await myEbikeCommands2.GetControlVersionAsync(progress, cancelTokenSource.Token));
+            // A controller version the controller tile already read (Bafang name, Ananda FW/HW) is kept.
+            if (OtherValues.ControlVersion == "")
+                OtherValues.ControlVersion = PassThroughVersion(await myEbikeCommands2.GetControlVersionAsync(progress, cancelTokenSource.Token));
             return await GetBatteryVersion(progress, cancelTokenSource.Token);
         }
 
