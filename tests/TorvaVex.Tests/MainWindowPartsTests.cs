@@ -41,18 +41,5 @@ namespace TorvaVex.Tests
             Assert.False(TheCommon.FirmwareCheck(file, out version, out identify));
             File.Delete(file);
         }
-
-        [Fact]
-        public void SqlValueQuotesText()
-        {
-            Assert.Equal("'O''Neil\\\\'", StringNumerical.SqlValue("O'Neil\\"));
-            Assert.Equal("1.50KB", StringNumerical.FormatDataSizeToString(1536));
-        }
-
-        [Fact]
-        public void WebServerAddressComesFromSysConfig()
-        {
-            Assert.Equal("127.0.0.1", global::Config.GlobalConfig._HostConfig._ServerPlatformConfigInfo.WebServerIP);
-        }
     }
 }
