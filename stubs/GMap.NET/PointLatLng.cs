@@ -12,10 +12,5 @@ namespace GMap.NET
         public double Lat { get; set; }
 
         public double Lng { get; set; }
-
-        public override string ToString()
-        {
-            return string.Format(System.Globalization.CultureInfo.InvariantCulture, "{{Lat={0}, Lng={1}}}", Lat, Lng);
-        }
     }
 }

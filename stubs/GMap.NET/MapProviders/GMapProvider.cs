@@ -1,15 +1,9 @@
-// Stand-in for GMap.NET's map providers: names the tile source; every provider uses the
-// Web-Mercator projection of the control, and no tiles are loaded.
+// Stand-in for GMap.NET's map providers: every provider uses the Web-Mercator projection of the
+// control, and no tiles are loaded.
 namespace GMap.NET.MapProviders
 {
     public abstract class GMapProvider
     {
-        public abstract string Name { get; }
-
-        public override string ToString()
-        {
-            return Name;
-        }
     }
 
     public class GoogleChinaMapProvider : GMapProvider
@@ -18,11 +12,6 @@ namespace GMap.NET.MapProviders
 
         private GoogleChinaMapProvider()
         {
-        }
-
-        public override string Name
-        {
-            get { return "GoogleChinaMap"; }
         }
     }
 }
