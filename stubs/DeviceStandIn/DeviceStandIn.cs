@@ -452,7 +452,7 @@ namespace DeviceStandIn
         }
 
         /// <summary>CRC-16/MODBUS.</summary>
-        public static ushort Crc(byte[] data)
+        private static ushort Crc(byte[] data)
         {
             ushort crc = 0xFFFF;
             foreach (var x in data)
