@@ -4,6 +4,7 @@ using System.Data;
 using System.Data.Common;
 using System.Threading.Tasks;
 using DBLib;
+using static DBLib.DataSets.BaseTables;
 using Xunit;
 
 namespace TorvaVex.Tests
@@ -75,6 +76,58 @@ namespace TorvaVex.Tests
                 Assert.Equal(2, ids[0]);
                 Assert.Equal(41, ids[39]);
                 Assert.Equal(ids.Count, new HashSet<int>(ids).Count);
+            }
+        }
+
+        [Fact]
+        public void AdaptersInsertReadUpdateAndDeleteRows()
+        {
+            using (new TestDatabase())
+            {
+                BaseDbConnection db = DbBasis.PrimaryDB.BaseDbConnection;
+                DateTime testDate = new DateTime(2024, 5, 6, 7, 8, 9);
+                // Insert through the transaction adapter, as TestResult.WriteFinishedCode does.
+                using (DbConnection connection = db.GetNewConnection())
+                {
+                    connection.Open();
+                    DbTransaction transaction = connection.BeginTransaction();
+                    DbDataAdapter adapter = db.GetDataAdapter("SELECT * FROM VEHICLES", connection, transaction);
+                    VEHICLESDataTable table = new VEHICLESDataTable();
+                    adapter.Fill(table);
+                    VEHICLESRow row = table.NewVEHICLESRow();
+                    row.VEHICLES_ID = 7;
+                    row.SERIALNR = "SN-1";
+                    row.TEST_DATE = testDate;
+                    table.AddVEHICLESRow(row);
+                    adapter.Update(table);
+                    transaction.Commit();
+                }
+                // Read back and change through ZRDataAdapter, as TestCourse and TestResult do.
+                IDbConnection zrConnection = DbBasis.PrimaryDB.GetDbConnection();
+                zrConnection.Open();
+                ZRDataAdapter zrAdapter = DbBasis.PrimaryDB.ZRDataAdapter("SELECT * FROM VEHICLES", zrConnection);
+                VEHICLESDataTable read = new VEHICLESDataTable();
+                zrAdapter.Fill(read);
+                Assert.Equal("SN-1", read[0].SERIALNR);
+                Assert.Equal(testDate, read[0].TEST_DATE);
+                IDbTransaction zrTransaction = zrConnection.BeginTransaction();
+                read[0].SERIALNR = "SN-2";
+                Assert.Equal(1, zrAdapter.Update(read, zrTransaction));
+                zrTransaction.Commit();
+                zrConnection.Close();
+                // Delete through the adapter with a command builder, as UserManager does.
+                using (DbConnection connection = db.GetNewConnection())
+                {
+                    DbCommandBuilder builder;
+                    DbDataAdapter adapter = db.GetDataAdapter("SELECT * FROM VEHICLES", connection, out builder);
+                    VEHICLESDataTable table = new VEHICLESDataTable();
+                    adapter.Fill(table);
+                    Assert.Equal("SN-2", table[0].SERIALNR);
+                    table[0].Delete();
+                    adapter.Update(table);
+                    table.Clear();
+                    Assert.Equal(0, db.GetDataAdapter("SELECT * FROM VEHICLES", connection).Fill(table));
+                }
             }
         }
 
