@@ -1,24 +1,19 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
 
 namespace TorvaVex
 {
     /// <summary>
-    /// One progress report: the percentage reached, its text and, where a caller sets them, the
-    /// command type and a connection status.
+    /// One progress report: the percentage reached, its text and, where a caller sets it, the
+    /// command type.
     /// </summary>
     public class ProgressArg
     {
-        public enum ProgressStatus { None, ConnectionSuccessfully, ConnectionFailure }
-
         public double ProgressPercentage { get; set; }
         public double Percent { get { return ProgressPercentage; } }
         public string PercentDescription { get; set; }
         public Enum CmdType { get; set; }
-        public ProgressStatus Value { get; set; }
-        public object Info { get; set; }
 
         public ProgressArg(string description) : this(0, description) { }
 
@@ -31,18 +26,6 @@ namespace TorvaVex
         public ProgressArg(int percent, string description, Enum cmdType) : this(percent, description)
         {
             CmdType = cmdType;
-        }
-
-        /// <summary>A report carrying device information read by the caller.</summary>
-        public ProgressArg(object info) : this(0, info == null ? "" : info.ToString())
-        {
-            Info = info;
-        }
-
-        /// <summary>Step <paramref name="done"/> of <paramref name="total"/>; the token and elapsed time are not shown.</summary>
-        public ProgressArg(CancellationToken token, TimeSpan elapsed, int done, int total)
-            : this(total > 0 ? done * 100 / total : 0, "")
-        {
         }
     }
 
@@ -138,11 +121,6 @@ namespace TorvaVex
             if (arg == null)
                 arg = new ProgressArg(0, step);
             arg.ProgressPercentage = current;
-            OnProgress(arg);
-        }
-
-        public void Update(ProgressArg arg)
-        {
             OnProgress(arg);
         }
 

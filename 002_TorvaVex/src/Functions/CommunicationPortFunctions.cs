@@ -77,11 +77,6 @@ namespace TorvaVex.Functions
             OnMessageEvent?.Invoke(this, "Close " + Port);
         }
 
-        public bool CheckPortIfAvailable(string portName)
-        {
-            return SerialPort.GetPortNames().Contains(portName, StringComparer.OrdinalIgnoreCase);
-        }
-
         public void SendData(byte[] data)
         {
             Open();
