@@ -186,7 +186,7 @@ namespace TorvaVex
             return bBringBatteryVersion;
         }
 
-        private async void TabControl1_LoadPageData(object sender, SelectionChangedEventArgs e)
+        private async Task TabControl1_LoadPageData(object sender, SelectionChangedEventArgs e)
         {
             // 所有封包共用 serial port，在跳頁時先關閉不必要的 serial port
             try

@@ -539,14 +539,15 @@ namespace TorvaVex
 
 
         //Page Load method
-        private void TabControl1_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        private async void TabControl1_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // SelectionChanged bubbles up from selectors inside the tabs, such as lists and combo
             // boxes. This test handles only the TabControl's own selection changes.
             if (e.Source is TabControl)
             {
-                // Closes the shared port and reads the device data of tabs 4-6 (MainWindow.5).
-                TabControl1_LoadPageData(sender, e);
+                // Closes the shared port and reads the device data of tabs 4-6 (MainWindow.5), before
+                // the tab's own reads below use the same port.
+                await TabControl1_LoadPageData(sender, e);
 
                 // Case numbers are tab indexes. A collapsed tab keeps its index, so the cases stay
                 // aligned with dataIndex.
