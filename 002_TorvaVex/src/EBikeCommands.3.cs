@@ -31,6 +31,10 @@ namespace TorvaVex
             // and 2, so at most twice.
             byte[] result = null;
 
+            // The port is opened on first use, as TransmitAndCheckAck does.
+            if (!mySerialPort.IsOpen)
+                mySerialPort.Open();
+
             // Stays 1 when no frame matches, so progress then reports a single attempt.
             int retry = 1;
 

@@ -309,8 +309,11 @@ namespace TorvaVex
                 btnRunQuick.IsEnabled = false;
                 btnPrintReport.IsEnabled = false;
                 btnSaveReport.IsEnabled = false;
-                // Animation (MainWindow.xaml.cs) draws the result dots once the dashboard reads are in.
+                // The shaking image starts before the long diagnosis awaits begin.
                 await Dispatcher.BeginInvoke(new UpdateDelegate(Animation));
+                // The result dots wait for what the battery-only poll (COM_timer_Tick) reads.
+                if (IsOnlyBattery)
+                    QuickRunAnimation();
 
                 bool bRetData = false;
 
@@ -387,6 +390,34 @@ namespace TorvaVex
             }
         }
 
+
+        /// <summary>
+        /// Fades the diagnosis image out over one second while shaking it sideways between -1 and 5
+        /// pixels every 0.1 seconds. Nothing here stops the shake; the caller hides the image when
+        /// the diagnosis ends.
+        /// </summary>
+        private async void Animation()
+        {
+            try
+            {
+                ImgDiagnosis.RenderTransform = new TranslateTransform(0, 0);
+                DoubleAnimation btnRunQuickDisappear = new DoubleAnimation(1, 0, new Duration(TimeSpan.FromSeconds(1)));
+                ImgDiagnosis.BeginAnimation(UIElement.OpacityProperty, btnRunQuickDisappear);
+                ImgDiagnosis.Margin = new Thickness(0, 0, 0, 0);
+                DoubleAnimation doubleAnimation = new DoubleAnimation(-1, 5, new Duration(TimeSpan.FromSeconds(0.1)));
+                doubleAnimation.AutoReverse = true;
+                doubleAnimation.RepeatBehavior = RepeatBehavior.Forever;
+                // A fresh transform replaces the one set above, so the shake starts from offset
+                // zero.
+                ImgDiagnosis.RenderTransform = new TranslateTransform();
+                ImgDiagnosis.RenderTransform.BeginAnimation(TranslateTransform.XProperty, doubleAnimation);
+            }
+            catch (Exception ex)
+            {
+                Util.ErrorLogTxt(ex);
+                MessageBox.Show(ex.Message, "", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
 
 
 

@@ -404,7 +404,7 @@ namespace TorvaVex
                 lblRange.Content = "";
             }
             // If the read produced no raw frame, the previous frame stays in recBattery.Tag. The
-            // error-code checks below and Animation read that Tag, so they never lose the last
+            // error-code checks below and QuickRunAnimation read that Tag, so they never lose the last
             // known frame.
             cmd08 = cmd08 == null ? recBattery.Tag.ToString() : cmd08;
             recBattery.Tag = cmd08;
@@ -529,7 +529,7 @@ namespace TorvaVex
 
 
             // Communication counts as established only when all six slots were filled during this
-            // tick. Animation keeps retrying until IsCommunicationInDiagnosis is false.
+            // tick. QuickRunAnimation keeps retrying until IsCommunicationInDiagnosis is false.
             if(log[0] != null && log[1] != null && log[2] != null && log[3] != null && log[4] != null && log[5] != null)
             {
                 imgConnect.Visibility = Visibility.Collapsed;
@@ -564,7 +564,7 @@ namespace TorvaVex
                         btnPrintReport.Visibility = Visibility.Visible;
 
                         // Every status image is reset to the spinner before the run, so
-                        // Animation's green or red dots show only this run's results.
+                        // QuickRunAnimation's green or red dots show only this run's results.
                         foreach (var imag in StatusPanel.Children)
                         {
                             if (imag is Image)
@@ -808,7 +808,7 @@ namespace TorvaVex
 
         #region  Diagnosis Function
         //Quick Run Animation 
-        async private void Animation()
+        async private void QuickRunAnimation()
         {
             // Results are drawn only after the timer tick has marked communication as established.
             // Otherwise this method waits 3 s and calls itself. The call runs only up to its next
@@ -912,7 +912,7 @@ namespace TorvaVex
             else
             {
                 await Task.Delay(3000);
-                Animation();
+                QuickRunAnimation();
             }
         }
 

@@ -135,6 +135,9 @@ namespace TorvaVex.Tests
             // RunAnanda reads byte 5: 0 all well, 0x60 the display, else the controller's code.
             // (RunBafang's ReadError: AnandaControllerTests; DP_controller/DP_display are Control/Display.)
             using var b = new Bench(Bike.Ananda);
+            // btnConnect_Click and every tab change leave the port closed; the pass-through opens it.
+            b.Port.Close();
+            Assert.Equal(0, (await b.Ebike.GetControlData2Async(b.Progress, b.Token))[5]);
             b.Device.DisplayFault = 0x07;
             Assert.Equal(0x60, (await b.Ebike.GetControlData2Async(b.Progress, b.Token))[5]);
         }
