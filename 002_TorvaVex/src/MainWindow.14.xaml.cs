@@ -63,7 +63,6 @@ namespace TorvaVex
             GroupBoxSOC.Visibility = Visibility.Collapsed;
             if (UpdateIndex == 1)
             {
-                OtherValues.DisplayVersion = PassThroughVersion(await myEbikeCommands2.GetDisplayVersionAsync(progress, cancelTokenSource.Token));
                 lblCurrentVersion.Content = OtherValues.DisplayVersion;
             }
             else if (UpdateIndex == 2)
@@ -153,12 +152,11 @@ namespace TorvaVex
             }
         }
 
-        // A version read through the pass-through, taken as the controller's FW1/HW1 reads take
-        // theirs: the ASCII letters and digits. No hardware string comes with it, so HW is "-";
-        // no reply gives "".
-        private string PassThroughVersion(byte[] reply)
+        // A part's [ack, FW, HW] version reply, shown as the battery tile shows its version; no
+        // reply gives "".
+        private string PartVersion(byte[] reply)
         {
-            return reply == null ? "" : "FW:" + Regex.Replace(Encoding.ASCII.GetString(reply), "[^a-zA-Z0-9]", "") + " HW:-";
+            return reply == null || reply.Length < 3 ? "" : "FW:V" + reply[1] + " HW:V" + reply[2];
         }
     }
 }

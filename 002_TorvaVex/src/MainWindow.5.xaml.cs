@@ -186,6 +186,52 @@ namespace TorvaVex
             return bBringBatteryVersion;
         }
 
+        private async void COM_timer_Tick(object sender, EventArgs e)
+        {
+            try
+            {
+                // The timer stays off while the awaited read runs, so ticks cannot overlap on the
+                // port. It is re-enabled only while IsTimer is set, including after any exception.
+                COM_timer.IsEnabled = false;
+
+                if (IsOnlyBattery)
+                {
+                    var xxx = await ReadVersion();
+                    bool Connect = xxx;
+                    if (Connect)
+                    {
+                        imgConnect.Source = new BitmapImage(new Uri("Images/connected.PNG", UriKind.Relative));
+                    }
+                    else
+                    {
+                        imgConnect.Source = new BitmapImage(new Uri("Images/disconnect.PNG", UriKind.Relative));
+                    }
+                }
+                // The poll (MainWindow.xaml.cs) runs after the check, while the timer is still off.
+                await COM_timer_Poll();
+                if (IsTimer)
+                    COM_timer.IsEnabled = true;
+            }
+            catch (InvalidOperationException)
+            {
+                imgConnect.Source = new BitmapImage(new Uri("Images/disconnect.PNG", UriKind.Relative));
+                if (IsTimer)
+                    COM_timer.IsEnabled = true;
+            }
+            catch (UnauthorizedAccessException)
+            {
+                imgConnect.Source = new BitmapImage(new Uri("Images/disconnect.PNG", UriKind.Relative));
+                if (IsTimer)
+                    COM_timer.IsEnabled = true;
+            }
+            catch (Exception)
+            {
+                imgConnect.Source = new BitmapImage(new Uri("Images/disconnect.PNG", UriKind.Relative));
+                if (IsTimer)
+                    COM_timer.IsEnabled = true;
+            }
+        }
+
         private async Task TabControl1_LoadPageData(object sender, SelectionChangedEventArgs e)
         {
             // 所有封包共用 serial port，在跳頁時先關閉不必要的 serial port

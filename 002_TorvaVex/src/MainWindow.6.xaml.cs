@@ -311,7 +311,7 @@ namespace TorvaVex
                 btnSaveReport.IsEnabled = false;
                 // The shaking image starts before the long diagnosis awaits begin.
                 await Dispatcher.BeginInvoke(new UpdateDelegate(Animation));
-                // The result dots wait for what the battery-only poll (COM_timer_Tick) reads.
+                // The result dots wait for what the battery-only poll (COM_timer_Poll) reads.
                 if (IsOnlyBattery)
                     QuickRunAnimation();
 

@@ -331,19 +331,18 @@ namespace TorvaVex
             TabControl1.SelectedIndex = Array.Find(dataIndex, t => t != 0) - 1;
         }
 
-        // The display version and, when not yet known, the controller version through the
-        // pass-through, then the battery version read (MainWindow.16), on the window's progress and
-        // token.
+        // The display, controller and battery versions, each read from its part on the window's
+        // progress and token; true when all three answered.
         async private Task<bool> ReadVersion()
         {
-            OtherValues.DisplayVersion = PassThroughVersion(await myEbikeCommands2.GetDisplayVersionAsync(progress, cancelTokenSource.Token));
-            // A controller version the controller tile already read (Bafang name, Ananda FW/HW) is kept.
-            if (OtherValues.ControlVersion == "")
-                OtherValues.ControlVersion = PassThroughVersion(await myEbikeCommands2.GetControlVersionAsync(progress, cancelTokenSource.Token));
-            return await GetBatteryVersion(progress, cancelTokenSource.Token);
+            OtherValues.DisplayVersion = PartVersion(await myEbikeCommands2.GETDisplayAsync(progress, cancelTokenSource.Token));
+            OtherValues.ControlVersion = PartVersion(await myEbikeCommands2.GETControlAsync(progress, cancelTokenSource.Token));
+            OtherValues.BatteryVersion = PartVersion(await myEbikeCommands2.GETBatteryAsync(progress, cancelTokenSource.Token));
+            return OtherValues.DisplayVersion != "" && OtherValues.ControlVersion != "" && OtherValues.BatteryVersion != "";
         }
 
-        async private void COM_timer_Tick(object sender, EventArgs e)
+        // The battery-only poll; COM_timer_Tick (MainWindow.5) runs it after its connection check.
+        async private Task COM_timer_Poll()
         {
             // IsTimer is cleared while a frame number is being saved, so ticks that still fire do
             // nothing.
@@ -608,7 +607,10 @@ namespace TorvaVex
                                 }
                             }
 
-                            ReadVersion();
+                            // The tab's own reads wait until the versions are in: one reader on the port.
+                            TabControl1.IsEnabled = false;
+                            await ReadVersion();
+                            TabControl1.IsEnabled = true;
                         }
                         break;
                     case 6:
@@ -618,7 +620,9 @@ namespace TorvaVex
 
                         if (OtherValues.DisplayVersion == "" || OtherValues.ControlVersion == "" || OtherValues.BatteryVersion == "")
                         {
-                            ReadVersion();
+                            TabControl1.IsEnabled = false;
+                            await ReadVersion();
+                            TabControl1.IsEnabled = true;
                         }
                         break;
                     case 7:
@@ -821,7 +825,7 @@ namespace TorvaVex
                 {
                     await Task.Delay(990);
                 }
-                // Slots are compared with the same localized "Success" text that COM_timer_Tick
+                // Slots are compared with the same localized "Success" text that COM_timer_Poll
                 // stores. Both places must use the same Ot.Gtm key.
                 if (log[0] == Ot.Gtm(Tg.Common, "Success", "Success"))
                 {

@@ -88,7 +88,9 @@ namespace DeviceStandIn
         // Controller and display
         public string BafangControllerSN = "CT123456", BafangFirmware = "CR10S250.V21";
         public byte[] AnandaControllerSN = { 0x12, 0x34, 0x56, 0x78 };
-        public string AnandaControllerHW = "HW-AN01", AnandaControllerFW = "FWAN0203", AnandaDisplayFW = "DPAN0105";
+        public string AnandaControllerHW = "HW-AN01", AnandaControllerFW = "FWAN0203";
+        /// <summary>The versions the parts give to their direct read (FC 0x18 / 0x20), on both bikes.</summary>
+        public byte ControllerFW = 21, ControllerHW = 1, DisplayFW = 5, DisplayHW = 1;
         /// <summary>1 control, 2 standard, 3 dynamic.</summary>
         public byte RidingMode = 2;
         public byte ControllerFault, DisplayFault;
@@ -195,6 +197,8 @@ namespace DeviceStandIn
             if (fc == 0x10 || fc == 0x0E) BatteryCommand(fc, fcc, data);
             else if (fc == 0x06) Mitevik(fcc, data);
             else if (fc >= 0x61 && fc <= 0x64) Bootloader(fc, fcc, data);
+            else if (fc == 0x18 && fcc == 0x51) Reply(fc, fcc, new byte[] { 0, ControllerFW, ControllerHW });
+            else if (fc == 0x20 && fcc == 0x41) Reply(fc, fcc, new byte[] { 0, DisplayFW, DisplayHW });
             else if (fc == 0x50 && fcc == 0x0B && data.Length == 0 && Bike == Bike.Bafang)
                 Reply(fc, fcc, Encoding.ASCII.GetBytes(BafangFirmware + "CSD"[RidingMode - 1]));
             else if (fc == 0x50 && fcc == 0x08)
@@ -264,7 +268,7 @@ namespace DeviceStandIn
             var part = fc == 0x0E ? Tool : Battery;
             switch (fcc)
             {
-                case 0x01: r = new byte[] { 0, part.FW, part.HW }; break;
+                case 0x01: case 0x41: r = new byte[] { 0, part.FW, part.HW }; break;
                 case 0x02: r = Encoding.ASCII.GetBytes(HWType); break;
                 case 0x03: r = Encoding.ASCII.GetBytes(FWType); break;
                 case 0x04: r = Encoding.ASCII.GetBytes(BatterySN); break;
@@ -394,13 +398,12 @@ namespace DeviceStandIn
             byte[] d = null;
             if (part == 0x41 && item == 0x16) d = RTC.Concat(new byte[] { 0 }).ToArray();
             else if (Bike == Bike.Ananda && part == 0x54 && item == 0xAA) d = new byte[] { 1, 0, 0, 0, 0, 0, 0, 0 };
-            else if (Bike == Bike.Ananda && part == 0x54 && item == 0x10) d = Encoding.ASCII.GetBytes(AnandaDisplayFW.PadRight(8, '\0'));
             else if (Bike == Bike.Ananda && part == 0x55)
             {
                 if (item == 0xAA) d = new byte[] { 1, 0, 0, 0, 0, 0, 0, 0 };
                 else if (item == 0x05) d = new byte[4].Concat(AnandaControllerSN).ToArray();
                 else if (item == 0x13) d = Encoding.ASCII.GetBytes(AnandaControllerHW.PadRight(8, '\0'));
-                else if (item == 0x15 || item == 0x10) d = Encoding.ASCII.GetBytes(AnandaControllerFW.PadRight(8, '\0'));
+                else if (item == 0x15) d = Encoding.ASCII.GetBytes(AnandaControllerFW.PadRight(8, '\0'));
                 else if (item == 0x01) d = new byte[] { 0, 0, 0, 0, 0, (byte)(ControllerFault != 0 ? ControllerFault : DisplayFault != 0 ? 0x60 : 0), 0, 0 };
             }
             if (d != null) Reply(0x4C, 0x3A, new byte[] { part, 0x00, 0x00, 0x06 }.Concat(d.Take(8)).ToArray());

@@ -83,13 +83,21 @@ namespace TorvaVex.Tests
             var fw = await b.Ebike.GetControlFW1Async(b.Progress, b.Token);
             Assert.Equal("HWAN01", Regex.Replace(Encoding.ASCII.GetString(hw), "[^a-zA-Z0-9]", ""));
             Assert.Equal("FWAN0203", Regex.Replace(Encoding.ASCII.GetString(fw), "[^a-zA-Z0-9]", ""));
-            // The versions ReadVersion and the display tile read through the pass-through.
-            Assert.Equal("DPAN0105", Regex.Replace(Encoding.ASCII.GetString(await b.Ebike.GetDisplayVersionAsync(b.Progress, b.Token)), "[^a-zA-Z0-9]", ""));
-            Assert.Equal("FWAN0203", Regex.Replace(Encoding.ASCII.GetString(await b.Ebike.GetControlVersionAsync(b.Progress, b.Token)), "[^a-zA-Z0-9]", ""));
 
             var set = await b.Ebike.SetDebugInfoAsync(new byte[] { 0, 0, 0, 0, 3, 0 }, b.Progress, b.Token);
             Assert.Equal((int)EbikeCommands.CommCommand.OK, set[0]);
             Assert.Equal(3, (await b.Ebike.GetDebugInfoAsync(b.Progress, b.Token))[4]);
+
+            // ReadVersion's reads: [ack, FW, HW] from each part, on both bikes; a silent bike gives none.
+            foreach (var bike in new[] { Bike.Ananda, Bike.Bafang })
+            {
+                b.Device.Bike = bike;
+                Assert.Equal(new byte[] { 0, 5, 1 }, await b.Ebike.GETDisplayAsync(b.Progress, b.Token));
+                Assert.Equal(new byte[] { 0, 21, 1 }, await b.Ebike.GETControlAsync(b.Progress, b.Token));
+                Assert.Equal(new byte[] { 0, 7, 3 }, await b.Ebike.GETBatteryAsync(b.Progress, b.Token));
+            }
+            b.Device.Silent = true;
+            Assert.Null(await b.Ebike.GETDisplayAsync(b.Progress, b.Token));
         }
 
         [Fact]
