@@ -51,3 +51,6 @@ INSERT IGNORE INTO USER_ROLE (UID, ROLE_UID, USER_UID) VALUES (1, 1, 1);
 
 -- Seed: the test classes the program loads its test courses by (MainWindow, BatteryInputWindow); the editor lists them.
 INSERT IGNORE INTO VEHICLES_TESTCLASS (TESTCLASS) VALUES ('Vehicles'), ('BatteryInput'), ('BatteryNoLoad');
+
+-- Seed: one text for each language the login offers, so the translation page lists them and texts can be added.
+INSERT IGNORE INTO TRANSLATION (UID, LANGUAGE, TEXTGROUP, TEXTKEY, TEXT) VALUES (1, 'en', 'Common', 'Success', 'Success'), (2, 'zh', 'Common', 'Success', '成功');

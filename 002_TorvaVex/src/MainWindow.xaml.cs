@@ -642,6 +642,7 @@ namespace TorvaVex
                         UserManagement myUserManagement = new UserManagement();
                         myUserManagement.LoadUserData();
                         myUserManagement.LoadPermissions();
+                        lblAccountMange_MouseDown(null, null);
                         break;
                 }
             }

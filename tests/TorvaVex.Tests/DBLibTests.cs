@@ -18,6 +18,7 @@ namespace TorvaVex.Tests
             {
                 BaseDbConnection db = DatabaseConnection.MainDBAccess.myDB.BaseDbConnection;
                 Assert.NotEmpty(db.ConnectDatabase());
+                Assert.Equal(new[] { "en", "zh" }, db.GetAvailableLanguages());
                 using (DbConnection connection = db.GetNewConnection())
                 {
                     DbCommandBuilder builder;
@@ -28,7 +29,7 @@ namespace TorvaVex.Tests
                     table.Rows.Add(null, "xx", "Login_UI", "b", "y");
                     adapter.Update(table);
                 }
-                Assert.Single(db.GetAvailableLanguages(), "xx");
+                Assert.Equal(new[] { "en", "zh", "xx" }, db.GetAvailableLanguages());
             }
         }
 
