@@ -1225,7 +1225,8 @@ namespace TorvaVex
         private void Image_MouseDown(object sender, MouseButtonEventArgs e)
         {
             // Only for the name "admin". The credentials are checked against the selected database
-            // before the bootloader dialog opens.
+            // before the bootloader dialog opens, or, with the right button, the transfer of the
+            // users and roles to the database not chosen.
             if (tx_userID.Text.Trim() == "admin")
             {
                 string ErrorString = string.Empty;
@@ -1236,6 +1237,12 @@ namespace TorvaVex
                 }
                 if (UserManager.SetCurrentUser(tx_userID.Text, tx_userPwd.Password, true, out ErrorString))
                 {
+                    if (e.ChangedButton == MouseButton.Right)
+                    {
+                        DbBasis.SecondaryDB = DbBasis.getDbObject(new DatabaseConnection(1 - ComboBoxDB.SelectedIndex, "MainDataBase").ConnectionInfo);
+                        new TransferDataWindow().ShowDialog();
+                        return;
+                    }
                     AddBootloaderToDB Add_Bootloader = new AddBootloaderToDB(tx_userID.Text.Trim(),FirmwareType.EN);
                     Add_Bootloader.ShowDialog();
                 }
