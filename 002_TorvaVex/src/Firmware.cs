@@ -51,12 +51,13 @@ namespace Firmware
         }
 
         /// <summary>
-        /// The newest file of the type whose name contains hardwareKey ("" takes the newest of
-        /// the type); null when there is none.
+        /// The newest file of the type whose name holds hardwareKey as a whole "_"-separated part
+        /// (SR20 takes "SR20_V12_V3", not "SR20-shimano_V5_V2"; "" takes the newest of the type);
+        /// null when there is none.
         /// </summary>
         public static FirmwareData GetFirmwareData(FirmwareType type, string hardwareKey)
         {
-            return GetFirmwareData(type).FindLast(f => f.ProgFileName.Contains(hardwareKey));
+            return GetFirmwareData(type).FindLast(f => hardwareKey == "" || Array.IndexOf(f.ProgFileName.Split('_'), hardwareKey) >= 0);
         }
     }
 

@@ -1112,15 +1112,13 @@ namespace TorvaVex
 
                 //3. Start Control Bootloading 
                 progress5.OnProgress(new ProgressArg(0, Ot.Gtm(Tg.CE_DisToBootload, "Switching to Bootloader Mode") + "... ", MyCommon.ModeType.UpdateControlUnit));
-                await henshintolol_CONTROL(open.FileName);
+                return await henshintolol_CONTROL(open.FileName);
             } else
             {
                 //3. Start Control Bootloading
                 progress5.OnProgress(new ProgressArg(0, Ot.Gtm(Tg.CE_DisToBootload, "Switching to Bootloader Mode") + "... ", MyCommon.ModeType.UpdateControlUnit));
-                await henshintolol_CONTROL(null, buffer);
+                return await henshintolol_CONTROL(null, buffer);
             }
-
-            return true;
         }
 
 
@@ -1190,14 +1188,12 @@ namespace TorvaVex
                 }
 
                 //3. Start Standard Bootloading 
-                await henshintolol_DISPLAY(open.FileName);
+                return await henshintolol_DISPLAY(open.FileName);
             } else
             {
                 //3. Start Standard Bootloading 
-                await henshintolol_DISPLAY(null, buffer);
+                return await henshintolol_DISPLAY(null, buffer);
             }
-
-            return true;
         }
 
 
@@ -1267,16 +1263,14 @@ namespace TorvaVex
 
                 //3. Start Dynamic Bootloading
                 progress4.OnProgress(new ProgressArg(0, Ot.Gtm(Tg.CE_DisToBootload, "Switching to Bootloader Mode") + "... "));
-                await henshintolol_MOTOR(open.FileName);
+                return await henshintolol_MOTOR(open.FileName);
             }
             else
             {
                 //3. Start Dynamic Bootloading
                 progress4.OnProgress(new ProgressArg(0, Ot.Gtm(Tg.CE_DisToBootload, "Switching to Bootloader Mode") + "... "));
-                await henshintolol_MOTOR(null, buffer);
+                return await henshintolol_MOTOR(null, buffer);
             }
-
-            return true;
         }
 
         #region Print / Save Report

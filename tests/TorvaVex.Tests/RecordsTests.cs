@@ -92,18 +92,21 @@ namespace TorvaVex.Tests
         {
             using (new TestDatabase())
             {
-                byte[] tb48 = { 0x10, 0x20, 0x30 };
-                StoreFirmware("Battery", "TB48_V12_V3", "V12", "V3", tb48);
+                byte[] sr20 = { 0x10, 0x20, 0x30 };
+                StoreFirmware("Battery", "SR20_V12_V3", "V12", "V3", sr20);
+                StoreFirmware("Battery", "SR20-shimano_V5_V2", "V5", "V2", new byte[] { 0x60 });
                 StoreFirmware("Battery", "TB36_V13_V4", "V13", "V4", new byte[] { 0x40 });
                 StoreFirmware("EN", "Tool_V2_V1", "V2", "V1", new byte[] { 0x50 });
 
-                Firmware.FirmwareData data = Firmware.Firmware.GetFirmwareData(FirmwareType.Battery, "TB48");
-                Assert.Equal(tb48, data.ProgrammerFileAsbyteArray);
-                Assert.Equal(new[] { "TB48_V12_V3", "V12", "V3" }, new[] { data.ProgFileName, data.FirmwareVersion, data.HardwareVersion });
+                Firmware.FirmwareData data = Firmware.Firmware.GetFirmwareData(FirmwareType.Battery, "SR20");
+                Assert.Equal(sr20, data.ProgrammerFileAsbyteArray);
+                Assert.Equal(new[] { "SR20_V12_V3", "V12", "V3" }, new[] { data.ProgFileName, data.FirmwareVersion, data.HardwareVersion });
+                // A longer family that starts with the key is another file.
+                Assert.Equal("SR20-shimano_V5_V2", Firmware.Firmware.GetFirmwareData(FirmwareType.Battery, "SR20-shimano").ProgFileName);
                 Assert.Equal("TB36_V13_V4", Firmware.Firmware.GetFirmwareData(FirmwareType.Battery, "").ProgFileName);
                 Assert.Null(Firmware.Firmware.GetFirmwareData(FirmwareType.Battery, "TB52"));
                 Assert.Null(Firmware.Firmware.GetFirmwareData(FirmwareType.Display, ""));
-                Assert.Equal(2, Firmware.Firmware.GetFirmwareData(FirmwareType.Battery).Count);
+                Assert.Equal(3, Firmware.Firmware.GetFirmwareData(FirmwareType.Battery).Count);
             }
         }
 
