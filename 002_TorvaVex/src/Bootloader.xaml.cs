@@ -107,7 +107,7 @@ namespace TorvaVex
             {
                 // Raising ClickEvent on btnClose runs btnClose_Click, which clears the flag,
                 // closes the port and closes the window.
-                MouseButtonEventArgs aa = new MouseButtonEventArgs(Mouse.PrimaryDevice, 0, MouseButton.Left);
+                RoutedEventArgs aa = new RoutedEventArgs();
                 aa.RoutedEvent = Button.ClickEvent;
                 btnClose.RaiseEvent(aa);
             }
@@ -128,7 +128,7 @@ namespace TorvaVex
             if ((fy == FirmwareType.ControlMode || fy == FirmwareType.DynamicMode || fy == FirmwareType.StandardMode || fy == FirmwareType.Control || fy == FirmwareType.Display) &&
                 online == true)
             {
-                MouseButtonEventArgs a = new MouseButtonEventArgs(Mouse.PrimaryDevice, 0, MouseButton.Left);
+                RoutedEventArgs a = new RoutedEventArgs();
                 a.RoutedEvent = Button.ClickEvent;
                 ButtonUpdate.RaiseEvent(a);
             }
