@@ -313,6 +313,8 @@ namespace TorvaVex
             }
             catch (Exception ex)
             {
+                // A throw from ENBootLoader leaves the button it disabled; enable it for another try.
+                btnLogin.IsEnabled = true;
                 MessageBox.Show(ex.Message, "Login in", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
