@@ -69,11 +69,12 @@ namespace TorvaVex
                             {
                                 // The second dot-separated part of the file name, with its digits
                                 // stripped, picks the mode by its first letter. For example,
-                                // "XY.S12" gives "S", which selects StandardMode.
+                                // "XY.S12" gives "S", which selects StandardMode; "XY.12" has no
+                                // letter and selects DynamicMode.
                                 string versionMode = Regex.Replace(fileNameWithoutExtension.Split(new string[] { "." }, StringSplitOptions.RemoveEmptyEntries)[1], "[0-9]", "", RegexOptions.IgnoreCase);
-                                if (versionMode.Substring(0, 1) == "C")
+                                if (versionMode.StartsWith('C'))
                                     controlMode = "ControlMode";
-                                else if (versionMode.Substring(0, 1) == "S")
+                                else if (versionMode.StartsWith('S'))
                                     controlMode = "StandardMode";
                                 else
                                     controlMode = "DynamicMode";
@@ -91,7 +92,8 @@ namespace TorvaVex
                             if (buffer != null)
                             {
                                 ControlFullName = Encoding.ASCII.GetString(buffer);          
-                                if(ControlFullName=="")
+                                // A reply without a '.' holds no firmware field, so no version.
+                                if(ControlFullName=="" || !ControlFullName.Contains("."))
                                 {
                                     OtherValues.ControlVersion = "";
                                 }
