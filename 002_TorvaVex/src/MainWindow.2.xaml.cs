@@ -173,7 +173,9 @@ namespace TorvaVex
         }
         private void btnPrint_Click(object sender, RoutedEventArgs e)
         {
-            int rowindex = DataGridView.Items.IndexOf(DataGridView.SelectedItem);
+            // The row's place among the page's own rows, which a column sort of the grid's view
+            // leaves in their order.
+            int rowindex = ((ObservableCollection<myDataRow>)DataGridView.ItemsSource)?.IndexOf(DataGridView.SelectedItem as myDataRow) ?? -1;
             if (rowindex >= 0)
             {
                 // This maps a row on the current page back into ReportInfoList. For example, page

@@ -77,11 +77,11 @@ namespace TorvaVex
             }
             catch (Exception ex)
             {
-                // Only timeouts and refused connections are matched, and by the start of the
-                // message text rather than the exception type, so the match depends on the
-                // language of the framework's messages. These two cases return an empty list;
-                // every other exception propagates to the caller.
-                if (ex.Message.StartsWith("操作超时") || ex.Message.StartsWith("由于目标计算机积极拒绝"))
+                // A server that cannot be reached or answers with an error (a timeout, a refused
+                // connection, an unknown host, an HTTP error) returns an empty list, whatever the
+                // language of the framework's messages; every other exception propagates to the
+                // caller.
+                if (ex is WebException)
                 {
                     request.Abort();
                     return resultInfo;
@@ -586,7 +586,7 @@ namespace TorvaVex
                               &&
                               double.TryParse(positions["CellId"].ToString().Trim().Split(',')[0],
                                   out station_CellId) && double.TryParse(
-                                  positions["CellId"].ToString().Trim().Split(',')[1],
+                                  positions["CellId"].ToString().Trim().Split(',').ElementAtOrDefault(1),
                                   out station_CellId1))
                 {
                     physicWorldToolBar.SetFancyStationInfo(station_mcc, station_mn,
@@ -697,7 +697,7 @@ namespace TorvaVex
                               &&
                               double.TryParse(positions["LacTac"].ToString().Trim(), out station_LacTac)
                               && double.TryParse(positions["CellId"].ToString().Trim().Split(',')[0], out station_CellId)
-                              && double.TryParse(positions["CellId"].ToString().Trim().Split(',')[1], out station_CellId1)
+                              && double.TryParse(positions["CellId"].ToString().Trim().Split(',').ElementAtOrDefault(1), out station_CellId1)
                            )
                 {
                     physicWorldToolBar.SetFancyStationInfo(station_mcc, station_mn,
@@ -772,7 +772,9 @@ namespace TorvaVex
             // drawingPolygon and drawingPoints are reset.
             if (rbtnPoly.IsChecked == true && drawingPolygon != null)
             {
-                mapControl.Markers.Add(drawingPolygon);
+                // The first left click already put the polygon on the map.
+                if (!mapControl.Markers.Contains(drawingPolygon))
+                    mapControl.Markers.Add(drawingPolygon);
                 drawingPolygon = null;
                 drawingPoints.Clear();
             }
