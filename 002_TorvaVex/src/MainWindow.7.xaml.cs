@@ -71,7 +71,8 @@ namespace TorvaVex {
                 MessageBox.Show(errorstring, "ERROR load Test Point", MessageBoxButton.OK, MessageBoxImage.Error);
                 return false;
             }
-            progress.Report("QuickDiagnosis2");//Calling Data Center...
+            if (progress != null)
+                progress.Report("QuickDiagnosis2");//Calling Data Center...
 
             await Task.Delay(1000);
             //Result Record
@@ -111,7 +112,8 @@ namespace TorvaVex {
                 TorvaVex.Functions.TestResult.TestStates testState = TorvaVex.Functions.TestResult.TestStates.TestFailed;
 
                 //Check Control Buttom
-                progress.Report("QuickDiagnosis2");
+                if (progress != null)
+                    progress.Report("QuickDiagnosis2");
 
                 byte[] data = await myEbikeCommands2.GetControlData2Async(progress, token);
                 // Both names refer to the same array, so nothing is copied.
@@ -138,7 +140,8 @@ namespace TorvaVex {
                     MessageBox.Show(Ot.Gtm(Tg.CE_Errors, "DataError", "Data is null!"), "Fail to Diagnose", MessageBoxButton.OK, MessageBoxImage.Error);
                     return false;
                 }
-                progress.Report("QuickDiagnosis2");
+                if (progress != null)
+                    progress.Report("QuickDiagnosis2");
                 //Check If Faults
                 string strState3 = "";
                 // Reads the BMS status up to three times. From the second pass on, a pass is
@@ -151,7 +154,9 @@ namespace TorvaVex {
                     byte[] temp = await myCommonCommands2.GetBMSStatusAsync(progress, token);
                     byte[] B = temp;
                     if (B != null) {
-                        if (B.Length <7) { continue; }
+                        // A reply too short to hold the status bytes is a failed read, retried
+                        // like a missing one.
+                        if (B.Length <7) { strState3 = Ot.Gtm(Tg.CE_Errors, "CommunicationError", "Please check if the communication tool is connected normally."); continue; }
                         // Each set bit of B[1], and bit 0x04 of B[6], adds one fault text in this
                         // order. For example, B[1] = 0x21 gives "Over Temperature;Over Cell
                         // Voltage;".

@@ -55,7 +55,8 @@ namespace TorvaVex
                 return false;
             }
 
-            progress.Report("QuickDiagnosis2", null);
+            if (progress != null)
+                progress.Report("QuickDiagnosis2", null);
             await Task.Delay(1000);
 
             // 初始化测试结果
@@ -103,11 +104,13 @@ namespace TorvaVex
                 TestResult.TestStates ts1State = TestResult.TestStates.TestFailed;
 
                 // 显示器用到的蓝牙开机指令
-                progress.Report("QuickDiagnosis2", null);
+                if (progress != null)
+                    progress.Report("QuickDiagnosis2", null);
                 await myEbikeCommands2.setBootModeAsync(new byte[] { 0x05, 0xFF, 0x30, 0x05 }, progress, token);
 
 
-                progress.Report("QuickDiagnosis2", null);
+                if (progress != null)
+                    progress.Report("QuickDiagnosis2", null);
                 // 编程报错，检测控制器和显示器状态获取故障码
                 var result = await myEbikeCommands2.ReadError(progress, token);
                 if (result != null)
@@ -149,7 +152,8 @@ namespace TorvaVex
                 }
 
                 // 获取报错信息
-                progress.Report("QuickDiagnosis2", null);
+                if (progress != null)
+                    progress.Report("QuickDiagnosis2", null);
                 //获取电池BMS错误信息并+=到BatteryError里面，如果有电池通讯失败，直接报错
                 String BatteryError = "";
                 // The battery status is read at most three times. After the first pass, a retry
@@ -168,9 +172,8 @@ namespace TorvaVex
                         byte[] handleBMSCmd = await myCommonCommands2.GetBMSStatusAsync(progress, token);
                         if (handleBMSCmd != null)
                         {
-                            // A reply shorter than 7 bytes adds no text, so it counts as OK, the
-                            // same as a clean reply. Only a null reply is treated as lost
-                            // communication.
+                            // A reply shorter than 7 bytes is a failed read, retried like a
+                            // missing one; a null reply is treated as lost communication.
                             if (handleBMSCmd.Length >= 7)
                             {   //如果电池数据长度大于=7，说明开始和电池通讯了，然后开始检测那7位的故障
                                 //Alarm集合   
@@ -184,6 +187,10 @@ namespace TorvaVex
                                 // highest index read, which is why the reply needs at least 7
                                 // bytes.
                                 BatteryError += (handleBMSCmd[6] & 0xFF & 0x04) == 0 ? "" : "Bad Cell;";
+                            }
+                            else
+                            {
+                                BatteryError = Ot.Gtm(Tg.CE_Errors, "CommunicationError", "Please check if the communication tool is connected normally.");
                             }
                         }
                         else
