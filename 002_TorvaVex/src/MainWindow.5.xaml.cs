@@ -145,6 +145,10 @@ namespace TorvaVex
                                 else
                                     HardwareType = "SR20";
                             }
+                            else
+                            {
+                                HardwareType = "";
+                            }
                         }
                         else if (kkk.Substring(0, 6).Contains("BPTSA1"))
                         {

@@ -272,6 +272,9 @@ namespace TorvaVex
             catch (Exception ex)
             {
                 Util.ErrorLogTxt(ex);
+                // A probe that throws leaves neither the opened port nor the spinner behind.
+                ImgConnectLoad.Visibility = Visibility.Hidden;
+                thePortFunction.Close();
                 MessageBox.Show(ex.Message, "Connect", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally 
