@@ -123,12 +123,13 @@ namespace TorvaVex
                 }
 
                 MinCellVolt = CellVolt[0];
+                MaxCellVolt = CellVolt[0];
                 // Cells past what the replies filled stay 0 from the array's creation. If CellNr
                 // exceeds the cells received, the minimum becomes 0. CellNr must not exceed 255.
                 for (int i = 0; i < this.thePortFunction.CellNr; i++)
                 {
-                    // MaxCellVolt is not reset per attempt, so it keeps the highest value seen
-                    // over all attempts. MinCellVolt is reseeded from cell 0 each time.
+                    // MaxCellVolt and MinCellVolt are reseeded from cell 0 each attempt, so the
+                    // limits are checked on this attempt's cells alone.
                     MaxCellVolt = MaxCellVolt > CellVolt[i] ? MaxCellVolt : CellVolt[i];
                     MinCellVolt = MinCellVolt < CellVolt[i] ? MinCellVolt : CellVolt[i];
                     TotalCellVoltage += CellVolt[i];
@@ -192,12 +193,11 @@ namespace TorvaVex
                         Avarage += CellVolt[i];
                     }
                     // Integer division halves the threshold, so 51 gives 25. For cells 3600, 3600
-                    // and 3700, the average is 3633.3 and the maximum lies 66.7 above it. Both
-                    // checks write MaxCellExplanation.
+                    // and 3700, the average is 3633.3 and the maximum lies 66.7 above it.
                     if (Math.Abs(MaxCellVolt - (double)Avarage / (double)this.thePortFunction.CellNr) >= V1V15Threshold / 2)
                         this.m_batteryDetail.MaxCellExplanation = this.GetBMSNominalValue(TestPointDefinition, VehiclesDBAccess.ValueTypes.CellV1andV15DifferenceThreshold);
                     if (Math.Abs(MinCellVolt - (double)Avarage / (double)this.thePortFunction.CellNr) >= V1V15Threshold / 2)
-                        this.m_batteryDetail.MaxCellExplanation = this.GetBMSNominalValue(TestPointDefinition, VehiclesDBAccess.ValueTypes.CellV1andV15DifferenceThreshold);
+                        this.m_batteryDetail.MinCellExplanation = this.GetBMSNominalValue(TestPointDefinition, VehiclesDBAccess.ValueTypes.CellV1andV15DifferenceThreshold);
                 }
             }
 
