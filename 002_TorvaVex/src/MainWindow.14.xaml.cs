@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO.Ports;
+using System.Linq;
 using System.Runtime;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -88,13 +89,13 @@ namespace TorvaVex
                                 controlmode = "StandardMode";
                             else if (ControlFullName.Substring(ControlFullName.Length - 1, 1) == "D")
                                 controlmode = "DynamicMode";
-                            // This assumes the reply has at least one '.' and that its first part
-                            // has four or more characters. For example, "ABCD1234.V21C" shows name
-                            // "1234" and "FW:V21C HW:-".
+                            // For example, "ABCD1234.V21C" shows name "1234" and "FW:V21C HW:-". A
+                            // first part shorter than four characters is shown whole, and a reply
+                            // without a '.' has no firmware part and shows "FW: HW:-".
                             string vv = ControlFullName.Split(new char[] { '.' }, StringSplitOptions.RemoveEmptyEntries)[0];
-                            lBControlName.Content = vv.Substring(vv.Length - 4, 4);
+                            lBControlName.Content = vv.Substring(Math.Max(vv.Length - 4, 0));
                             // The Bafang path reads no hardware string, so HW is always "-".
-                            OtherValues.ControlVersion = "FW:" + ControlFullName.Split(new char[] { '.' }, StringSplitOptions.RemoveEmptyEntries)[1] + " HW:-";
+                            OtherValues.ControlVersion = "FW:" + ControlFullName.Split(new char[] { '.' }, StringSplitOptions.RemoveEmptyEntries).ElementAtOrDefault(1) + " HW:-";
                             lblCurrentVersion.Content = OtherValues.ControlVersion;
                         }
                         else

@@ -243,8 +243,8 @@ namespace TorvaVex
                             if (ControlFullName != "")
                             {
                                 string control_name = ControlFullName.Split(new[] { "." }, StringSplitOptions.RemoveEmptyEntries)[0];
-                                // ControlFullName needs text after a '.', or index [1] throws.
-                                OtherValues.ControlVersion = "FW:" + ControlFullName.Split(new[] { "." }, StringSplitOptions.RemoveEmptyEntries)[1] + " HW:-";
+                                // A name without a '.' has no firmware part and shows "FW: HW:-".
+                                OtherValues.ControlVersion = "FW:" + ControlFullName.Split(new[] { "." }, StringSplitOptions.RemoveEmptyEntries).ElementAtOrDefault(1) + " HW:-";
                             }
                             else
                             {
