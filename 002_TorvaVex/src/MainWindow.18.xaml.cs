@@ -204,7 +204,7 @@ namespace TorvaVex
         //解除解除解除解除解除解除解除解除解除解除解除解除解除解除解除解除解除解除解除解除解除解除解除解除解除解除解除解除解除解除
         private async void UnBindBatteryEvent(object sender, MouseButtonEventArgs e)
         {
-            string Msg = string.Empty;
+            string Msg = "Unbind Error!";
 
             // The timer is stopped before talking to the battery; this handler does not turn it
             // back on.
@@ -298,9 +298,9 @@ namespace TorvaVex
 
             progress3.Report("ControlUnBind");
             byte[] sendData = await myEbikeCommands2.SetUnbindSystemIDAsync(SerialNumber, progress3, cancelTokenSource.Token);
-            // For controllers, any non-null reply counts as success, and that serial is dropped
-            // from dic.
-            if (sendData != null)
+            // As with unbind-all, only a reply whose first byte is 0x00 counts as success, and that
+            // serial is dropped from dic.
+            if (sendData != null && sendData[0] == 0x00)
             {
                 MsgSuccessIndicator = true;
                 dic.Remove(ControlSNBinding.Content.ToString());

@@ -393,9 +393,9 @@ namespace TorvaVex
                         }
                         catch (Exception ex)
                         {
+                            // The device has bound, so the binding row below is still written.
                             Util.ErrorLogTxt(ex);
                             MessageBox.Show(ex.Message, "Bind Error", MessageBoxButton.OK, MessageBoxImage.Error);
-                            return;
                         }
                     }
                     else

@@ -187,9 +187,8 @@ namespace TorvaVex {
 			}
 			progress.Report("ControlUnBind");//設置progressbar正反饋
 			byte[] ret = await myEbikeCommands.SetUnbindSystemIDAsync(SNbyte, progress, cancelTokenSource.Token);
-			// Any non-null reply counts as success here, while unbind-all also requires the first
-			// reply byte to be 0.
-			if (ret != null) {
+			// As with unbind-all, only a reply whose first byte is 0 counts as success.
+			if (ret != null && ret[0] == 0) {
 				exist = true;
 				dic.Remove(SNLabel.Content.ToString());
 			}
