@@ -459,7 +459,7 @@ namespace TorvaVex
             if (!bRet)
             {
                 string sRetTemp = GetBMSNominalValue(TestPointDefinition, DBLib.VehiclesDBAccess.ValueTypes.BMS_SN_Length);
-                m_batteryDetail.SNExplanation = string.Format("");
+                m_batteryDetail.SNExplanation = sRetTemp;
             }
             return bRet;
         }

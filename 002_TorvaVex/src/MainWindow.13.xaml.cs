@@ -87,7 +87,7 @@ namespace TorvaVex
                         regb11 = (cmd16data[11] >> 0) & 0x03; CANWarningLog += ((regb11 == 2) ? "adc_check_status\r" : ""); //b11
                         regb13 = (cmd16data[11] >> 2) & 0x03; CANWarningLog += ((regb13 == 2) ? "afe_check_status\r" : ""); //b13
                     }
-                    if (cmd16data.Length > 14)
+                    if (cmd16data.Length > 13)
                     {
                         // Byte 13 is split into three 2-bit fields at bits 0, 2 and 4.
                         regb13_4 = cmd16data[13] & 0x03; CANWarningLog += ((regb13_4 == 2) ? "mos_chg_err\r" : ""); //b13
@@ -308,7 +308,7 @@ namespace TorvaVex
                         .Concat(TQFC).Concat(TQEC).Concat(Revend).Concat(TOC).Concat(TEC3).Concat(TEC4).Concat(label1).Concat(label2)
                         .Concat(crcdata).ToArray().Clone() as byte[];
                     //数量不对
-                    if (dataSOC.Length < 77)
+                    if (dataSOC.Length != 77)
                     {
                         GotoFailBMSOffline();
                         return;

@@ -93,7 +93,7 @@ namespace TorvaVex
           // echo that number.
           tempResult = await myEbikeCommands2.ControlBTData(TestFunction.copybyte(new byte[] { (byte)i }, tempArray), progress, cancelToken);
           if (tempResult == null) return false;
-          else if (tempResult[0] != i) return false;
+          else if (tempResult[0] != (byte)i) return false;
           progress.Report("TX_DATA" + i);
         }
         #endregion
@@ -165,7 +165,7 @@ namespace TorvaVex
           SelectedIndex += length;
           tempResult = await myEbikeCommands2.DisplayBTData(TestFunction.copybyte(new byte[] { (byte)i }, tempArray), progress, cancelToken);
           if (tempResult == null) return false;
-          else if (tempResult[0] != i) return false;
+          else if (tempResult[0] != (byte)i) return false;
           progress.Report("TX_DATA" + i);
         }
         #endregion
@@ -293,7 +293,7 @@ namespace TorvaVex
           SelectedIndex += length;
           tempResult = await myEbikeCommands2.BafangControlBTData((byte)i, TestFunction.copybyte(new byte[] { (byte)i }, tempArray), progress, cancelToken);
           if (tempResult == null) return false;
-          else if (tempResult[0] != i) return false;
+          else if (tempResult[0] != (byte)i) return false;
           progress.Report("TX_DATA" + i);
         }
         #endregion

@@ -226,7 +226,7 @@ namespace TorvaVex
                          check_afe_err = (cmd[11] >> 2) & 0x03;
                          CMD16Data += check_afe_err == 2 ? "afe_check_status\r" : "";
                     }
-                    if (cmd.Length > 14)
+                    if (cmd.Length > 13)
                     {
                         // Byte 13 holds three two-bit fields: CHG MOS in bits 0-1, DSG MOS in bits
                         // 2-3 and fuse in bits 4-5.
