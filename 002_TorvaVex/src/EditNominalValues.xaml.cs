@@ -331,9 +331,7 @@ namespace TorvaVex
             try
             {
                 // Testname
-                string tmpTestName = txtTestName.Text;
-                // Only an exactly empty name is rejected, and the name is stored as typed. Only
-                // the description is trimmed first.
+                string tmpTestName = txtTestName.Text.Trim();
                 if (tmpTestName == string.Empty)
                 {
                     Fehlerstring = "Wrong input for 'Test name'";
@@ -920,10 +918,8 @@ namespace TorvaVex
             else
             {
                 MessageBox.Show("Test course succesfully saved!", "Vehicles Factory - Save test course", MessageBoxButton.OK, MessageBoxImage.Warning);
+                this.Close();
             }
-            // The window closes after either message, so a failed save also ends the session and
-            // the unsaved edits are lost with it.
-            this.Close();
         }
 
         /// <summary>
