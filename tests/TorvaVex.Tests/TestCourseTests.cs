@@ -112,6 +112,9 @@ namespace TorvaVex.Tests
                 Assert.True(run.ResetTestPointResults(voltage, out error), error);
                 Assert.True(run.AddExtendedResult(voltage, 1, ValueTypes.BMS_Voltage, 3.7));
                 Assert.True(run.SetTestState(voltage, 1, TestResult.TestStates.TestOK, out error), error);
+                // Point "Version" is not done yet, so the run has failed and TestPassed is 0.
+                Assert.True(run.CalculateAllPassedState(out TestResult.TestStates state, out error), error);
+                Assert.Equal((TestResult.TestStates.TestFailed, (byte)0), (state, run.TestPassed));
                 run.TestPassed = 1;
                 run.SetTestEndDate(DateTime.Now);
                 Assert.True(run.WriteTestResultsIntoDatabase(out error), error);

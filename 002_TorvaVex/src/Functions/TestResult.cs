@@ -581,11 +581,12 @@ namespace TorvaVex.Functions
                     {
                         // Only TestFailed and TestNotDone count as a failure. TestRunning and
                         // TestNotRequired let the state stay TestOK. The break leaves only the
-                        // inner loop; the outer loop goes on, but TheState stays TestFailed once
-                        // set.
+                        // inner loop; the outer loop goes on, but TheState and TestPassed stay
+                        // failed once set.
                         if ((TheVehiclesResult.TestState == TestStates.TestFailed) || (TheVehiclesResult.TestState == TestStates.TestNotDone))
                         {
                             TheState = TestStates.TestFailed;
+                            TestPassed = 0;
                             break;
                         }
                     }
