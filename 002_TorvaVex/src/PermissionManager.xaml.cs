@@ -54,7 +54,7 @@ namespace TorvaVex
             DataTable table = UserManager.GetPermissions(out error);
             List<string> havePermission = UserManager.GetRolePermission(RoleName, out error);
             
-            if (error == "")
+            if (table != null && error == "")
             {
                 bool check;
                 myDataRow row;
@@ -101,9 +101,8 @@ namespace TorvaVex
         private void CheckBox_Click(object sender, RoutedEventArgs e)
         {
             CheckBox ch = (CheckBox)sender;
-            // The key comes from the ID column text of the selected row; nothing is recorded when
-            // no row is selected.
-            int index = DataGridPermission.Items.IndexOf(DataGridPermission.SelectedItem);
+            // The key comes from the ID column text of the row the clicked check box sits in.
+            int index = DataGridPermission.Items.IndexOf(ch.DataContext);
             if (index >= 0)
             {
                 int key = int.Parse((DataGridPermission.Columns[0].GetCellContent(DataGridPermission.Items[index]) as TextBlock).Text);
