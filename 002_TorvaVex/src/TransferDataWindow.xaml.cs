@@ -346,7 +346,8 @@ namespace TorvaVex
                 BaseTables.USERRow dest_row;
 
                 // Copies only source rows whose index is at or past the target's row count, so the
-                // first N rows of both views are taken to be the same records, in the same order.
+                // first N rows of both tables are taken to be the same records, in the same order.
+                // Rows are taken in the order they were read, not the order a sorted grid shows.
                 // With 12 source rows and 9 target rows, indices 9, 10 and 11 are appended; with
                 // an equal or larger target nothing is copied.
                 for (int i = dataViewDestination.Count; i < dataViewSource.Count; i++)
@@ -354,7 +355,7 @@ namespace TorvaVex
 
                     dest_row = dataTable.NewUSERRow();
                     DataRow sourceRow = PrimDB_Table.NewRow();
-                    sourceRow = dataViewSource[i].Row;
+                    sourceRow = dataViewSource.Table.Rows[i];
 
                     // Column 0 is never copied. The other columns are read by position, so the
                     // source table's column order must match these indices. A DBNull in any of
@@ -427,7 +428,7 @@ namespace TorvaVex
 
                     dest_row = dataTable.NewROLERow();
                     DataRow sourceRow = PrimDB_Table.NewRow();
-                    sourceRow = dataViewSource[i].Row;
+                    sourceRow = dataViewSource.Table.Rows[i];
 
                     // Column 0 is not copied. The role columns are read by position from 1 to 5.
                     dest_row.CREATE_TIME = (DateTime)sourceRow.ItemArray[1];
@@ -473,7 +474,7 @@ namespace TorvaVex
 
                     dest_row = dataTable.NewROLE_PERMISSIONRow();
                     DataRow sourceRow = PrimDB_Table.NewRow();
-                    sourceRow = dataViewSource[i].Row;
+                    sourceRow = dataViewSource.Table.Rows[i];
 
                     // Column 0 is not copied. Columns 1 and 2 must hold the permission and role
                     // ids in this order.
@@ -515,7 +516,7 @@ namespace TorvaVex
 
                     dest_row = dataTable.NewUSER_ROLERow();
                     DataRow sourceRow = PrimDB_Table.NewRow();
-                    sourceRow = dataViewSource[i].Row;
+                    sourceRow = dataViewSource.Table.Rows[i];
 
 
                     // Column 1 must hold the role id and column 2 the user id.
