@@ -429,19 +429,36 @@ namespace TorvaVex
             }
         }
         /// <summary>
-        /// Copies the GDI image into a new Bitmap and hands its HBITMAP to WPF.
+        /// Frees a GDI object such as the HBITMAP that GetHbitmap creates.
+        /// </summary>
+        [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
+
+        /// <summary>
+        /// Copies the GDI image into a new Bitmap and hands its HBITMAP to WPF, which copies the
+        /// pixels; the HBITMAP and the Bitmap are freed afterwards.
         /// </summary>
         public static System.Windows.Media.ImageSource ImageGDIToWpf(System.Drawing.Image image)
         {
-            Bitmap bitmap = new Bitmap(image);
-            var hBitmap = bitmap.GetHbitmap();
-            return System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, Int32Rect.Empty,
-            System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+            using (Bitmap bitmap = new Bitmap(image))
+            {
+                var hBitmap = bitmap.GetHbitmap();
+                var source = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, Int32Rect.Empty,
+                System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+                DeleteObject(hBitmap);
+                return source;
+            }
         }
+        /// <summary>
+        /// GDI+ reads an image from its stream for as long as the image lives, so a copy that
+        /// does not need the stream is returned.
+        /// </summary>
         public static System.Drawing.Bitmap byteArrayToBitmapImage(byte[] bytelist)
         {
         MemoryStream ms = new MemoryStream(bytelist);
-            System.Drawing.Bitmap bitmapImage = (System.Drawing.Bitmap)System.Drawing.Image.FromStream(ms);
+            System.Drawing.Image streamImage = System.Drawing.Image.FromStream(ms);
+            System.Drawing.Bitmap bitmapImage = new System.Drawing.Bitmap(streamImage);
+            streamImage.Dispose();
             ms.Close();
             return bitmapImage;
         }
@@ -470,13 +487,18 @@ namespace TorvaVex
         {
             try
             {
-                Bitmap bmap = new Bitmap(newWidth, newHeight);
-                Graphics g = Graphics.FromImage(bmap);
-                g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
-                g.DrawImage(bmp, new Rectangle(0, 0, newWidth, newHeight), new Rectangle(0, 0, bmp.Width, bmp.Height), GraphicsUnit.Pixel);
-                g.Dispose();
-                return System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(bmap.GetHbitmap(), IntPtr.Zero, Int32Rect.Empty,
- System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+                using (Bitmap bmap = new Bitmap(newWidth, newHeight))
+                {
+                    Graphics g = Graphics.FromImage(bmap);
+                    g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+                    g.DrawImage(bmp, new Rectangle(0, 0, newWidth, newHeight), new Rectangle(0, 0, bmp.Width, bmp.Height), GraphicsUnit.Pixel);
+                    g.Dispose();
+                    IntPtr hBitmap = bmap.GetHbitmap();
+                    System.Windows.Media.ImageSource source = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, Int32Rect.Empty,
+                    System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+                    DeleteObject(hBitmap);
+                    return source;
+                }
             }
             catch
             {
