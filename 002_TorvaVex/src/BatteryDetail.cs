@@ -83,6 +83,7 @@ namespace TorvaVex
             ratingCapacity = "";
             cycleCount = "";
             bMSStatus = "";
+            canBatteryWarning = "";
 
             snExplanation = "";
             fwExplanation = "";

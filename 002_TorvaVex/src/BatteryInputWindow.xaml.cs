@@ -372,9 +372,9 @@ namespace TorvaVex
             }
             finally
             {
-                // Commit is re-enabled on every exit, including early returns and exceptions, so a
-                // retry needs no new tick of the confirmation.
-                btnCommit.IsEnabled = true;
+                // The confirmation is unticked on every exit, including early returns and
+                // exceptions, so Commit stays disabled until a new tick passes the checks again.
+                cbxDeclaim.IsChecked = false;
             }
         }
 
@@ -394,6 +394,8 @@ namespace TorvaVex
                 {
                     configFileName = openfile.FileName;
                     GetSetting(out ErrorString);
+                    if (ErrorString != string.Empty)
+                        MessageBox.Show(ErrorString);
                 }
             }
             catch (Exception ex)

@@ -45,6 +45,11 @@ namespace TorvaVex {
             ShowUART();
             PortFunction.OnAliveEvent += AliveEventReceived;
             PortFunction.OnMessageEvent += MessageEventReceived;
+            // The port object outlives this window, so its handlers are removed when it closes.
+            Closed += delegate {
+                PortFunction.OnAliveEvent -= AliveEventReceived;
+                PortFunction.OnMessageEvent -= MessageEventReceived;
+            };
 
             ShowCurrentState();
             controlInit = false;

@@ -108,7 +108,8 @@ namespace TorvaVex
                     bool SensorNameExists;
                     if (!MyNominalValue.CheckTestPointNameExists(TestPointData.TestPointName, out SensorNameExists, out Fehlerstring))
                     {
-                        MessageBox.Show(Fehlerstring, "Vehicles factory", MessageBoxButton.OK, MessageBoxImage.Hand);
+                        // The caller shows Fehlerstring.
+                        return false;
                     }
 
                     if (SensorNameExists)

@@ -20,7 +20,7 @@ namespace TorvaVex
         /// <summary>
         /// Year 24, Month 3, Day 7, 9:05:02 gives "2024-03-07 09:05:02".
         /// </summary>
-        public string ToString()
+        public override string ToString()
         {
             string str = Convert.ToString(Convert.ToInt16(Year) + 2000) + "-" + Convert.ToInt16(Month).ToString("D2") + "-" + Convert.ToInt16(Day).ToString("D2")
                 + " " + Convert.ToInt16(Hour).ToString("D2") + ":" + Convert.ToInt16(Min).ToString("D2") + ":" + Convert.ToInt16(Sec).ToString("D2");

@@ -23,8 +23,8 @@ namespace TorvaVex.Entities
                 {
                     continue;
                 }
-                // SortedList.Add throws ArgumentException if the same port number appears twice.
-                ports.Add(id, name);
+                // A port name the system reports twice is listed once.
+                ports[id] = name;
             }
 
             return ports.Values.ToList();
