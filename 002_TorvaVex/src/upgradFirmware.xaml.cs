@@ -92,8 +92,7 @@ namespace TorvaVex
                             if (buffer != null)
                             {
                                 ControlFullName = Encoding.ASCII.GetString(buffer);          
-                                // A reply without a '.' holds no firmware field, so no version.
-                                if(ControlFullName=="" || !ControlFullName.Contains("."))
+                                if(ControlFullName=="")
                                 {
                                     OtherValues.ControlVersion = "";
                                 }
@@ -101,8 +100,8 @@ namespace TorvaVex
                                 {
                                     // The second dot-separated field is shown as firmware. Bafang
                                     // gives no hardware value, hence "-". For example,
-                                    // "AB1234.V05" becomes "FW:V05 HW:-".
-                                    OtherValues.ControlVersion = "FW:" + ControlFullName.Split(new string[] { "." }, StringSplitOptions.RemoveEmptyEntries)[1] + " HW:-";
+                                    // "AB1234.V05" becomes "FW:V05 HW:-"; a name without a '.' shows "FW: HW:-".
+                                    OtherValues.ControlVersion = "FW:" + ControlFullName.Split(new string[] { "." }, StringSplitOptions.RemoveEmptyEntries).ElementAtOrDefault(1) + " HW:-";
                                 }
                             }
                             else
