@@ -308,10 +308,9 @@ namespace TorvaVex
             sendHexData.AddRange(data);
 
             byte[] join = null;
-            // The checksum starts after the 0x3A start byte and spans data.Length + 5 bytes. With
-            // a one-byte length field, that covers the two sync bytes, FC, FCC, the length and the
-            // data.
-            join = new byte[data.Length + 5];
+            // The checksum starts after the 0x3A start byte and spans every byte after it: the two
+            // sync bytes, FC, FCC, the one-, two- or four-byte length and the data.
+            join = new byte[sendHexData.Count - 1];
             Array.Copy(sendHexData.ToArray(), 1, join, 0, join.Length);
             string a = Util.CRCSUM(join, join.Length);
 
@@ -662,9 +661,9 @@ namespace TorvaVex
 
             byte[] join = null;
 
-            // The checksum span is the same as in TransmitAndCheckAckCAN1: data.Length + 5 bytes
-            // after the start byte.
-            join = new byte[data.Length + 5];
+            // The checksum span is the same as in TransmitAndCheckAckCAN1: every byte after the
+            // start byte.
+            join = new byte[sendHexData.Count - 1];
             Array.Copy(sendHexData.ToArray(), 1, join, 0, join.Length);
 
             string a = Util.CRCSUM(join, join.Length);

@@ -574,10 +574,10 @@ namespace TorvaVex
 
 
             byte[] realreadData;
-            realreadData = new byte[data.Length + 5];
+            realreadData = new byte[CMDArray.Count - 1];
             System.Array.Copy(CMDArray.ToArray(), 1, realreadData, 0, realreadData.Length);
-            // The CRC span starts after 0x3A and is data.Length + 5 bytes long. For example, 4
-            // data bytes give 9 bytes from 0x53 onward.
+            // The CRC span starts after 0x3A and runs to the end of the data. For example, 4 data
+            // bytes after a two-byte length give 10 bytes from 0x53 onward.
             string CRC = Util.CRCSUM(realreadData, realreadData.Length);
 
 
@@ -900,7 +900,7 @@ namespace TorvaVex
 
 
             byte[] realreadData;
-            realreadData = new byte[data.Length + 5];
+            realreadData = new byte[CMDArray.Count - 1];
             System.Array.Copy(CMDArray.ToArray(), 1, realreadData, 0, realreadData.Length);
             string CRC = Util.CRCSUM(realreadData, realreadData.Length);
 

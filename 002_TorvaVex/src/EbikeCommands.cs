@@ -69,11 +69,12 @@ namespace TorvaVex
 
             byte[] crcsum = null;
 
-            crcsum = new byte[data.Length + 5];
+            crcsum = new byte[sendHexData.Count - 1];
 
-            // The CRC span starts after the leading 0x3A and holds data.Length + 5 bytes. For
-            // SetBatteryBind (FC 0x18, FCC 0x20, payload 00) the frame is 3A 53 50 18 20 01 00,
-            // and the CRC covers the six bytes 53 50 18 20 01 00.
+            // The CRC span starts after the leading 0x3A and holds every byte after it, a one-,
+            // two- or four-byte length field included. For SetBatteryBind (FC 0x18, FCC 0x20,
+            // payload 00) the frame is 3A 53 50 18 20 01 00, and the CRC covers the six bytes 53 50
+            // 18 20 01 00; with FCC 0x31 and the same payload it covers 53 50 80 31 01 00 00.
             Array.Copy(sendHexData.ToArray(), 1, crcsum, 0, crcsum.Length);
 
             String crc = Util.CRCSUM(crcsum, crcsum.Length);
@@ -612,7 +613,7 @@ namespace TorvaVex
 
             byte[] crcsum = null;
 
-            crcsum = new byte[data.Length + 5];
+            crcsum = new byte[sendHexData.Count - 1];
 
             Array.Copy(sendHexData.ToArray(), 1, crcsum, 0, crcsum.Length);
 

@@ -8,8 +8,8 @@ namespace TorvaVex
     //   3A 53 50 FC FCC LEN DATA CRClo CRChi
     // and its reply 3A 50 53 FC FCC LEN DATA CRClo CRChi (LEN one byte). LEN of a request is one
     // byte up to 255 data bytes, two (low first) up to 65535, four beyond; FCC 0x21 and 0x31 (and
-    // 0x71, 0x81 in TransmitAndCheckAck) always take two. The CRC is Util.CRCSUM over
-    // DATA.Length + 5 bytes from the byte after 3A, low byte first on the wire.
+    // 0x71, 0x81 in TransmitAndCheckAck) always take two. The CRC is Util.CRCSUM over every
+    // byte after 3A up to the CRC (length field and DATA included), low byte first on the wire.
 
     /// <summary>FC, frame byte 3.</summary>
     public enum Manufacturer_EbikeFC

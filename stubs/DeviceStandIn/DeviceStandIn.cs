@@ -6,8 +6,8 @@
 //   request 3A 53 50 FC FCC LEN DATA CRC   reply 3A 50 53 FC FCC LEN PAYLOAD CRC
 //   pass-through 3A 40 4D 4C 3A 50 53 <part> <item>   (Ananda parts, reply FC 4C FCC 3A)
 // LEN of a request is 1, 2 or 4 bytes (low first); the form whose CRC checks is taken. The CRC is
-// CRC-16/MODBUS, low byte first, over DATA.Length + 5 bytes after the 3A (the span the program
-// sends). Frames it does not know get no answer. The riding-mode bootload (MainWindow.8) goes as
+// CRC-16/MODBUS, low byte first, over every byte after the 3A up to the CRC, LEN and DATA
+// included. Frames it does not know get no answer. The riding-mode bootload (MainWindow.8) goes as
 // raw bytes: QuitPolling 51, a command 6C/6E/71 with a 3-byte address, then 128-byte blocks.
 using System;
 using System.Collections.Generic;
@@ -181,7 +181,7 @@ namespace DeviceStandIn
                 if (len > 70000) continue;
                 if (b.Count < total) { waiting = true; continue; }
                 var frame = b.Take((int)total).ToArray();
-                if (Crc(frame.Skip(1).Take((int)len + 5).ToArray()) != (frame[total - 2] | frame[total - 1] << 8)) continue;
+                if (Crc(frame.Skip(1).Take((int)total - 3).ToArray()) != (frame[total - 2] | frame[total - 1] << 8)) continue;
                 b.RemoveRange(0, (int)total);
                 LastRequest = frame;
                 if (!Silent) Command(frame[3], frame[4], frame.Skip(5 + width).Take((int)len).ToArray());

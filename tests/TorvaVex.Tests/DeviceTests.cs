@@ -297,6 +297,9 @@ namespace TorvaVex.Tests
             var sn = Encoding.ASCII.GetBytes(b.Device.BatterySN);
             Assert.NotNull(await b.Ebike.SETBatteryUnbindControl(sn, b.Progress, b.Token));
             Assert.Equal(new byte[] { 0x80, 0x31, 16, 0 }, b.Device.LastRequest.Skip(3).Take(4));
+            // Its CRC covers both length bytes: 53 50 80 31 01 00 00.
+            await b.Ebike.SETBatterysUnbindControl(b.Progress, b.Token);
+            Assert.Equal(Util.HexStringToByteArray("3A535080310100002AB7"), b.Device.LastRequest);
         }
 
         [Fact]
