@@ -56,6 +56,8 @@ namespace TorvaVex
                 // time.
                 for (; poll < 21; poll++)
                 {
+                    // A cancelled token ends the wait with OperationCanceledException.
+                    token.ThrowIfCancellationRequested();
 
                     // Takes only what is buffered right now, which may be zero bytes.
                     int available = this.mySerialPort.BytesToRead;
@@ -150,7 +152,8 @@ namespace TorvaVex
                 int position = start;
                 for (; position < received; position++)
                 {
-                    if (buffer[position] == 0x3a && buffer[position + 1] == 0x50 && buffer[position + 2] == 0x53 && buffer[position + 3] == (sendHexData.ToArray())[3] && buffer[position + 4] == (sendHexData.ToArray())[4])
+                    // A header too near the end of the buffer to hold a frame is passed over.
+                    if (received - position - 8 >= 0 && buffer[position] == 0x3a && buffer[position + 1] == 0x50 && buffer[position + 2] == 0x53 && buffer[position + 3] == (sendHexData.ToArray())[3] && buffer[position + 4] == (sendHexData.ToArray())[4])
                     {
 
                         // Frame size is the length byte plus 8. Take returns fewer bytes if the
@@ -262,7 +265,7 @@ namespace TorvaVex
                 if (progress != null)
                     progress.Report("");
                 // One full ReadDataCAN exchange of up to three rounds; no reply gives null. The
-                // token is passed on but not checked here.
+                // token is checked at each of ReadDataCAN's polls.
                 response = ReadDataCAN(sendList, CANid, progress, token);
                 if (response == null)
                 {

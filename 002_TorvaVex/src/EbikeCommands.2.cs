@@ -101,8 +101,9 @@ namespace TorvaVex
             }
 
 
-            // Buffers shorter than 9 bytes return null before recCheck is consulted.
-            if (rbC >= 0 && rbC < 9 )
+            // Buffers shorter than 8 bytes, the size of a reply with an empty payload, return null
+            // before recCheck is consulted.
+            if (rbC >= 0 && rbC < 8 )
             {
                 EbikeCommands_Logger.Error("ReceiveData:" + Util.ByteArrayToHexString(rev.ToArray()));
                 return null;
@@ -336,6 +337,7 @@ namespace TorvaVex
             List<byte[]> result = new List<byte[]>();
 
             int index = 0;
+            bool matched = false;
 
             //預設需要重試的次數
             for (int i = 1; i < 4; i++)
@@ -346,6 +348,8 @@ namespace TorvaVex
                 //判斷沒有在等待時應送出命令等待回應
                 for (int k = 1; k < 31; k++)
                 {
+                    // A cancelled token ends the wait with OperationCanceledException.
+                    token.ThrowIfCancellationRequested();
                     int rbC = mySerialPort.BytesToRead;
                     byte[] revb = new byte[rbC];
                     //可能一次沒收完，所以全部加起來
@@ -355,7 +359,7 @@ namespace TorvaVex
                     rev.AddRange(revb);
 
                     //判斷回應起始值是否相同
-                    for (int i1 = 0; i1 < bytes; i1++)
+                    for (int i1 = 0; i1 < bytes && !matched; i1++)
                     {
                         try
                         {
@@ -378,11 +382,13 @@ namespace TorvaVex
                                         if (rev[i1 + 6] == CANid[0] && rev[i1 + 7] == CANid[1] && rev[i1 + 8] == CANid[2] && rev[i1 + 9] == CANid[3])
                                         {
                                             // Keep the matched offset and the attempt number, then
-                                            // force all three loops to end.
+                                            // end the attempts and the scan. Polling goes on until
+                                            // a poll brings no more bytes, so the item frames that
+                                            // follow a count frame are read too.
                                             index = i1;
                                             retry = i;
                                             i = 3;
-                                            k = 31;
+                                            matched = true;
                                             i1 = bytes;
                                         }
                                     }
@@ -391,8 +397,10 @@ namespace TorvaVex
                         }
                         catch { i1 = bytes; }
                     }
-                    // k is set to 31 only on a match, so the wait is skipped once a frame has been
-                    // found.
+                    // After a match, the first poll that brings nothing ends the polling and skips
+                    // the wait.
+                    if (matched && rbC == 0)
+                        k = 31;
                     if (k < 31)
                         Thread.Sleep(100);
 
@@ -432,9 +440,10 @@ namespace TorvaVex
                 for (int i = index; i < bytes; i++)
                 {
                     // The second pass starts at the first matched frame and walks forward byte by
-                    // byte. A frame counts only if its header echoes FC and FCC and its first four
-                    // payload bytes equal CANid.
-                    if (rev[i] == 0x3A && rev[i + 1] == 0x50 && rev[i + 2] == 0x53 && rev[i + 3] == sendHexData.ToArray()[3] && rev[i + 4] == sendHexData.ToArray()[4] && rev[i + 6] == CANid[0] && rev[i + 7] == CANid[1] && rev[i + 8] == CANid[2] && rev[i + 9] == CANid[3])//PS
+                    // byte. A frame counts only if it is whole, its header echoes FC and FCC and its
+                    // first four payload bytes equal CANid; one cut off by the end of the buffer is
+                    // passed over.
+                    if (i + 9 < bytes && bytes - i - 8 >= rev[i + 5] && rev[i] == 0x3A && rev[i + 1] == 0x50 && rev[i + 2] == 0x53 && rev[i + 3] == sendHexData.ToArray()[3] && rev[i + 4] == sendHexData.ToArray()[4] && rev[i + 6] == CANid[0] && rev[i + 7] == CANid[1] && rev[i + 8] == CANid[2] && rev[i + 9] == CANid[3])//PS
                     {
 
                         byte[] TrueData = new byte[rev[i + 5] + 8];

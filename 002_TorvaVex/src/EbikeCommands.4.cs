@@ -602,7 +602,6 @@ namespace TorvaVex
         /// </summary>
         private byte[] ReadDataMitevik(List<byte> sendHexData, byte[] reCANid, ProgressHandler progress, CancellationToken token)
         {
-            reCANid = reCANid.ToArray(); // a copy: the steps below must not change HardwareAndVersion's table
             var preReCANid = reCANid;
             byte[] receiveData = null;
             int retryCount = 1;
@@ -624,9 +623,17 @@ namespace TorvaVex
                 receiveAllByte = new List<byte>();
                 for (var retryTime = 1; retryTime < 31; retryTime++)
                 {
+                    // A cancelled token ends the wait with OperationCanceledException.
+                    token.ThrowIfCancellationRequested();
+                    // Every poll rescans the whole buffer from its first packet, so the steps start
+                    // over: reCANid is a fresh copy of the caller's id (the steps change it, and the
+                    // caller's is HardwareAndVersion's table), and the packets gathered are dropped.
                     firstFlag = true;
                     secondFlag = true;
-                    reCANid = preReCANid;
+                    reCANid = preReCANid.ToArray();
+                    sequence = 0;
+                    SNumber = 0;
+                    receiveByte = new List<byte>();
                     var readLength = mySerialPort.BytesToRead;
                     var readData = new byte[readLength];
                     mySerialPort.Read(readData, 0, readLength);

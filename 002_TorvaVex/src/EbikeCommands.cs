@@ -165,6 +165,9 @@ namespace TorvaVex
 
                     for (int _count = 1; _count < 61; _count++)
                     {
+                        // A cancelled token ends the wait at once with OperationCanceledException;
+                        // nothing more is read or resent.
+                        token.ThrowIfCancellationRequested();
                         var n = mySerialPort.BytesToRead;
                         byte[] readBuffer = new byte[n];
                         mySerialPort.Read(readBuffer, 0, n);
@@ -173,9 +176,9 @@ namespace TorvaVex
                         receiveNR = receiveNR + n;
 
                         ReceiveDataTotal.AddRange(readBuffer);
-                        // Nothing is parsed until at least 9 bytes have accumulated in this
-                        // attempt.
-                        if (receiveNR >= 9)
+                        // Nothing is parsed until at least 8 bytes, a reply with an empty
+                        // payload, have accumulated in this attempt.
+                        if (receiveNR >= 8)
                         {
                             for (int i = 0; i < receiveNR; i++)
                             {
@@ -289,6 +292,7 @@ namespace TorvaVex
 
                     for (int _count = 1; _count < 6; _count++)
                     {
+                        token.ThrowIfCancellationRequested();
                         var n = mySerialPort.BytesToRead;
                         byte[] readBuffer = new byte[n];
                         mySerialPort.Read(readBuffer, 0, n);
@@ -297,7 +301,7 @@ namespace TorvaVex
                         receiveNR = receiveNR + n;
 
                         ReceiveDataTotal.AddRange(readBuffer);
-                        if (receiveNR >= 9)
+                        if (receiveNR >= 8)
                         {
                             for (int i = 0; i < receiveNR; i++)
                             {
@@ -379,9 +383,9 @@ namespace TorvaVex
             
             
 
-            // receiveNR holds only the last attempt's byte count, so fewer than 9 bytes there
+            // receiveNR holds only the last attempt's byte count, so fewer than 8 bytes there
             // means no usable reply.
-            if (receiveNR >= 0 && receiveNR < 9)
+            if (receiveNR >= 0 && receiveNR < 8)
             {
                 EbikeCommands_Logger.Error("ReceiveData:" + Util.ByteArrayToHexString(ReceiveDataTotal.ToArray()));
                 return null;

@@ -56,6 +56,10 @@ namespace DeviceStandIn
         public bool Silent;
         /// <summary>Replies go out with a wrong CRC while set.</summary>
         public bool CorruptReplies;
+        /// <summary>A reply of several frames goes out one frame at a time, this many ms apart.</summary>
+        public int FrameGapMs;
+        /// <summary>Battery commands answered with a single 00 (OK) get an empty payload while set.</summary>
+        public bool EmptyAcks;
         /// <summary>The last request frame received.</summary>
         public byte[] LastRequest;
 
@@ -221,7 +225,7 @@ namespace DeviceStandIn
                 var frames = Frame(fc, fcc, id.Concat(new byte[] { 0, (byte)BoundControllers.Count }).ToArray()).ToList();
                 for (int i = 0; i < BoundControllers.Count; i++)
                     frames.AddRange(Frame(fc, fcc, id.Concat(new[] { (byte)(i + 1) }).Concat(BoundControllers[i]).ToArray()));
-                Send(frames.ToArray());
+                SendFrames(frames.ToArray());
             }
             else if (fc == 0xFE && fcc == 0x30)
             {
@@ -341,7 +345,8 @@ namespace DeviceStandIn
                     r = new[] { (byte)(complete ? 0 : 1) };
                     break;
             }
-            if (r != null && r.Length > 0) Reply(fc, fcc, r);
+            if (EmptyAcks && r != null && r.Length == 1 && r[0] == 0) Reply(fc, fcc, new byte[0]);
+            else if (r != null && r.Length > 0) Reply(fc, fcc, r);
         }
 
         /// <summary>Bafang-bus frames passed through FC 06 (see EbikeCommands.4).</summary>
@@ -359,20 +364,20 @@ namespace DeviceStandIn
             {
                 byte dst = data[1], index = data[3], sub = data[4];
                 if (dst == 0x1F && index == 0x01 && sub == 0x07)
-                    Send(LongRead(fcc, new byte[] { 0x07, 0x60, 0x2C, 0x03 }, new byte[] { 0x00 }).Concat(LongRead(fcc, reset0, new byte[] { 0x00 })).ToArray());
+                    SendFrames(LongRead(fcc, new byte[] { 0x07, 0x60, 0x2C, 0x03 }, new byte[] { 0x00 }).Concat(LongRead(fcc, reset0, new byte[] { 0x00 })).ToArray());
                 else if (dst == 0x02 && index == 0x60 && sub == 0x03 && Bike == Bike.Bafang)
-                    Send(LongRead(fcc, new byte[] { 0x03, 0x60, 0x2C, 0x02 }, Encoding.ASCII.GetBytes(BafangControllerSN)));
+                    SendFrames(LongRead(fcc, new byte[] { 0x03, 0x60, 0x2C, 0x02 }, Encoding.ASCII.GetBytes(BafangControllerSN)));
                 else if (dst == 0x02 && index == 0x60 && sub == 0x0D)
-                    Send(LongRead(fcc, reset0, new byte[] { 0, 0, 0, 0, RidingMode, 0 }));
+                    SendFrames(LongRead(fcc, reset0, new byte[] { 0, 0, 0, 0, RidingMode, 0 }));
                 else if (dst == 0x04 && (sub == 0x02 || sub == 0x04))
-                    Send(LongRead(fcc, reset0, Encoding.ASCII.GetBytes(BatterySN)));
+                    SendFrames(LongRead(fcc, reset0, Encoding.ASCII.GetBytes(BatterySN)));
             }
             else if (data.Length == 6)
             {
                 // Debug info written: byte 4 is the riding mode.
                 bool valid = data[4] >= 1 && data[4] <= 3;
                 if (valid) RidingMode = data[4];
-                Send(LongRead(fcc, reset0, new[] { (byte)(valid ? 0 : 1) }));
+                SendFrames(LongRead(fcc, reset0, new[] { (byte)(valid ? 0 : 1) }));
             }
         }
 
@@ -452,6 +457,16 @@ namespace DeviceStandIn
         private void Send(byte[] bytes)
         {
             pty.Write(bytes);
+        }
+
+        /// <summary>Reply frames back to back, FrameGapMs apart.</summary>
+        private void SendFrames(byte[] frames)
+        {
+            for (int at = 0; at < frames.Length; at += frames[at + 5] + 8)
+            {
+                if (at > 0) Thread.Sleep(FrameGapMs);
+                Send(frames.Skip(at).Take(frames[at + 5] + 8).ToArray());
+            }
         }
 
         /// <summary>CRC-16/MODBUS.</summary>

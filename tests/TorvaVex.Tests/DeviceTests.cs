@@ -57,6 +57,17 @@ namespace TorvaVex.Tests
             // Controller firmware name, its riding mode in the last letter.
             Assert.Equal("CR10S250.V21S", Encoding.ASCII.GetString(await b.Ebike.ReadBafangFVAsync(b.Progress, b.Token)));
         }
+
+        [Fact]
+        public async Task ALongReadWhosePacketsComeOverSeveralPollsIsJoinedWhole()
+        {
+            using var b = new Bench(Bike.Bafang);
+            // 20 bytes: a count frame, then packets 0 and 1 (0x2D) and 2 (0x2E), 150 ms apart.
+            b.Device.BatterySN = "BT0123456789ABCDEFGH";
+            b.Device.FrameGapMs = 150;
+            Assert.Equal("BT0123456789ABCDEFGH", Encoding.ASCII.GetString(await b.Ebike.BatteryInPSPModeAsync(b.Progress, b.Token)));
+            Assert.Equal(new byte[] { 0x02, 0x60, 0x2C, 0x04 }, HardwareAndVersion.DeviceTable_Reset[0].reCANId);
+        }
     }
 
     public class IdentifyAnandaTests
@@ -149,6 +160,16 @@ namespace TorvaVex.Tests
             b.Device.DisplayFault = 0x07;
             Assert.Equal(0x60, (await b.Ebike.GetControlData2Async(b.Progress, b.Token))[5]);
         }
+
+        [Fact]
+        public async Task NoAnswerAmidFaultReportsEndingInAStartByteGivesNull()
+        {
+            // A Bafang controller gives no pass-through answer, while its fault reports (code 0xDA,
+            // whose frame ends in 3A) keep coming, so the buffer ends with a start byte.
+            using var b = new Bench(Bike.Bafang);
+            b.Device.ControllerFault = 0xDA;
+            Assert.Null(await b.Ebike.GetControlData2Async(b.Progress, b.Token));
+        }
     }
 
     public class BindingTests
@@ -169,6 +190,18 @@ namespace TorvaVex.Tests
             Assert.Single(await b.Ebike.GetBatteryBindInfoAsync(b.Progress, b.Token));
             Assert.Equal(0, (await b.Ebike.SETBatteryUnbindControl(Encoding.ASCII.GetBytes(b.Device.BatterySN), b.Progress, b.Token))[0]);
             Assert.Empty(await b.Ebike.GetBatteryBindInfoAsync(b.Progress, b.Token));
+        }
+
+        [Fact]
+        public async Task AListWhoseFramesComeOneByOneIsReadWhole()
+        {
+            using var b = new Bench();
+            var serials = Enumerable.Range(1, 5).Select(i => new byte[] { 0x12, 0x34, 0x56, (byte)i }).ToList();
+            b.Device.BoundControllers.AddRange(serials);
+            b.Device.FrameGapMs = 40;
+            var list = await b.Ebike.GetBatteryBindInfoAsync(b.Progress, b.Token);
+            Assert.NotNull(list);
+            Assert.Equal(serials.Select(Util.ByteArrayToHexString), list.Select(Util.ByteArrayToHexString));
         }
     }
 
@@ -300,6 +333,26 @@ namespace TorvaVex.Tests
             // Its CRC covers both length bytes: 53 50 80 31 01 00 00.
             await b.Ebike.SETBatterysUnbindControl(b.Progress, b.Token);
             Assert.Equal(Util.HexStringToByteArray("3A535080310100002AB7"), b.Device.LastRequest);
+        }
+
+        [Fact]
+        public async Task AnAcknowledgementWithAnEmptyPayloadIsNoFailure()
+        {
+            using var b = new Bench();
+            b.Device.EmptyAcks = true;
+            Assert.Equal(new byte[] { 0 }, await b.Battery.SendResetCmdAsync(0, b.Progress, b.Token));
+            Assert.Equal(1, b.Device.Resets);
+        }
+
+        [Fact]
+        public async Task ACancelledWaitForAReplyEndsAtOnce()
+        {
+            using var b = new Bench();
+            b.Device.Silent = true;
+            using var cancel = new CancellationTokenSource(300);
+            var watch = Stopwatch.StartNew();
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => b.Ebike.SetBatteryBind(b.Progress, cancel.Token));
+            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(2));
         }
 
         [Fact]
