@@ -69,11 +69,12 @@ namespace TorvaVex
 
             byte[] crcsum = null;
 
-            crcsum = new byte[data.Length + 5];
+            crcsum = new byte[sendHexData.Count - 1];
 
-            // The CRC span starts after the leading 0x3A and holds data.Length + 5 bytes. For
-            // SetBatteryBind (FC 0x18, FCC 0x20, payload 00) the frame is 3A 53 50 18 20 01 00,
-            // and the CRC covers the six bytes 53 50 18 20 01 00.
+            // The CRC span starts after the leading 0x3A and holds every byte after it, a one-,
+            // two- or four-byte length field included. For SetBatteryBind (FC 0x18, FCC 0x20,
+            // payload 00) the frame is 3A 53 50 18 20 01 00, and the CRC covers the six bytes 53 50
+            // 18 20 01 00; with FCC 0x31 and the same payload it covers 53 50 80 31 01 00 00.
             Array.Copy(sendHexData.ToArray(), 1, crcsum, 0, crcsum.Length);
 
             String crc = Util.CRCSUM(crcsum, crcsum.Length);
@@ -164,6 +165,9 @@ namespace TorvaVex
 
                     for (int _count = 1; _count < 61; _count++)
                     {
+                        // A cancelled token ends the wait at once with OperationCanceledException;
+                        // nothing more is read or resent.
+                        token.ThrowIfCancellationRequested();
                         var n = mySerialPort.BytesToRead;
                         byte[] readBuffer = new byte[n];
                         mySerialPort.Read(readBuffer, 0, n);
@@ -172,9 +176,9 @@ namespace TorvaVex
                         receiveNR = receiveNR + n;
 
                         ReceiveDataTotal.AddRange(readBuffer);
-                        // Nothing is parsed until at least 9 bytes have accumulated in this
-                        // attempt.
-                        if (receiveNR >= 9)
+                        // Nothing is parsed until at least 8 bytes, a reply with an empty
+                        // payload, have accumulated in this attempt.
+                        if (receiveNR >= 8)
                         {
                             for (int i = 0; i < receiveNR; i++)
                             {
@@ -288,6 +292,7 @@ namespace TorvaVex
 
                     for (int _count = 1; _count < 6; _count++)
                     {
+                        token.ThrowIfCancellationRequested();
                         var n = mySerialPort.BytesToRead;
                         byte[] readBuffer = new byte[n];
                         mySerialPort.Read(readBuffer, 0, n);
@@ -296,7 +301,7 @@ namespace TorvaVex
                         receiveNR = receiveNR + n;
 
                         ReceiveDataTotal.AddRange(readBuffer);
-                        if (receiveNR >= 9)
+                        if (receiveNR >= 8)
                         {
                             for (int i = 0; i < receiveNR; i++)
                             {
@@ -378,9 +383,9 @@ namespace TorvaVex
             
             
 
-            // receiveNR holds only the last attempt's byte count, so fewer than 9 bytes there
+            // receiveNR holds only the last attempt's byte count, so fewer than 8 bytes there
             // means no usable reply.
-            if (receiveNR >= 0 && receiveNR < 9)
+            if (receiveNR >= 0 && receiveNR < 8)
             {
                 EbikeCommands_Logger.Error("ReceiveData:" + Util.ByteArrayToHexString(ReceiveDataTotal.ToArray()));
                 return null;
@@ -612,7 +617,7 @@ namespace TorvaVex
 
             byte[] crcsum = null;
 
-            crcsum = new byte[data.Length + 5];
+            crcsum = new byte[sendHexData.Count - 1];
 
             Array.Copy(sendHexData.ToArray(), 1, crcsum, 0, crcsum.Length);
 

@@ -6,8 +6,8 @@
 //   request 3A 53 50 FC FCC LEN DATA CRC   reply 3A 50 53 FC FCC LEN PAYLOAD CRC
 //   pass-through 3A 40 4D 4C 3A 50 53 <part> <item>   (Ananda parts, reply FC 4C FCC 3A)
 // LEN of a request is 1, 2 or 4 bytes (low first); the form whose CRC checks is taken. The CRC is
-// CRC-16/MODBUS, low byte first, over DATA.Length + 5 bytes after the 3A (the span the program
-// sends). Frames it does not know get no answer. The riding-mode bootload (MainWindow.8) goes as
+// CRC-16/MODBUS, low byte first, over every byte after the 3A up to the CRC, LEN and DATA
+// included. Frames it does not know get no answer. The riding-mode bootload (MainWindow.8) goes as
 // raw bytes: QuitPolling 51, a command 6C/6E/71 with a 3-byte address, then 128-byte blocks.
 using System;
 using System.Collections.Generic;
@@ -56,6 +56,10 @@ namespace DeviceStandIn
         public bool Silent;
         /// <summary>Replies go out with a wrong CRC while set.</summary>
         public bool CorruptReplies;
+        /// <summary>A reply of several frames goes out one frame at a time, this many ms apart.</summary>
+        public int FrameGapMs;
+        /// <summary>Battery commands answered with a single 00 (OK) get an empty payload while set.</summary>
+        public bool EmptyAcks;
         /// <summary>The last request frame received.</summary>
         public byte[] LastRequest;
 
@@ -181,7 +185,7 @@ namespace DeviceStandIn
                 if (len > 70000) continue;
                 if (b.Count < total) { waiting = true; continue; }
                 var frame = b.Take((int)total).ToArray();
-                if (Crc(frame.Skip(1).Take((int)len + 5).ToArray()) != (frame[total - 2] | frame[total - 1] << 8)) continue;
+                if (Crc(frame.Skip(1).Take((int)total - 3).ToArray()) != (frame[total - 2] | frame[total - 1] << 8)) continue;
                 b.RemoveRange(0, (int)total);
                 LastRequest = frame;
                 if (!Silent) Command(frame[3], frame[4], frame.Skip(5 + width).Take((int)len).ToArray());
@@ -221,7 +225,7 @@ namespace DeviceStandIn
                 var frames = Frame(fc, fcc, id.Concat(new byte[] { 0, (byte)BoundControllers.Count }).ToArray()).ToList();
                 for (int i = 0; i < BoundControllers.Count; i++)
                     frames.AddRange(Frame(fc, fcc, id.Concat(new[] { (byte)(i + 1) }).Concat(BoundControllers[i]).ToArray()));
-                Send(frames.ToArray());
+                SendFrames(frames.ToArray());
             }
             else if (fc == 0xFE && fcc == 0x30)
             {
@@ -341,7 +345,8 @@ namespace DeviceStandIn
                     r = new[] { (byte)(complete ? 0 : 1) };
                     break;
             }
-            if (r != null && r.Length > 0) Reply(fc, fcc, r);
+            if (EmptyAcks && r != null && r.Length == 1 && r[0] == 0) Reply(fc, fcc, new byte[0]);
+            else if (r != null && r.Length > 0) Reply(fc, fcc, r);
         }
 
         /// <summary>Bafang-bus frames passed through FC 06 (see EbikeCommands.4).</summary>
@@ -359,20 +364,20 @@ namespace DeviceStandIn
             {
                 byte dst = data[1], index = data[3], sub = data[4];
                 if (dst == 0x1F && index == 0x01 && sub == 0x07)
-                    Send(LongRead(fcc, new byte[] { 0x07, 0x60, 0x2C, 0x03 }, new byte[] { 0x00 }).Concat(LongRead(fcc, reset0, new byte[] { 0x00 })).ToArray());
+                    SendFrames(LongRead(fcc, new byte[] { 0x07, 0x60, 0x2C, 0x03 }, new byte[] { 0x00 }).Concat(LongRead(fcc, reset0, new byte[] { 0x00 })).ToArray());
                 else if (dst == 0x02 && index == 0x60 && sub == 0x03 && Bike == Bike.Bafang)
-                    Send(LongRead(fcc, new byte[] { 0x03, 0x60, 0x2C, 0x02 }, Encoding.ASCII.GetBytes(BafangControllerSN)));
+                    SendFrames(LongRead(fcc, new byte[] { 0x03, 0x60, 0x2C, 0x02 }, Encoding.ASCII.GetBytes(BafangControllerSN)));
                 else if (dst == 0x02 && index == 0x60 && sub == 0x0D)
-                    Send(LongRead(fcc, reset0, new byte[] { 0, 0, 0, 0, RidingMode, 0 }));
+                    SendFrames(LongRead(fcc, reset0, new byte[] { 0, 0, 0, 0, RidingMode, 0 }));
                 else if (dst == 0x04 && (sub == 0x02 || sub == 0x04))
-                    Send(LongRead(fcc, reset0, Encoding.ASCII.GetBytes(BatterySN)));
+                    SendFrames(LongRead(fcc, reset0, Encoding.ASCII.GetBytes(BatterySN)));
             }
             else if (data.Length == 6)
             {
                 // Debug info written: byte 4 is the riding mode.
                 bool valid = data[4] >= 1 && data[4] <= 3;
                 if (valid) RidingMode = data[4];
-                Send(LongRead(fcc, reset0, new[] { (byte)(valid ? 0 : 1) }));
+                SendFrames(LongRead(fcc, reset0, new[] { (byte)(valid ? 0 : 1) }));
             }
         }
 
@@ -452,6 +457,16 @@ namespace DeviceStandIn
         private void Send(byte[] bytes)
         {
             pty.Write(bytes);
+        }
+
+        /// <summary>Reply frames back to back, FrameGapMs apart.</summary>
+        private void SendFrames(byte[] frames)
+        {
+            for (int at = 0; at < frames.Length; at += frames[at + 5] + 8)
+            {
+                if (at > 0) Thread.Sleep(FrameGapMs);
+                Send(frames.Skip(at).Take(frames[at + 5] + 8).ToArray());
+            }
         }
 
         /// <summary>CRC-16/MODBUS.</summary>
